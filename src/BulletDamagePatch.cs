@@ -1,0 +1,2 @@
+using HarmonyLib;
+namespace SelroTra.GTFOCombatPanel;

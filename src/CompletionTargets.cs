@@ -1,0 +1,3 @@
+using HarmonyLib;
+using UnityEngine;
+namespace SelroTra.GTFOCombatPanel;

@@ -1,0 +1,2 @@
+using BepInEx.Configuration;
+namespace SelroTra.GTFOCombatPanel;

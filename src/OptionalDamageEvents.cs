@@ -1,0 +1,6 @@
+using Agents;
+using HarmonyLib;
+using Il2CppInterop.Runtime;
+using Player;
+using UnityEngine;
+namespace SelroTra.GTFOCombatPanel;

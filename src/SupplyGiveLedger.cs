@@ -1,0 +1,30 @@
+using HarmonyLib;
+using Il2CppInterop.Runtime;
+using Player;
+using SNetwork;
+
+namespace SelroTra.GTFOCombatPanel;
+
+/// <summary>
+/// The delivery sender of a replenish packet, as a giver candidate.
+/// </summary>
+public readonly struct SupplySenderCandidate
+{
+    /// The delivery sender's lookup, or 0 when none was read.
+    public ulong Lookup { get; init; }
+
+    /// Whether the sender may be credited as the giver.
+    public bool Allowed { get; init; }
+}
+
+/// When a packet's delivery sender may be named as its giver.
+public static class SupplyGiverRule
+{
+    /// Only on the master, only for a remote sender, and only for a sender in a player slot.
+    public static bool SenderAllowed(bool isMaster, bool senderIsLocal, bool senderInSlot)
+    {
+        // E.g. on the master a remote sender in a slot is allowed, while the master itself, or a
+        // sender outside a slot, is never named.
+        return isMaster && !senderIsLocal && senderInSlot;
+    }
+}
