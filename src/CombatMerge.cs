@@ -216,12 +216,12 @@ namespace SelroTra.GTFOCombatPanel
                         snap.SpecialShots, snap.SpecialHits, snap.SpecialWeakHits, snap.SpecialEnemyDamage, snap.SpecialFriendlyFire);
             // The class slot carries identity only; no counters are merged for it.
             if (snap.Has(SyncFlags.ClassPresent))
-                display.Weapon(classSlot, snap.ClassArchetypeId, snap.GetClassName(), forceVisible: true);
+                display.Weapon(classSlot, snap.ClassArchetypeId, snap.GetClassName(), authoritative: true);
             if (snap.Has(SyncFlags.MeleePresent))
             {
                 // Only melee damage is merged here. Melee accuracy is never taken from the
                 // snapshot.
-                var w = display.Weapon(meleeSlot, snap.MeleeArchetypeId, snap.GetMeleeName(), forceVisible: true);
+                var w = display.Weapon(meleeSlot, snap.MeleeArchetypeId, snap.GetMeleeName(), authoritative: true);
             // KillMelee is group-gated and already restored with the other
             // impact kinds above.
             if (CombatMerge.AcceptsDamage(w.Counters.EnemyDamageObserved, w.Counters.EnemyDamageEstimated,
@@ -251,7 +251,7 @@ namespace SelroTra.GTFOCombatPanel
             // An absent slot is never created, so a snapshot cannot add a weapon row that it does
             // not flag.
             if (!snap.Has(present)) return;
-            var w = display.Weapon(slot, archetypeId, name, gearCategoryId, forceVisible: true);
+            var w = display.Weapon(slot, archetypeId, name, gearCategoryId, authoritative: true);
             // When Weapon yields no row, the slot's figures are dropped.
             if (w == null) return;
             var counters = w.Counters;

@@ -108,9 +108,9 @@ public sealed class CombatPlayer
         // The tolerance is the larger of 0.01 and 0.001% of the sum. For example, a sum of 50,000
         // gives a tolerance of 0.5, so a total of 49,999.6 is left unchanged.
         if (double.IsFinite(enemy) && enemy > Total.EnemyDamage + Math.Max(0.01, enemy * 0.00001))
-            Total.RestoreEnemyDamage(enemy, estimated: true, observedPartial: true);
+            Total.RestoreEnemyDamage(enemy, estimated: true, observed: true);
         if (double.IsFinite(friendly) && friendly > Total.FriendlyFireDamage + Math.Max(0.01, friendly * 0.00001))
-            Total.RestoreFriendlyFireDamage(friendly, estimated: true, observedPartial: true);
+            Total.RestoreFriendlyFireDamage(friendly, estimated: true, observed: true);
     }
 
     /// <summary>

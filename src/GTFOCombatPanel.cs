@@ -313,6 +313,28 @@ public sealed class FailureSequenceReadiness
         _page = _sequence = IntPtr.Zero;
         _finished = false;
     }
+
+    public void BindSequence(nint page, nint sequence)
+    {
+        if (page == IntPtr.Zero || sequence == IntPtr.Zero) return;
+        // A sequence started on a page this tracker has not begun yet starts that page.
+        if (page != _page) BeginPage(page);
+        // A restarted sequence replaces the one before it, and is unfinished until it ends.
+        _sequence = sequence;
+        _finished = false;
+    }
+
+    public void MarkFinished(nint page, nint sequence)
+    {
+        // Only the end of the sequence bound to this very page counts.
+        if (page == IntPtr.Zero || page != _page || sequence == IntPtr.Zero || sequence != _sequence) return;
+        _finished = true;
+    }
+
+    public bool IsFinished(nint page)
+    {
+        return page != IntPtr.Zero && page == _page && _finished;
+    }
 }
 
 public static class FailureTitleAnchorPolicy
@@ -864,6 +886,14 @@ public static class ResultVisibility
     public static bool Shows(bool masterSwitch, bool overlaySwitch, bool boardSwitch, bool toggled)
     {
         return masterSwitch && overlaySwitch && boardSwitch && toggled;
+    }
+
+    /// <summary>
+    /// Two native page pointers name the same page; a zero pointer names none.
+    /// </summary>
+    public static bool SamePage(nint held, nint current)
+    {
+        return held != IntPtr.Zero && held == current;
     }
 }
 

@@ -491,7 +491,7 @@ internal sealed class SquadExchange
             CombatPlayer? row = Find(measured, peer.Lookup);
             if (row is null) continue;
             SyncSnapshot snap = SyncProtocol.Capture(row, _primarySlot, _specialSlot, _classSlot, _meleeSlot,
-                enemyTotal, master: true, squadDamagePartial: partial);
+                enemyTotal, squadDamageKnown: true, squadDamagePartial: partial);
             // Prefer the fields the client measured itself, taken from the row it sent.
             if (_cache.TryGet(peer.Lookup, out SyncSnapshot existing)) snap = CombatMerge.PreferClientOwned(in snap, in existing);
             // Every target gets every measured row, including the row about the target itself.
@@ -710,7 +710,7 @@ internal sealed class SquadExchange
         if (senderRestarted) ForgetRestartedRun(sender);
 
         if (!_cache.StoreSupplyKinds(kinds.Owner, generation, in kinds, senderRestarted,
-                senderIsOwner: own, senderIsAuthority: senderAuthority))
+                fromOwner: own, senderIsHost: senderAuthority))
         {
             return Refuse("supply kinds", "a split from an older run than the one already held for that player",
                 sender, generation);

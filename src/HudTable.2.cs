@@ -257,7 +257,7 @@ internal static partial class HudTable
                 rightColumns[c] = content.Columns[c] != PanelColumn.ImpactLabel;
         }
 
-        var grid = PanelGeometry.Build(metrics, unitGap, fontSize, content.Rows, density, 1f, rightColumns, rowEm: RowEm(fontSize));
+        var grid = PanelGeometry.Build(metrics, unitGap, fontSize, content.Rows, density, 1f, rightColumns, minimumRowEm: RowEm(fontSize));
         // A factor of 0.999 or more counts as already fitting, which avoids a rebuild over
         // rounding noise.
         var fit = grid.FitFactor(maxWidth, maxHeight);
@@ -276,7 +276,7 @@ internal static partial class HudTable
                 var iterations = 0;
                 while (true)
                 {
-                    grid = PanelGeometry.Build(metrics, unitGap, fontSize, content.Rows, density, fontSizeFloor / (float)fontSize, rightColumns, rowEm: RowEm(fontSizeFloor));
+                    grid = PanelGeometry.Build(metrics, unitGap, fontSize, content.Rows, density, fontSizeFloor / (float)fontSize, rightColumns, minimumRowEm: RowEm(fontSizeFloor));
                     if (Fits(grid, maxWidth, maxHeight)) break;
                     fontSizeFloor--;
                     // The loop stops at the pixel floor or after 400 steps even if the grid still
@@ -287,7 +287,7 @@ internal static partial class HudTable
             else
             {
                 // Fielded tables take the fit factor as a scale and keep the requested font size.
-                grid = PanelGeometry.Build(metrics, unitGap, fontSize, content.Rows, density, fit, rightColumns, rowEm: RowEm(fontSize));
+                grid = PanelGeometry.Build(metrics, unitGap, fontSize, content.Rows, density, fit, rightColumns, minimumRowEm: RowEm(fontSize));
             }
         }
         // A finite, nonempty height budget gets a height-only descent, one pixel of font size per step.
@@ -301,7 +301,7 @@ internal static partial class HudTable
                    iterations++ < 40)
             {
                 fittedFontSize--;
-                grid = PanelGeometry.Build(metrics, unitGap, fittedFontSize, content.Rows, density, 1f, rightColumns, rowEm: RowEm(fittedFontSize));
+                grid = PanelGeometry.Build(metrics, unitGap, fittedFontSize, content.Rows, density, 1f, rightColumns, minimumRowEm: RowEm(fittedFontSize));
             }
         }
         return grid;

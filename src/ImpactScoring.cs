@@ -13,7 +13,6 @@ using UnityEngine.Events;
 using UnityEngine.UI;
 using TMPro;
 using HarmonyX = HarmonyLib;
-using Player;
 
 namespace SelroTra.GTFOCombatPanel
 {
@@ -397,7 +396,7 @@ namespace SelroTra.GTFOCombatPanel
         /// squad and assigns titles. A null squad gives an empty report.
         /// </summary>
         public static ImpactReport Evaluate(IReadOnlyList<ImpactInput> squad, double[] weights,
-            double firepowerBonus, double utilityBonus, bool loneSurvivorCounts = true)
+            double firepowerBonus = 1.0, double utilityBonus = 1.0, bool loneSurvivorCounts = true)
         {
             double[] w = Normalize(weights);
             if (squad == null) squad = new List<ImpactInput>();

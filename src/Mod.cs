@@ -15,6 +15,9 @@ using UnityEngine;
 using UnityEngine.UI;
 
 namespace SelroTra.GTFOCombatPanel {
+    /// <summary>Whose creations a spawn total covers. Unknown is 0, so a default total proves nothing.</summary>
+    public enum SpawnScope { Unknown, Local, Squad }
+
     /// <summary>
     /// Spawn total with its scope. A squad-wide total is issued only when
     /// the local host armed the level from the generating phase and its

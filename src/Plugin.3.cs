@@ -162,6 +162,7 @@ public sealed class Plugin : BasePlugin
         // earlier in Load must not read it.
         StaggerNeedsAttack = Config.Bind("Scoring", "StaggerNeedsAttack", true, "Only credit a stagger when the enemy's attack was under way and not yet finished at the moment the damage landed. A kill is never counted as an interrupt, whichever hit react the game reports for it, and neither is a blow that takes the last of the enemy's health. Set false to credit any hit react that reaches the row.");
         harmony.PatchAll();
+        PackApplicationPatches.Install(harmony);
         // Runs after PatchAll.
         EwcProjectileBridge.EnsureInitialized();
         AddComponent<PanelBehaviour>();
@@ -221,10 +222,12 @@ public sealed class Plugin : BasePlugin
         // a path.
         ScoringPath = ScoringFiles.Resolve(PluginDirectory());
         // A null ScoringFileEnabled, before binding, counts as enabled. Only an explicit false
-        // clears Scoring and switches the kill weights back to the .cfg values.
+        // clears Scoring, puts the file's thresholds back to the defaults and switches the kill
+        // weights back to the .cfg values.
         if (ScoringFileEnabled != null && !ScoringFileEnabled.Value)
         {
             Scoring = null;
+            ImpactScoring.ResetThresholds();
             ApplyKillWeights();
             return;
         }

@@ -389,6 +389,12 @@ internal sealed class PendingSpawns
     readonly HashSet<nint> _pending = new();
     internal int Count => _pending.Count;
     internal void Clear() => _pending.Clear();
+    // A zero agent is never pending, so Take on it always fails.
+    internal void Add(nint agent) { if (agent != IntPtr.Zero) _pending.Add(agent); }
+    /// <summary>
+    /// True once per Add: the first taker resets the instance, later ones find nothing.
+    /// </summary>
+    internal bool Take(nint agent) => _pending.Remove(agent);
 }
 internal sealed class EnemyDeathLedger
 {
@@ -420,6 +426,11 @@ internal sealed class EnemyDeathLedger
         return scope;
     }
     internal bool IsReceiving(nint enemy) => _active.ContainsKey(enemy);
+    /// <summary>
+    /// Claims the death of an enemy outside any damage scope. It shares the credited set with
+    /// Complete, so either path claims a death once until the enemy spawns again.
+    /// </summary>
+    internal bool TryClaimUnscoped(nint enemy) => enemy != IntPtr.Zero && !IsReceiving(enemy) && _credited.Add(enemy);
     /// <summary>
     /// A kill requires health after the hit of at most 0.0001 and below the scope's starting
     /// health. A hit on a body already at zero therefore credits nothing.
@@ -512,6 +523,74 @@ internal static class EwcDamageBridge
             // Only the first assembly with that name is tried.
             return;
         }
+    }
+    /// <summary>
+    /// The handler of the six paired events. Its five arguments are the damage, the hit point, the
+    /// struck limb (or the enemy's damage base), the source player and the weapon's pCWC, whose
+    /// slot names the weapon row. A Pre captures the enemy's health and this player's credit so far;
+    /// the Post that closes it books the health the enemy really lost, less what the native path
+    /// credited in between.
+    /// </summary>
+    static void Observe(string kind, bool isPre, object?[] args)
+    {
+        try
+        {
+            var frame = UnityEngine.Time.frameCount;
+            _pending ??= new();
+            // A Pre and its Post run in one frame. A Pre left from an earlier frame never got its
+            // Post, so it is closed as failed and its death scope cannot stay open.
+            for (var i = _pending.Count - 1; i >= 0; i--)
+            {
+                var stale = _pending[i];
+                if (stale.Frame == frame) continue;
+                _pending.RemoveAt(i);
+                CombatTracker.CompleteDamage(stale.Target, stale.Sample, new InvalidOperationException("incomplete EWC event"));
+            }
+            if (args == null || args.Length < 5) return;
+            var raw = args[2] as Il2CppObjectBase;
+            var limb = raw?.TryCast<Dam_EnemyDamageLimb>();
+            var target = limb?.m_base ?? raw?.TryCast<Dam_EnemyDamageBase>();
+            var source = args[3] as PlayerAgent;
+            if (target == null || source?.Owner == null) return;
+            if (isPre)
+            {
+                // An unreadable slot is -1, which no weapon row has, so the damage is booked on the
+                // player's total alone.
+                var slot = OptionalProjectileEvents.Read(args[4], "slot") is { } rawSlot ? System.Convert.ToInt32(rawSlot) : -1;
+                var sample = CombatTracker.CaptureEwcDamage(target, source, slot, kind == "DOT" ? DamageKind.Fire : DamageKind.Explosion);
+                // An event the tracker does not book leaves nothing pending.
+                if (sample.Player == null) return;
+                _pending.Add(new Pending
+                {
+                    Kind = kind,
+                    Enemy = target.Pointer,
+                    Source = source.Pointer,
+                    Frame = frame,
+                    Target = target,
+                    Sample = sample,
+                    Recorded = CombatTracker.DamageCredit(target, source.Owner.Lookup),
+                });
+                return;
+            }
+            // The newest open Pre of the same kind, enemy and source is the one this Post closes.
+            for (var i = _pending.Count - 1; i >= 0; i--)
+            {
+                var open = _pending[i];
+                if (open.Kind != kind || open.Enemy != target.Pointer || open.Source != source.Pointer) continue;
+                _pending.RemoveAt(i);
+                CombatTracker.CompleteEwcDamage(open.Target, open.Sample, open.Recorded);
+                var gained = CombatTracker.DamageCredit(open.Target, open.Sample.Player.Lookup) - open.Recorded;
+                if (!_credited && gained > 0.0)
+                {
+                    _credited = true;
+                    Plugin.Logger?.LogInfo(
+                        $"[DIAG] EWC damage credited: {open.Sample.Player.Name} gained {gained:0.0} on this enemy across a {kind} event " +
+                        $"(weapon={open.Sample.Weapon?.Name ?? "no weapon row"}); the health it lost is booked once, with any native credit inside the event counted in it.");
+                }
+                return;
+            }
+        }
+        catch (Exception error) { Warn(error); }
     }
     static void Warn(Exception error)
     {

@@ -33,7 +33,7 @@ internal static partial class ResultsDisplay
                 || !SuccessRegion(_page, out ResultsSafeArea area, out bool footerMeasured,
                     out float footerTop, out float lobbyButtonClearance,
                     out FooterControls footerControls, out bool footerVisible,
-                    out ResultFooterSource footerSource, board, measureText: true))
+                    out ResultFooterSource footerSource, board, inspectBoard: true))
                 return false;
             // A guest client skips the complete-scan requirement; elsewhere an incomplete control
             // scan means an unseen control could sit under the board.
@@ -156,7 +156,7 @@ internal static partial class ResultsDisplay
                 out float failFooterTop, out float failClearance,
                 out bool failTitleSettled, out FooterControls failControls,
                 out bool failFooterVisible, out ResultFooterSource failFooterSource,
-                board, measureText: true))
+                board, inspectBoard: true))
             return false;
         // The scan height is capped at the same 8px screen margin the strip uses below, so the
         // report matches the checked strip.
@@ -383,7 +383,7 @@ internal static partial class ResultsDisplay
             // The scan runs even with no anchor, starting from the safe-top floor, because an
             // unreadable anchor does not prove the page has no buttons.
             controls = ScanFooterControls(page, anchorY, MessageGap,
-                lobbyButton, default, measure: false);
+                lobbyButton, default, inspectBoard: false);
         }
         catch (Exception e)
         {
@@ -559,15 +559,15 @@ internal static partial class ResultsDisplay
     // the board is not placed for this result.
     internal static bool NeedsAttach()
     {
-        // Only the success and failure pick-mission states can need an attach; any other state
+        // Only the success and failure result states can need an attach; any other state
         // returns false.
         if (!Plugin.ShowResults.Value)
             return false;
         eGameStateName state = GameStateManager.CurrentStateName;
-        if (state != eGameStateName.PlayerPickMission_ExpeditionSuccess
-            && state != eGameStateName.PlayerPickMission_ExpeditionFailed)
+        if (state != eGameStateName.ExpeditionSuccess
+            && state != eGameStateName.ExpeditionFail)
             return false;
-        bool succeeded = state == eGameStateName.PlayerPickMission_ExpeditionSuccess;
+        bool succeeded = state == eGameStateName.ExpeditionSuccess;
         // A placement made for the other outcome counts as mismatched, which the latch may treat
         // as needing a fresh attach.
         return _page == null || _grid == null
@@ -698,7 +698,7 @@ internal static partial class ResultsDisplay
                 if (!SuccessRegion(page, out ResultsSafeArea area, out bool footer,
                         out float footerTop, out float clearance,
                         out FooterControls footerControls, out bool nativeVisible,
-                        out ResultFooterSource footerSource, default, measureText: false))
+                        out ResultFooterSource footerSource, default, inspectBoard: false))
                     return false;
                 // Without a measured footer, a non-guest success page must prove an empty footer
                 // and resolve a no-footer area before it gives a sample.
@@ -724,7 +724,7 @@ internal static partial class ResultsDisplay
                     out float failFooterTop, out float failClearance,
                     out bool titleSettled, out FooterControls failControls,
                     out bool failVisible, out ResultFooterSource failSource,
-                    default, measureText: false)
+                    default, inspectBoard: false)
                 || !titleSettled
                 || (!GuestClient() && !failControls.Complete))
                 return false;

@@ -35,7 +35,7 @@ internal static partial class ResultsDisplay
             return;
         }
 
-        var layout = ImpactBoard.Build(report, countLoneSurvivor: true, succeeded: succeeded);
+        var layout = ImpactBoard.Build(report, splitKillTiers: true, expeditionSucceeded: succeeded);
         // Saved before any fit attempt, so the saved result exists even if the board is held back
         // this frame.
         ResultsSaver.Save(page, succeeded, layout, report, CombatSync.Generation);
@@ -71,7 +71,7 @@ internal static partial class ResultsDisplay
         // A strict miss spends one unit of the budget; the second Decide asks whether budget
         // remains to retry next frame.
         _strictMisses = ResultPlacementPolicy.Spend(_strictMisses);
-        if (ResultPlacementPolicy.Decide(false, _strictMisses, Forced) == ResultPlacementOutcome.Retry)
+        if (ResultPlacementPolicy.Decide(false, _strictMisses, Forced) == ResultPlacementOutcome.Deferred)
         {
             ReportHeldBack("prepare", placeable ? "fit-refused" : "strip-refused", missWhy);
             return;
@@ -154,7 +154,7 @@ internal static partial class ResultsDisplay
         // Fit alone is not enough; the latch also requires a grid and content to be present before
         // it counts as placed.
         if (!ResultBoardLatch.Placed(Fit(strip, grid, content, board, report, succeeded),
-            gridPresent: _grid != null, contentPresent: _content != null))
+            gridReady: _grid != null, contentReady: _content != null))
         {
             refusal = "reason=fit-refused,grid=" + grid.Width.ToString("0") + "x" + grid.Height.ToString("0")
                 + ",strip=(" + strip.Top.ToString("0") + ".." + strip.Bottom.ToString("0") + "),"
@@ -194,7 +194,7 @@ internal static partial class ResultsDisplay
         // The band floor may drop below the readability floor when the room is too short for the
         // rows; bandSqueezed reports that.
         int bandFloor = ResultsBandFit.FloorForBand(room, content.Rows, Plugin.Density,
-            floor, out bool bandSqueezed, bandFloorQuantum: 1.5f);
+            floor, out bool bandSqueezed, rowEm: 1.5f);
         if (bandSqueezed && HeadingReports.Add("band-squeezed"))
             Plugin.Logger?.LogInfo("[DIAG] settlement board squeezed by its band: room=" + room.ToString("0")
                 + "px for " + content.Rows + " rows allows a " + bandFloor + "px glyph, "
@@ -260,7 +260,7 @@ internal static partial class ResultsDisplay
         if (report.Entries.Count == 0)
             return true;
 
-        var layout = ImpactBoard.Build(report, countLoneSurvivor: true, succeeded: succeeded);
+        var layout = ImpactBoard.Build(report, splitKillTiers: true, expeditionSucceeded: succeeded);
         ResultsSaver.Save(page, succeeded, layout, report, CombatSync.Generation);
         // A different row or column count cannot be patched in place; returning false makes the
         // caller rebuild.

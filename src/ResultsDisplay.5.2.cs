@@ -8,7 +8,6 @@ using Il2CppInterop.Runtime.Injection;
 using UnityEngine;
 using UnityEngine.UI;
 using TMPro;
-using static SelroTra.GTFOCombatPanel.ResultsStyle;
 
 namespace SelroTra.GTFOCombatPanel;
 

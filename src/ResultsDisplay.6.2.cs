@@ -325,10 +325,10 @@ internal static partial class ResultsDisplay
 			? iconRow
 			: _iconRowBottom;
 		var gameEdgeSource = float.IsFinite(iconRow)
-			? ResultBoundSource.IconRowBottom
+			? ResultBoundSource.IconRow
 			: float.IsFinite(_iconRowBottom)
-				? ResultBoundSource.CachedIconRowBottom
-				: ResultBoundSource.FooterTextTop;
+				? ResultBoundSource.LastTrustedIconRow
+				: ResultBoundSource.FooterText;
 		if (ResultsBounds.TryResolve(Screen.height, gameEdge, gameEdgeSource,
 			buttonMeasured ? buttonTop : float.NaN, belowTextSource, textProvenance, controls.FooterTop,
 			out var band))
@@ -512,7 +512,7 @@ internal static partial class ResultsDisplay
 		}
 
 		var left = 0f;
-		var right = Screen.width;
+		var right = (float)Screen.width;
 		if (TryScreenRect(element, out var box2)
 			&& float.IsFinite(box2.X)
 			&& float.IsFinite(box2.Width)

@@ -193,7 +193,7 @@ namespace SelroTra.GTFOCombatPanel
                 // Buttons are the footer source when they sit at or above the scanned footer top.
                 // When the scanned footer top is higher, the source is BelowActions, and the
                 // bounds clamp further down is then skipped.
-                footerSource = buttonMeasured ? float.IsFinite(buttonStripTop) && (!float.IsFinite(controls.FooterTop) || buttonStripTop <= controls.FooterTop + .5f) ? ResultFooterSource.NativeButtons : ResultFooterSource.BelowActions : ResultFooterSource.None;
+                footerSource = buttonMeasured ? float.IsFinite(buttonStripTop) && (!float.IsFinite(controls.FooterTop) || buttonStripTop <= controls.FooterTop + .5f) ? ResultFooterSource.NamedControl : ResultFooterSource.BelowActions : ResultFooterSource.None;
                 // Client players get a fixed layout from the screen size and the settled title.
                 // The footer is used only to tighten the bottom, and only when the strip that
                 // remains is at least MinimumGuestStripHeight.

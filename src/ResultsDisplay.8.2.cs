@@ -398,7 +398,7 @@ internal static partial class ResultsDisplay
                         scan.tally = scan.tally.ActiveControl();
                     else
                     {
-                        scan.actions.Add(new ResultActionBounds(textRect, supported: true));
+                        scan.actions.Add(new ResultActionBounds(textRect, protectedPageText: true));
                         if (scan.inspectBoard && ResultInteractionStripPolicy.OverlapsBoard(textRect, scan.board, 6f))
                             scan.overlaps = true;
                     }
@@ -508,6 +508,48 @@ internal static partial class ResultsDisplay
             }
             return false;
         }
+    }
+
+    // Count one control of the page once, however many sources reach it: a hidden control is tallied as hidden (a
+    // page action when the success page hides it, or when it is the lobby action a client is known not to be
+    // shown), an active one as active with its rectangle added to the actions, and an active one whose rectangle
+    // cannot be read as unmeasurable.
+    private static void AddControl(Component? control, ref FooterScan scan)
+    {
+        if (control == null) return;
+        nint pointer = control.Pointer;
+        if (pointer == IntPtr.Zero || !scan.seen.Add(pointer)) return;
+
+        bool active;
+        try { active = control.gameObject.activeInHierarchy; }
+        catch
+        {
+            // A control whose state cannot be read counts as active, and the scan can no longer
+            // prove the page clear.
+            scan.tally = scan.tally.ActiveControl();
+            scan.complete = false;
+            if (scan.reason.Length == 0) scan.reason = "active-read-failed";
+            return;
+        }
+        if (!active)
+        {
+            bool pageAction;
+            try { pageAction = scan.page.TryCast<CM_PageExpeditionSuccess>() != null || IsKnownClientHiddenLobbyAction(scan.page, control); }
+            catch { pageAction = false; }
+            scan.tally = scan.tally.HiddenControl(pageAction);
+            return;
+        }
+        if (!TryScreenRect(control, out LayoutRect rect))
+        {
+            scan.tally = scan.tally.UnmeasurableControl();
+            return;
+        }
+
+        scan.tally = scan.tally.ActiveControl();
+        scan.actions.Add(new ResultActionBounds(rect));
+        // As with an incomplete scan, only a local page defers on an overlapping control.
+        if (scan.inspectBoard && !scan.client && ResultInteractionStripPolicy.OverlapsBoard(rect, scan.board, 6f))
+            scan.overlaps = true;
     }
 
     // Scan every control under the parent of a page's own action once, so the whole action group is counted.

@@ -77,6 +77,17 @@ internal static partial class ScoutSleepPolicy
         return true;
     }
 
+    /// <summary>
+    /// Unknown for an enemy with no captured phase.
+    /// </summary>
+    internal static ScoutSleepPhase Phase(IntPtr enemy) =>
+        enemy != IntPtr.Zero && Captured.TryGetValue(enemy, out var capture) ? capture.Phase : ScoutSleepPhase.Unknown;
+
+    /// <summary>
+    /// Drops the capture of an enemy that turned out not to be a Scout, whatever its stamp.
+    /// </summary>
+    internal static void Forget(IntPtr enemy) => Captured.Remove(enemy);
+
     internal static bool? Sleeping(bool? gameSleeping, ScoutSleepPhase phase)
     {
         switch (phase)

@@ -17,6 +17,11 @@ internal readonly partial struct SentryShotScope
         Turret = turret;
         Token = token;
     }
+
+    /// <summary>
+    /// Issued tokens are never 0, so the default scope of a refused or failed call is not open.
+    /// </summary>
+    internal bool IsOpen => Turret != IntPtr.Zero && Token != 0;
 }
 
 /// <summary>

@@ -13,6 +13,13 @@ internal sealed class SettlementArchive
     private bool _written;
     private string? _content;
 
+    /// <summary>True if nothing has been written yet for this page and run, so a new file is due.</summary>
+    internal bool ShouldWrite(nint page, uint run)
+    {
+        // A failed write never reaches MarkWritten, so the same page and run try again next time.
+        return !_written || _page != page || _run != run;
+    }
+
     /// <summary>True if this exact page/run already wrote rows that must be refreshed now.</summary>
     internal bool ShouldRefresh(nint page, uint run, string? content)
     {

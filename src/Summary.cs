@@ -25,7 +25,8 @@ namespace SelroTra.GTFOCombatPanel {
         /// </summary>
         FooterTextControl = 9,
         MeasuredControl = 7,
-        ScreenFoot = 8
+        ScreenFoot = 8,
+        ScreenTopMargin = 10
     }
     public enum ResultFooterSource {
         None,

@@ -5,18 +5,6 @@ using SNetwork;
 
 namespace SelroTra.GTFOCombatPanel;
 
-/// <summary>
-/// The delivery sender of a replenish packet, as a giver candidate.
-/// </summary>
-public readonly struct SupplySenderCandidate
-{
-    /// The delivery sender's lookup, or 0 when none was read.
-    public ulong Lookup { get; init; }
-
-    /// Whether the sender may be credited as the giver.
-    public bool Allowed { get; init; }
-}
-
 /// When a packet's delivery sender may be named as its giver.
 public static class SupplyGiverRule
 {

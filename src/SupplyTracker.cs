@@ -360,6 +360,37 @@ internal static class SupplyTracker
         }
     }
 
+    /// <summary>
+    /// One change to the receiver's storage inside a running give, read before it lands; a change
+    /// to any other storage, or outside a give, is not measured, and neither is a zero share of a
+    /// give. A refill of a type other than standard or special makes the give a tool refill.
+    /// </summary>
+    internal static AmmoChange BeginAmmoChange(PlayerAmmoStorage storage, AmmoType type, float amount)
+    {
+        var scope = _ammo;
+        // A NaN amount passes on, so the use is marked invalid rather than measured.
+        if (scope == null || storage == null || storage.Pointer != scope.Storage || amount <= 0f)
+        {
+            return null;
+        }
+        if (type != AmmoType.Standard && type != AmmoType.Special)
+        {
+            scope.Root.Tool = true;
+        }
+        var change = new AmmoChange { Root = scope.Root, Storage = storage, Type = type, Intended = amount };
+        try
+        {
+            change.Before = AmmoTotal(storage, type);
+        }
+        catch (Exception ex)
+        {
+            // A NaN before makes CompleteAmmo mark the use invalid, as a failed after read does.
+            change.Before = double.NaN;
+            Note("ammo-before", "supply read failed: " + ex.Message);
+        }
+        return change;
+    }
+
     internal static void CompleteAmmo(AmmoChange change)
     {
         if (change == null)

@@ -14,7 +14,6 @@ using UnityEngine.Events;
 using UnityEngine.UI;
 using TMPro;
 using HarmonyX = HarmonyLib;
-using Player;
 
 namespace SelroTra.GTFOCombatPanel
 {

@@ -120,7 +120,7 @@ namespace SelroTra.GTFOCombatPanel
         public float ScoutEnemyDamage;
 
         public bool Has(SyncFlags flag) { return (Flags & (uint)flag) != 0; }
-        public void Set(SyncFlags flag, bool on) { if (on) Flags |= (uint)flag; else Flags &= ~(uint)flag; }
+        public void Set(SyncFlags flag, bool on = true) { if (on) Flags |= (uint)flag; else Flags &= ~(uint)flag; }
 
         public bool Has2(SyncFlags2 flag) { return (Flags2 & (uint)flag) != 0; }
         public void Set2(SyncFlags2 flag, bool on) { if (on) Flags2 |= (uint)flag; else Flags2 &= ~(uint)flag; }

@@ -1,5 +1,5 @@
 namespace SelroTra.GTFOCombatPanel {
-    public enum ScanMark { Rejected, First, Repeat }
+    public enum ScanMark { Rejected, First, Repeat, None = Rejected }
     public enum StaggerKind { None, Light, Heavy, Lethal }
     /// <summary>
     /// None is 0, so a default value means no giver source.

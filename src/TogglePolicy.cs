@@ -47,6 +47,13 @@ public static class OverlayPolicy
     public static bool HidesReports(bool showReports) => !showReports;
 }
 
+/// <summary>What a press of the toggle key does to the result board.</summary>
+public enum ResultBoardToggle
+{
+    Show,
+    Hide,
+}
+
 /// <summary>Board toggle decisions, kept free of Unity objects.</summary>
 public static class ResultTogglePolicy
 {

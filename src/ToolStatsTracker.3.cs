@@ -238,6 +238,84 @@ internal static partial class ToolStatsTracker
         player.Impact.AddSentryDamage(damage);
     }
 
+    /// <summary>
+    /// One glue shot per Fire. The projectile is registered to its shooter, so its first contact
+    /// and the enemies and doors it glues are credited to them.
+    /// </summary>
+    internal static void CreditGlueProjectile(
+        GlueGunProjectile? projectile,
+        Player.PlayerAgent? owner)
+    {
+        try
+        {
+            var shooter = (owner ?? projectile?.m_owner)?.Owner;
+            if (projectile == null || projectile.Pointer == IntPtr.Zero ||
+                !CombatTracker.ShouldTrack(shooter))
+            {
+                return;
+            }
+            Ledger.BeginGlueProjectile(shooter!.Lookup, projectile.Pointer);
+            var player = CombatTracker.ObservePlayer(shooter);
+            player.Impact.CreditGlueShot();
+            if (!_glueShotReported)
+            {
+                _glueShotReported = true;
+                Plugin.Logger?.LogInfo(
+                    $"[DIAG] glue shot counted: player={player.Name}, projectile={projectile.Pointer}; its first enemy or door contact is its hit, and each enemy it glues counts once per player.");
+            }
+        }
+        catch (Exception error) {CombatTracker.LogToolError("glue shot", error);}
+    }
+
+    /// <summary>
+    /// Registers a mine no spawn callback named - one placed on another machine, or one whose
+    /// callback was missed - under its core's owner. It is a deployment only when that owner's
+    /// class tool is a mine deployer that is not consumable; otherwise it is kept as carried in, so
+    /// its trigger and blast still find their owner. A mine already registered only gains its core
+    /// as an alias.
+    /// </summary>
+    internal static void CreditMineInstanceSpawn(MineDeployerInstance? mine)
+    {
+        try
+        {
+            if (mine == null || mine.Pointer == IntPtr.Zero)
+            {
+                return;
+            }
+            var core = mine.m_detonationComp?.TryCast<
+                MineDeployerInstance_Detonate_Explosive>()?.m_core;
+            if (Ledger.TryGetMineOwner(mine.Pointer, out ulong known))
+            {
+                if (core != null)
+                {
+                    Ledger.TryDeployMine(mine.Pointer, core.Pointer, known, true);
+                }
+                return;
+            }
+            var coreOwner = core?.Owner?.Owner;
+            if (coreOwner == null)
+            {
+                LogMineDiagnostic(
+                    $"mine instance has no core owner: item={mine.Pointer}; core={(core == null ? "missing" : core.Pointer.ToString())}");
+                return;
+            }
+            if (!CombatTracker.ShouldTrack(coreOwner))
+            {
+                return;
+            }
+            var tool = CombatTracker.SlotItem(coreOwner, InventorySlot.GearClass)?.TryCast<MineDeployerFirstPerson>();
+            RegisterMine(
+                mine,
+                core!.Pointer,
+                coreOwner,
+                "instance spawn",
+                null,
+                coreOwner,
+                tool != null && !tool.m_isConsumable);
+        }
+        catch (Exception error) {CombatTracker.LogToolError("mine instance spawn", error);}
+    }
+
     internal static void CreditGlueContact(
         Dam_EnemyDamageBase? enemy,
         GlueGunProjectile? projectile)

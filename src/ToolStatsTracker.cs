@@ -51,6 +51,11 @@ namespace SelroTra.GTFOCombatPanel
             Frame = frame;
             Owner = owner;
         }
+
+        /// <summary>
+        /// The default sample, returned when nothing may be credited, has no door.
+        /// </summary>
+        internal bool IsValid => Door != 0 && Attacker != 0 && Owner != 0;
     }
 
     [HarmonyPatch(typeof(SentryGunInstance_Firing_Bullets), nameof(SentryGunInstance_Firing_Bullets.FireBullet))]

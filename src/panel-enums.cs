@@ -1,29 +1,5 @@
 namespace SelroTra.GTFOCombatPanel;
 
-/// <summary>
-/// Why sampling an on-screen anchor failed; None means the sample succeeded.
-/// </summary>
-public enum AnchorSampleFailure
-{
-    None = 0,
-    NoCamera = 1,
-    NoIcon = 2,
-    Unmeasurable = 3,
-}
-
-/// <summary>
-/// Source of damage; Unknown is used when the kind cannot be determined.
-/// </summary>
-internal enum DamageKind
-{
-    Unknown = 0,
-    Bullet = 1,
-    Melee = 2,
-    Fire = 3,
-    Push = 4,
-    Explosion = 5,
-}
-
 public enum FailureTitleAnchorKind
 {
     None = 0,
@@ -96,6 +72,8 @@ public enum ImpactRowKind
     SecondaryPellets = 13,
     Separator = 14,
     Metric = 15,
+    /// <summary>A heading row of a board table; drawn bold like Score and Separator rows.</summary>
+    Header = 16,
 }
 
 public enum ImpactTone
