@@ -354,9 +354,9 @@ internal static partial class ResultsDisplay
             inputs.Add(input);
         }
 
-        // A missing bonus setting scores as 1, meaning no bonus.
-        double firepowerBonus = Plugin.SupportRoleFirepowerBonus != null ? Plugin.SupportRoleFirepowerBonus.Value : 1d;
-        double utilityBonus = Plugin.SupportRoleUtilityBonus != null ? Plugin.SupportRoleUtilityBonus.Value : 1d;
+        // The scoring file's bonuses win; a missing bonus setting scores as 1, meaning no bonus.
+        double firepowerBonus = Plugin.Scoring != null ? Plugin.Scoring.SupportRoleFirepowerBonus : Plugin.SupportRoleFirepowerBonus != null ? Plugin.SupportRoleFirepowerBonus.Value : 1d;
+        double utilityBonus = Plugin.Scoring != null ? Plugin.Scoring.SupportRoleUtilityBonus : Plugin.SupportRoleUtilityBonus != null ? Plugin.SupportRoleUtilityBonus.Value : 1d;
         return ImpactScoring.Evaluate(inputs, Plugin.ScoringWeights(), firepowerBonus, utilityBonus, countLoneSurvivor);
     }
 

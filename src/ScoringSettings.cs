@@ -87,6 +87,10 @@ public sealed class ScoringSettings
     public double SleepingKillMultiplier { get; private set; } = ImpactScoring.DefaultSleepingKillMultiplier;
     public double SleepingMeleeKillMultiplier { get; private set; } = ImpactScoring.DefaultSleepingKillMultiplier;
     public double SleepingScoutKillMultiplier { get; private set; } = ImpactScoring.DefaultSleepingKillMultiplier;
+    public double KillMinorMaxHealth => _killMinorMaxHealth;
+    public double KillEliteMaxHealth => _killEliteMaxHealth;
+    public double SupportRoleFirepowerBonus => _firepowerBonus;
+    public double SupportRoleUtilityBonus => _utilityBonus;
 
     /// <summary>
     /// The thirteen weights in board order, with a disabled metric's weight at 0 so it drops out of
