@@ -119,10 +119,13 @@ public sealed class PanelBehaviour : MonoBehaviour
             {
                 if (state == eGameStateName.ExpeditionSuccess || state == eGameStateName.ExpeditionFail)
                 {
-                    // On a result page the key switches the forced fallback board
-                    // instead of the persisted visibility.
-                    bool force = ResultsDisplay.ToggleForcedFallback();
-                    if (force) showState = true;
+                    // On a result page the key hides a board that is requested shown and shows
+                    // one that is not, stored as in a level; a shown board is the forced fallback
+                    // board, so it comes up whatever the page's measurement says.
+                    bool requested = ResultTogglePolicy.RequestedShown(showState, false, ResultsDisplay.Forced);
+                    showState = ResultTogglePolicy.Press(requested) == ResultBoardToggle.Show;
+                    bool force = showState != ResultsDisplay.Forced ? ResultsDisplay.ToggleForcedFallback() : ResultsDisplay.Forced;
+                    Plugin.PersistToggle(showState);
                     Plugin.Logger?.LogInfo(
                         $"[DIAG] F8 on a result page: force={(force ? "fallback-on" : "fallback-off")}; " +
                         $"state={state}, ShowResults={Plugin.ShowResults.Value}, " +

@@ -32,7 +32,7 @@ namespace UnityEngine
         /// <summary>The key is down (GetKeyDown true) during the next frame only.</summary>
         public static void PressKey(KeyCode key) => s_pendingKeys.Add(key);
 
-        /// <summary>The wheel turns during the next frame: Input.mouseScrollDelta.y and a ScrollWheel event with delta.y.</summary>
+        /// <summary>The wheel turns during the next frame, positive away from the user: Input.mouseScrollDelta.y is the turn, and the ScrollWheel event's delta.y its opposite, as in the engine.</summary>
         public static void Scroll(float delta) => s_pendingScroll += delta;
 
         /// <summary>Runs one frame: time, input, Start/Update, coroutines, LateUpdate, OnGUI passes, end of frame, destruction.</summary>
@@ -60,7 +60,7 @@ namespace UnityEngine
             if (scroll != 0f)
             {
                 Gui(EventType.Layout, Vector2.zero);
-                Gui(EventType.ScrollWheel, new Vector2(0f, scroll));
+                Gui(EventType.ScrollWheel, new Vector2(0f, -scroll));
             }
             Gui(EventType.Layout, Vector2.zero);
             s_drawing.Clear();

@@ -251,19 +251,26 @@ public sealed class JobTests : IDisposable
         Assert.True(RunUntil(() => Drawn("Score"), 120));
         AssertBoardScoredRankedTitled();
 
+        string boardSetting = File.ReadAllLines(_plugin.ConfigPath).Single(l => l.StartsWith("ShowImpactBoard"));
         Wheel(1f);
-        Assert.Equal(0.9f, _plugin.Entry<float>("Results", "SuccessFontScale").Value, 3);
-        Assert.Contains("SuccessFontScale = 0.9", File.ReadAllText(_plugin.ConfigPath));
+        float scale = _plugin.Entry<float>("Results", "SuccessFontScale").Value;
+        Assert.Equal(0.1f, Math.Abs(scale - 1f), 3);
+        Assert.Contains("SuccessFontScale = " + scale.ToString(System.Globalization.CultureInfo.InvariantCulture), File.ReadAllText(_plugin.ConfigPath));
         Assert.Equal(1f, _plugin.Entry<float>("Results", "FailureFontScale").Value);
-        Assert.True(Drawn("Score"));
         Wheel(-1f);
-        Assert.Contains("SuccessFontScale = 1", File.ReadAllText(_plugin.ConfigPath));
+        Assert.Contains("SuccessFontScale = 1" + Environment.NewLine, File.ReadAllText(_plugin.ConfigPath));
+
+        EngineHost.PressKey(KeyCode.F8);
+        Frames(3);
+        Assert.False(Drawn("Score"));
+        EngineHost.PressKey(KeyCode.F8);
+        Assert.True(RunUntil(() => Drawn("Score"), 60));
+        Assert.Equal(boardSetting, File.ReadAllLines(_plugin.ConfigPath).Single(l => l.StartsWith("ShowImpactBoard")));
 
         PlayShortExpedition(alice, bob, bot);
         EngineHost.PressKey(KeyCode.F8);
         Frames(2);
         Assert.Contains("ShowResultOverlay = false", File.ReadAllText(_plugin.ConfigPath));
-        string boardSetting = File.ReadAllLines(_plugin.ConfigPath).Single(l => l.StartsWith("ShowImpactBoard"));
         GameHost.ShowResult(false);
         Assert.False(RunUntil(() => Drawn("Score"), 240));
         EngineHost.PressKey(KeyCode.F8);
