@@ -53,9 +53,17 @@ internal static partial class ResultsDisplay
 
             if (_placed && _placedSucceeded == succeeded && _grid != null && _content != null)
             {
-                // A placed board keeps being drawn while it is placed again: once its page's own
-                // anchors are readable or have moved, or when the roster changed shape.
-                if (FallbackRecoveryDue(succeeded, page) || !RefreshBoardData(page, succeeded))
+                // Once its page's own anchors are readable or have moved, every edge settles again,
+                // so the board measured against the old ones is taken down until it is placed again
+                // (drawn, it would be deferred and the page's once-only re-measure given back). A
+                // roster that changed shape is placed again with the board kept up.
+                if (FallbackRecoveryDue(succeeded, page))
+                {
+                    _grid = null;
+                    _content = null;
+                    _placed = false;
+                }
+                else if (!RefreshBoardData(page, succeeded))
                     _placed = false;
                 else
                     return;

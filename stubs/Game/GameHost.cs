@@ -359,7 +359,11 @@ public static class GameHost
         switch (kind)
         {
             case ResourcePackType.Health:
-                receiver.GiveHealth(giver, pack.m_packAmountRel);
+                // The giver's GiveHealth ran on its machine; what arrives here is its heal.
+                var heal = new pAddHealthData();
+                heal.source.Set(giver);
+                heal.health.Set(pack.m_packAmountRel * receiver.Damage.HealthMax, receiver.Damage.HealthMax);
+                receiver.Damage.ReceiveAddHealth(heal);
                 break;
             case ResourcePackType.Disinfection:
                 receiver.GiveDisinfection(pack.m_packAmountRel);

@@ -25,23 +25,27 @@ namespace GTFOCombatPanel.Tests;
 public sealed class JobTests : IDisposable
 {
     private readonly PluginFixture _plugin;
+    private readonly int _exceptions;
+    private readonly int _errors;
 
     public JobTests(PluginFixture plugin)
     {
         _plugin = plugin;
+        _exceptions = EngineHost.Exceptions.Count;
+        _errors = plugin.Errors.Count;
     }
 
     /// <summary>Every job also runs without an exception in an engine message and without an error logged.</summary>
     public void Dispose()
     {
-        Assert.Empty(EngineHost.Exceptions);
-        Assert.Empty(_plugin.Errors);
+        Assert.Empty(EngineHost.Exceptions.Skip(_exceptions));
+        Assert.Empty(_plugin.Errors.Skip(_errors));
     }
 
     [Fact]
     public void Job1_StartLoadsConfigScoringPatchesPanelAndSync()
     {
-        Assert.True(IL2CPPChainloaderHas(PluginFixture.Guid));
+        Assert.True(BepInEx.Unity.IL2CPP.IL2CPPChainloader.Instance.Plugins.ContainsKey(PluginFixture.Guid));
         Assert.Contains(_plugin.LoadLog, line => line.StartsWith("GTFOCombatPanel 1.19.19 loaded", StringComparison.Ordinal));
 
         string cfg = File.ReadAllText(_plugin.ConfigPath);
@@ -268,20 +272,26 @@ public sealed class JobTests : IDisposable
         Assert.Equal(boardSetting, File.ReadAllLines(_plugin.ConfigPath).Single(l => l.StartsWith("ShowImpactBoard")));
 
         PlayShortExpedition(alice, bob, bot);
-        EngineHost.PressKey(KeyCode.F8);
-        Frames(2);
-        Assert.Contains("ShowResultOverlay = false", File.ReadAllText(_plugin.ConfigPath));
-        GameHost.ShowResult(false);
-        Assert.False(RunUntil(() => Drawn("Score"), 240));
-        EngineHost.PressKey(KeyCode.F8);
-        Assert.True(RunUntil(() => Drawn("Score"), 60));
-        AssertBoardScoredRankedTitled();
-        EngineHost.PressKey(KeyCode.F8);
-        Frames(3);
-        Assert.False(Drawn("Score"));
-        Assert.Equal(boardSetting, File.ReadAllLines(_plugin.ConfigPath).Single(l => l.StartsWith("ShowImpactBoard")));
-        _plugin.Entry<bool>("Panel", "ShowPanel").Value = true;
-        _plugin.Entry<bool>("Results", "ShowResultOverlay").Value = true;
+        try
+        {
+            EngineHost.PressKey(KeyCode.F8);
+            Frames(2);
+            Assert.Contains("ShowResultOverlay = false", File.ReadAllText(_plugin.ConfigPath));
+            GameHost.ShowResult(false);
+            Assert.False(RunUntil(() => Drawn("Score"), 240));
+            EngineHost.PressKey(KeyCode.F8);
+            Assert.True(RunUntil(() => Drawn("Score"), 60));
+            AssertBoardScoredRankedTitled();
+            EngineHost.PressKey(KeyCode.F8);
+            Frames(3);
+            Assert.False(Drawn("Score"));
+            Assert.Equal(boardSetting, File.ReadAllLines(_plugin.ConfigPath).Single(l => l.StartsWith("ShowImpactBoard")));
+        }
+        finally
+        {
+            _plugin.Entry<bool>("Panel", "ShowPanel").Value = true;
+            _plugin.Entry<bool>("Results", "ShowResultOverlay").Value = true;
+        }
     }
 
     [Fact]
@@ -398,8 +408,6 @@ public sealed class JobTests : IDisposable
         if (language.Value != "en") language.Value = "en";
         Assert.True(CombatStrings.English);
     }
-
-    private static bool IL2CPPChainloaderHas(string guid) => BepInEx.Unity.IL2CPP.IL2CPPChainloader.Instance.Plugins.ContainsKey(guid);
 
     private static double[] ScoringWeights() =>
         (double[])typeof(Plugin).GetMethod("ScoringWeights", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).Invoke(null, null);
