@@ -174,7 +174,9 @@ public static class GameHost
             }
             else
             {
+                // A wield change is replicated when it happens, in its own sync before the shot's.
                 agent.Sync.WieldedSlotSync = slot;
+                if (agent.Inventory.WieldedSlot != slot) (agent.Inventory as PlayerInventorySynced)?.GetSync();
                 agent.Sync.FireCountSync++;
                 (agent.Inventory as PlayerInventorySynced)?.GetSync();
             }
@@ -213,12 +215,16 @@ public static class GameHost
         enemy.Damage.ReceiveFireDamage(data);
     }
 
-    /// <summary>The owner fires an explosive round from the gun in the slot; its blast then hits the enemy.</summary>
+    /// <summary>
+    /// The owner fires an explosive round from the gun in the slot; its blast then hits the enemy.
+    /// The master applies the blast of a player run on another machine; a client gets only its health.
+    /// </summary>
     public static void Explosion(SNet_Player owner, EnemyAgent enemy, float damage, InventorySlot slot = InventorySlot.GearSpecial)
     {
         Fire(owner, slot);
         if (enemy?.Damage == null) return;
-        enemy.Damage.ReceiveExplosionDamage(new pExplosionDamageData { damage = damage, position = enemy.transform.position });
+        if (MasterApplies(owner)) MasterAppliedHit(enemy, damage, enemy.transform.position);
+        else enemy.Damage.ReceiveExplosionDamage(new pExplosionDamageData { damage = damage, position = enemy.transform.position });
     }
 
     /// <summary>The enemy winds up an attack (a hit react now interrupts it).</summary>
@@ -288,14 +294,22 @@ public static class GameHost
         return mine;
     }
 
-    /// <summary>An enemy trips the mine; the enemies given are in its blast.</summary>
+    /// <summary>
+    /// An enemy trips the mine; the enemies given are in its blast. The master applies the blast of
+    /// a mine placed from another machine; a client sees it go off and gets only the health.
+    /// </summary>
     public static void TriggerMine(MineDeployerInstance mine, params EnemyAgent[] inBlast)
     {
         if (mine == null) throw new ArgumentNullException(nameof(mine));
         if (mine.m_detonationComp is MineDeployerInstance_Detonate_Explosive explosive)
         {
             explosive.m_inBlast.Clear();
-            if (inBlast != null) explosive.m_inBlast.AddRange(inBlast);
+            bool masterApplies = MasterApplies(mine.Owner?.Owner);
+            foreach (EnemyAgent enemy in inBlast ?? Array.Empty<EnemyAgent>())
+            {
+                if (!masterApplies) explosive.m_inBlast.Add(enemy);
+                else if (enemy?.Damage != null) MasterAppliedHit(enemy, explosive.m_damage, explosive.transform.position);
+            }
         }
         mine.SyncedTrigger();
     }
@@ -438,6 +452,16 @@ public static class GameHost
 
     /// <summary>Whether the player's actions run on this machine: the local human, and bots on the master.</summary>
     public static bool RunsHere(SNet_Player player) => player != null && (player.IsLocal || (player.IsBot && SNet.IsMaster));
+
+    /// <summary>Whether a blast of this player's lands on the master, not here: a client's view of another machine's player.</summary>
+    private static bool MasterApplies(SNet_Player owner) => !SNet.IsMaster && !RunsHere(owner);
+
+    /// <summary>
+    /// A hit the master applied reaches a client as the health it took (so the enemy can die here
+    /// too), never as a Receive*Damage call of its own.
+    /// </summary>
+    private static void MasterAppliedHit(EnemyAgent enemy, float damage, Vector3 position) =>
+        enemy.Damage.ProcessReceivedDamage(damage, null, position, ES_HitreactType.Heavy, -1);
 
     public static string ToolName(ClassTool tool) => tool switch
     {

@@ -18,7 +18,7 @@ namespace Player
         GearStandard = 1,
         GearSpecial = 2,
         GearClass = 3,
-        GearMelee = 4,
+        GearMelee = 10,
         ResourcePack = 5,
         Consumable = 6,
     }

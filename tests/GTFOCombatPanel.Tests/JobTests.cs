@@ -343,6 +343,11 @@ public sealed class JobTests : IDisposable
         var snapshot = new SyncSnapshot { Owner = bob.Lookup, EnemyDamage = 321f, KillElite = 2, Stagger = 3 };
         snapshot.Set(SyncFlags.EnemyDamageObserved);
         snapshot.Set(SyncFlags.StatisticsAvailable);
+        snapshot.Set(SyncFlags.MeleePresent);
+        snapshot.Set(SyncFlags.MeleeDamageObserved);
+        snapshot.MeleeEnemyDamage = 55f;
+        snapshot.MeleeArchetypeId = 3;
+        snapshot.SetMeleeName(GameHost.MeleeWeaponName);
         byte[] packet = SquadPackets.Snapshot(snapshot, 1, SyncProtocol.Version);
         SquadPacket parsed = SquadPackets.Parse(packet, packet.Length);
         Assert.Equal((SquadPacketKind.Snapshot, 1u, bob.Lookup, 321f), (parsed.Kind, parsed.Generation, parsed.Snapshot.Owner, parsed.Snapshot.EnemyDamage));
@@ -364,6 +369,7 @@ public sealed class JobTests : IDisposable
         Assert.StartsWith("321.0 / ", b.GetProperty("Total damage / share").GetString());
         Assert.Equal("2", b.GetProperty("Elite kills").GetString());
         Assert.Equal("3", b.GetProperty("Stagger").GetString());
+        Assert.EndsWith("/ 55.0", b.GetProperty("Melee kills / sleeping / damage").GetString());
     }
 
     [Fact]
