@@ -702,6 +702,8 @@ namespace SelroTra.GTFOCombatPanel
                 var enemy = target.TryCast<Dam_EnemyDamageBase>();
                 if (enemy != null && enemy.Owner == null) return;
                 if (enemy == null && target.TryCast<Dam_PlayerDamageBase>() == null) return;
+                // A client's blast on an enemy, like its other blows, is sent by a host that runs this mod.
+                if (enemy != null && !SNet.IsMaster && CombatSync.HostRunsMod) return;
                 var mineBlast = ToolStatsTracker.IsMineBlastActive;
                 var mineOwner = ToolStatsTracker.ActiveMineBlastOwner;
                 // A mine blast with no known owner is dropped, not handed to the recent-attacker

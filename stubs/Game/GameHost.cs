@@ -261,15 +261,19 @@ public static class GameHost
 
     /// <summary>
     /// One sentry bullet at the enemy (its weakspot when asked) that lands or misses. The master
-    /// runs the sentry's fire update; another machine sees the bullet without its damage.
+    /// runs the sentry's fire update; another machine sees the bullet without its damage, and
+    /// then the health the master's bullet took.
     /// </summary>
     public static void SentryFire(SentryGunInstance sentry, EnemyAgent target, bool hit = true, bool weakspot = false)
     {
         if (sentry?.Firing == null) throw new ArgumentNullException(nameof(sentry));
-        sentry.Firing.m_target = AimAt(target, 0, weakspot) as Dam_EnemyDamageLimb;
+        Dam_EnemyDamageLimb limb = AimAt(target, 0, weakspot) as Dam_EnemyDamageLimb;
+        sentry.Firing.m_target = limb;
         sentry.Firing.m_targetInSight = hit;
         if (SNet.IsMaster) sentry.Firing.UpdateFireMaster();
         else sentry.Firing.FireBullet(false);
+        if (!SNet.IsMaster && hit && limb != null)
+            MasterAppliedHit(target, sentry.Firing.m_damage * (limb.m_type == eLimbDamageType.Weakspot ? Dam_EnemyDamageLimb.WeakspotMultiplier : 1f), limb.transform.position);
     }
 
     /// <summary>
