@@ -357,7 +357,9 @@ internal static partial class ResultsDisplay
         // The scoring file's bonuses win; a missing bonus setting scores as 1, meaning no bonus.
         double firepowerBonus = Plugin.Scoring != null ? Plugin.Scoring.SupportRoleFirepowerBonus : Plugin.SupportRoleFirepowerBonus != null ? Plugin.SupportRoleFirepowerBonus.Value : 1d;
         double utilityBonus = Plugin.Scoring != null ? Plugin.Scoring.SupportRoleUtilityBonus : Plugin.SupportRoleUtilityBonus != null ? Plugin.SupportRoleUtilityBonus.Value : 1d;
-        return ImpactScoring.Evaluate(inputs, Plugin.ScoringWeights(), firepowerBonus, utilityBonus, countLoneSurvivor);
+        ImpactReport report = ImpactScoring.Evaluate(inputs, Plugin.ScoringWeights(), firepowerBonus, utilityBonus, countLoneSurvivor);
+        report.Spawns = CombatTracker.SpawnTotal;
+        return report;
     }
 
     private static WeaponCombatStats WeaponOf(CombatPlayer player, Player.InventorySlot slot)
