@@ -14,6 +14,7 @@ using UnityEngine.Events;
 using UnityEngine.UI;
 using TMPro;
 using HarmonyX = HarmonyLib;
+using Player;
 
 namespace SelroTra.GTFOCombatPanel
 {
