@@ -1,6 +1,4 @@
 using System;
-using Agents;
-using Enemies;
 using Gear;
 using Player;
 using SNetwork;

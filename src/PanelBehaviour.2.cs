@@ -113,19 +113,19 @@ public sealed class PanelBehaviour : MonoBehaviour
                     _loggedAnchorFailure = false;
                 }
             }
-            bool showState = inLevel ? Plugin.ShowPanel.Value : Plugin.ShowResultOverlay.Value;
+            bool showState = inLevel ? Plugin.ShowPanel.Value : Plugin.ShowResultOverlay.Value && !ResultsDisplay.HiddenByPress;
             KeyCode toggle = Plugin.ToggleKey.Value;
             if (toggle != KeyCode.None && Input.GetKeyDown(toggle))
             {
                 if (state == eGameStateName.ExpeditionSuccess || state == eGameStateName.ExpeditionFail)
                 {
                     // On a result page the key hides a board that is requested shown and shows
-                    // one that is not, stored as in a level; a shown board is the forced fallback
-                    // board, so it comes up whatever the page's measurement says.
+                    // one that is not, for this screen only and without saving; a shown board is
+                    // the forced fallback board, so it comes up whatever the page's measurement says.
                     bool requested = ResultTogglePolicy.RequestedShown(showState, false, ResultsDisplay.Forced);
                     showState = ResultTogglePolicy.Press(requested) == ResultBoardToggle.Show;
+                    ResultsDisplay.HiddenByPress = !showState;
                     bool force = showState != ResultsDisplay.Forced ? ResultsDisplay.ToggleForcedFallback() : ResultsDisplay.Forced;
-                    Plugin.PersistToggle(showState);
                     Plugin.Logger?.LogInfo(
                         $"[DIAG] F8 on a result page: force={(force ? "fallback-on" : "fallback-off")}; " +
                         $"state={state}, ShowResults={Plugin.ShowResults.Value}, " +

@@ -222,12 +222,10 @@ public sealed class Plugin : BasePlugin
         // a path.
         ScoringPath = ScoringFiles.Resolve(PluginDirectory());
         // A null ScoringFileEnabled, before binding, counts as enabled. Only an explicit false
-        // clears Scoring, puts the file's thresholds back to the defaults and switches the kill
-        // weights back to the .cfg values.
+        // clears Scoring and switches the kill weights back to the .cfg values.
         if (ScoringFileEnabled != null && !ScoringFileEnabled.Value)
         {
             Scoring = null;
-            ImpactScoring.ResetThresholds();
             ApplyKillWeights();
             return;
         }

@@ -5,6 +5,9 @@ namespace SelroTra.GTFOCombatPanel;
 
 internal static partial class ResultsDisplay
 {
+    /// <summary>The toggle key hid the board on this result screen; leaving the screen clears it.</summary>
+    internal static bool HiddenByPress;
+
     /// <summary>
     /// Called on every panel refresh with the game state. On a result page it takes the live page,
     /// places the board while it is not placed (at the retry cadence), measures a placed page again
@@ -93,6 +96,7 @@ internal static partial class ResultsDisplay
     /// </summary>
     private static void LeaveResults()
     {
+        HiddenByPress = false;
         if (_page == null && !Forced && !_appliedAny && Hidden.Count == 0) return;
         RestoreHidden();
         ResetPlacement();

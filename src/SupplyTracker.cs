@@ -192,7 +192,7 @@ internal static class SupplyTracker
                 Note("pack-apply-" + result.Outcome, "a pack application ended with outcome=" + result.Outcome
                     + (error != null ? " (native error)" : string.Empty) + "; gives=" + result.Gives
                     + ", mismatches=" + result.Mismatches
-                    + "; no medical pack is counted for it (an ammo or tool pack is counted by its give) and no efficiency is fabricated for it.");
+                    + "; the pack is not counted and no efficiency is fabricated for it.");
                 return;
             }
             // Credit asks CandidateFor for each receiver's row.
