@@ -122,7 +122,7 @@ public sealed class PanelBehaviour : MonoBehaviour
                     // On a result page the key hides a board that is requested shown and shows
                     // one that is not, for this screen only and without saving; a shown board is
                     // the forced fallback board, so it comes up whatever the page's measurement says.
-                    bool requested = ResultTogglePolicy.RequestedShown(showState, false, ResultsDisplay.Forced);
+                    bool requested = ResultTogglePolicy.RequestedShown(Plugin.ShowResultOverlay.Value, ResultsDisplay.HiddenByPress, ResultsDisplay.Forced);
                     showState = ResultTogglePolicy.Press(requested) == ResultBoardToggle.Show;
                     ResultsDisplay.HiddenByPress = !showState;
                     bool force = showState != ResultsDisplay.Forced ? ResultsDisplay.ToggleForcedFallback() : ResultsDisplay.Forced;

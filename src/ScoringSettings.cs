@@ -53,10 +53,6 @@ public sealed class ScoringSettings
 
     private readonly double[] _weights = (double[])ImpactScoring.DefaultWeights.Clone();
     private readonly bool[] _enabled = new bool[ImpactScoring.Order.Length];
-    private double _killMinorMaxHealth = KillClassifier.DefaultMinorMaxHealth;
-    private double _killEliteMaxHealth = KillClassifier.DefaultEliteMaxHealth;
-    private double _firepowerBonus = DefaultFirepowerBonus;
-    private double _utilityBonus = DefaultUtilityBonus;
     private string[] _supportNames = SupportTools.Parse(SupportTools.DefaultNames);
     private string[] _supportExcluded = SupportTools.Parse(SupportTools.DefaultExcluded);
     private bool _supportOtherTools = true;
@@ -87,10 +83,10 @@ public sealed class ScoringSettings
     public double SleepingKillMultiplier { get; private set; } = ImpactScoring.DefaultSleepingKillMultiplier;
     public double SleepingMeleeKillMultiplier { get; private set; } = ImpactScoring.DefaultSleepingKillMultiplier;
     public double SleepingScoutKillMultiplier { get; private set; } = ImpactScoring.DefaultSleepingKillMultiplier;
-    public double KillMinorMaxHealth => _killMinorMaxHealth;
-    public double KillEliteMaxHealth => _killEliteMaxHealth;
-    public double SupportRoleFirepowerBonus => _firepowerBonus;
-    public double SupportRoleUtilityBonus => _utilityBonus;
+    public double KillMinorMaxHealth { get; private set; } = KillClassifier.DefaultMinorMaxHealth;
+    public double KillEliteMaxHealth { get; private set; } = KillClassifier.DefaultEliteMaxHealth;
+    public double SupportRoleFirepowerBonus { get; private set; } = DefaultFirepowerBonus;
+    public double SupportRoleUtilityBonus { get; private set; } = DefaultUtilityBonus;
 
     /// <summary>
     /// The thirteen weights in board order, with a disabled metric's weight at 0 so it drops out of
@@ -196,13 +192,13 @@ public sealed class ScoringSettings
                 writer.WriteBoolean(ImpactScoring.Order[i].ToString(), _enabled[i]);
             }
             writer.WriteEndObject();
-            writer.WriteNumber("KillMinorMaxHealth", _killMinorMaxHealth);
-            writer.WriteNumber("KillEliteMaxHealth", _killEliteMaxHealth);
+            writer.WriteNumber("KillMinorMaxHealth", KillMinorMaxHealth);
+            writer.WriteNumber("KillEliteMaxHealth", KillEliteMaxHealth);
             writer.WriteNumber("RescueFloor", RescueFloor);
             writer.WriteNumber("AccuracyConfidencePellets", AccuracyConfidencePellets);
             writer.WriteNumber("FriendlyFireGrace", FriendlyFireGrace);
-            writer.WriteNumber("SupportRoleFirepowerBonus", _firepowerBonus);
-            writer.WriteNumber("SupportRoleUtilityBonus", _utilityBonus);
+            writer.WriteNumber("SupportRoleFirepowerBonus", SupportRoleFirepowerBonus);
+            writer.WriteNumber("SupportRoleUtilityBonus", SupportRoleUtilityBonus);
             writer.WriteNumber("MinorKillWeight", MinorKillWeight);
             writer.WriteNumber("EliteKillWeight", EliteKillWeight);
             writer.WriteNumber("BossKillWeight", BossKillWeight);
@@ -308,13 +304,13 @@ public sealed class ScoringSettings
                     _enabled[(int)Metric(entry.Name)] = Boolean(entry);
                 }
                 break;
-            case "KillMinorMaxHealth": _killMinorMaxHealth = Number(property); break;
-            case "KillEliteMaxHealth": _killEliteMaxHealth = Number(property); break;
+            case "KillMinorMaxHealth": KillMinorMaxHealth = Number(property); break;
+            case "KillEliteMaxHealth": KillEliteMaxHealth = Number(property); break;
             case "RescueFloor": RescueFloor = Integer(property); break;
             case "AccuracyConfidencePellets": AccuracyConfidencePellets = Integer(property); break;
             case "FriendlyFireGrace": FriendlyFireGrace = Number(property); break;
-            case "SupportRoleFirepowerBonus": _firepowerBonus = Number(property); break;
-            case "SupportRoleUtilityBonus": _utilityBonus = Number(property); break;
+            case "SupportRoleFirepowerBonus": SupportRoleFirepowerBonus = Number(property); break;
+            case "SupportRoleUtilityBonus": SupportRoleUtilityBonus = Number(property); break;
             case "MinorKillWeight": MinorKillWeight = Number(property); break;
             case "EliteKillWeight": EliteKillWeight = Number(property); break;
             case "BossKillWeight": BossKillWeight = Number(property); break;
@@ -365,11 +361,11 @@ public sealed class ScoringSettings
     /// </summary>
     private void Validate()
     {
-        if (_killMinorMaxHealth <= 0.0)
+        if (KillMinorMaxHealth <= 0.0)
         {
             throw Invalid("KillMinorMaxHealth", "must be above 0");
         }
-        if (_killEliteMaxHealth <= _killMinorMaxHealth)
+        if (KillEliteMaxHealth <= KillMinorMaxHealth)
         {
             throw Invalid("KillEliteMaxHealth", "must be above KillMinorMaxHealth");
         }
@@ -385,9 +381,9 @@ public sealed class ScoringSettings
         {
             throw Invalid("FriendlyFireGrace", "must be between 0 and " + ImpactScoring.MaxFriendlyFireGrace.ToString(CultureInfo.InvariantCulture));
         }
-        if (_firepowerBonus < 1.0 || _utilityBonus < 1.0)
+        if (SupportRoleFirepowerBonus < 1.0 || SupportRoleUtilityBonus < 1.0)
         {
-            throw Invalid(_firepowerBonus < 1.0 ? "SupportRoleFirepowerBonus" : "SupportRoleUtilityBonus", "a role bonus must be at least 1");
+            throw Invalid(SupportRoleFirepowerBonus < 1.0 ? "SupportRoleFirepowerBonus" : "SupportRoleUtilityBonus", "a role bonus must be at least 1");
         }
         if (MinorKillWeight < 0.0)
         {
