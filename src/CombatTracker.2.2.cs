@@ -979,7 +979,7 @@ internal static partial class CombatTracker
         // A probe is created lazily and lives until the expedition reset clears ScanLedger.
         if (!ScanLedger.TryGetValue(owner.Lookup, out ScanProbe probe))
         {
-            probe = new ScanProbe(new ScanReveals());
+            probe = new ScanProbe(ScanRevealed);
             ScanLedger[owner.Lookup] = probe;
         }
         return probe;
