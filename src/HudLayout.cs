@@ -667,7 +667,7 @@ namespace SelroTra.GTFOCombatPanel
                 _agree = 0;
                 return true;
             }
-            // Grew and Shrank ignore the top edge. A sample differing only in Y lands here, and
+            // Shrank ignores the top edge. A sample whose top only moved down lands here, and
             // the committed rect keeps its old top.
             if (!Shrank(sample, _committed))
             {
@@ -711,6 +711,7 @@ namespace SelroTra.GTFOCombatPanel
         private static bool Grew(LayoutRect measured, LayoutRect committed)
         {
             return measured.Bottom > committed.Bottom + Hysteresis
+                || measured.Y < committed.Y - Hysteresis
                 || measured.X < committed.X - Hysteresis
                 || measured.Right > committed.Right + Hysteresis;
         }
