@@ -469,7 +469,7 @@ namespace SelroTra.GTFOCombatPanel
                 {
                     double normalizedMetric = Normalize(Order[j], raw[i][j], report.MaxRaw[j]);
                     normalized[j] = normalizedMetric;
-                    double effectiveWeight = w[j] * RoleFactor(Order[j], squad[i].SupportRole, report.FirepowerBonus, report.UtilityBonus);
+                    double effectiveWeight = w[j] * RoleFactor(Order[j], squad[i] != null && squad[i].SupportRole, report.FirepowerBonus, report.UtilityBonus);
                     weightedSum += effectiveWeight * normalizedMetric;
                     // Every metric's weight is counted in the divisor, including metrics a player
                     // has no sample for, so a missing metric lowers the score instead of being
@@ -730,8 +730,9 @@ namespace SelroTra.GTFOCombatPanel
         {
             double value = Safe(raw, 0.0);
             if (IsRate(metric)) return Clamp01(value);
-            // A non-positive or NaN maximum means no one has a value, so everyone gets 0.
-            if (!(max > 0.0)) return 0.0;
+            // A non-positive or NaN maximum means no one has a value, so everyone gets 0, or 1 for a
+            // penalty metric.
+            if (!(max > 0.0)) return IsReverse(metric) ? 1.0 : 0.0;
             double normalized = value / max;
             if (IsReverse(metric)) normalized = 1.0 - normalized;
             return Clamp01(normalized);

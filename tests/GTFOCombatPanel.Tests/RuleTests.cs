@@ -19,9 +19,11 @@ public sealed class RuleTests
         ImpactInput gunner = Player("Gunner", damage: 100), blocker = Player("Blocker", stagger: 5);
         ImpactReport report = ImpactScoring.Evaluate(new[] { gunner, blocker }, ImpactScoring.DefaultWeights);
         double sum = ImpactScoring.DefaultWeights.Sum();
+        // No one went down or hit a teammate, so both keep the whole weight of the two penalties.
+        double clean = ImpactScoring.DefaultWeights[(int)ImpactMetric.Downs] + ImpactScoring.DefaultWeights[(int)ImpactMetric.FriendlyFire];
         Assert.Equal("Blocker", report.Entries[0].Name);
-        Assert.Equal(100.0 * 1.4 / sum, report.Entries[0].Score, 6);
-        Assert.Equal(100.0 * 0.95 / sum, report.Entries[1].Score, 6);
+        Assert.Equal(100.0 * (1.4 + clean) / sum, report.Entries[0].Score, 6);
+        Assert.Equal(100.0 * (0.95 + clean) / sum, report.Entries[1].Score, 6);
 
         double[] weights = (double[])ImpactScoring.DefaultWeights.Clone();
         weights[(int)ImpactMetric.TotalDamage] = 3.0;
