@@ -1059,8 +1059,8 @@ public readonly struct ResultFixedBlocker
     /// the diagnostic fact.</summary>
     public string Describe()
     {
-        string kind = Type.Length > 0 ? Type : "control";
-        string label = Name.Length > 0 ? Name : "(unnamed)";
+        string kind = !string.IsNullOrEmpty(Type) ? Type : "control";
+        string label = !string.IsNullOrEmpty(Name) ? Name : "(unnamed)";
         return (Pressable ? "pressable " : "page text ") + kind + " '" + label + "' rect=(" + Rect.X.ToString("0") + "," + Rect.Y.ToString("0") + "," + Rect.Width.ToString("0") + "x" + Rect.Height.ToString("0") + ")";
     }
 
