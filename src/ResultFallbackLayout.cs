@@ -85,15 +85,15 @@ namespace SelroTra.GTFOCombatPanel
 
             if (float.IsFinite(bandTop) && float.IsFinite(bandBottom))
             {
-                // The band is clipped to the screen's top and to the bottom margin before its
+                // The band is clipped to the screen's top and to the footer clamp before its
                 // height is compared with the floor.
-                float bandHeight = Math.Min(bandBottom, comfortableBottom) - Math.Max(bandTop, 0f);
+                float bandHeight = Math.Min(bandBottom, safeBottom) - Math.Max(bandTop, 0f);
                 // The half pixel absorbs rounding in measured edges; the band must also start no
                 // higher than the anchor, so it cannot cover the host's controls.
                 if (bandHeight > 0.5f && bandHeight + 0.5f >= softBottom
                     && bandTop >= anchor - 0.5f)
                 {
-                    plan = new ResultFallbackPlan(Math.Max(0f, bandTop), Math.Min(bandBottom, comfortableBottom),
+                    plan = new ResultFallbackPlan(Math.Max(0f, bandTop), Math.Min(bandBottom, safeBottom),
                                                  1f, ResultFallbackReason.BelowControls);
                     return plan.Placed;
                 }

@@ -405,6 +405,13 @@ public sealed class RuleTests
     }
 
     [Fact]
+    public void Placement_BandBelowTheControlsStopsAboveTheFooter()
+    {
+        Assert.True(ResultFallbackLayout.TryResolve(1080f, 200f, 900f, 300f, 1070f, 100f, out ResultFallbackPlan plan));
+        Assert.Equal((300f, 900f - ResultFallbackLayout.ControlClearance, ResultFallbackReason.BelowControls), (plan.Top, plan.Bottom, plan.Reason));
+    }
+
+    [Fact]
     public void ResultsZoom_WheelStepsSnapAndClamp()
     {
         Assert.Equal(0.9f, ResultsZoom.Next(1f, 1f), 3);
