@@ -61,8 +61,8 @@ namespace SelroTra.GTFOCombatPanel
             float budget = RowBudget(bandHeight, rows);
             if (!(budget > 0f))
             {
-                // An empty or unknown band yields the absolute minimum, not zero.
-                return AbsoluteMinimumPixels;
+                // An empty or unknown band keeps the configured ceiling; with no ceiling it yields the absolute minimum.
+                return ceiling > 0 ? ceiling : AbsoluteMinimumPixels;
             }
 
             float emPerPixel = EmPerGlyphPixel(density, rowEm);
@@ -88,6 +88,11 @@ namespace SelroTra.GTFOCombatPanel
                                        int readableFloor, out bool squeezed, float rowEm = 1.5f)
         {
             int wanted = readableFloor < AbsoluteMinimumPixels ? AbsoluteMinimumPixels : readableFloor;
+            if (!(RowBudget(bandHeight, rows) > 0f))
+            {
+                squeezed = false;
+                return wanted;
+            }
             // Passing no ceiling measures the true fit before comparing it with the wanted floor.
             int fit = FontForBand(bandHeight, rows, density, 0, rowEm);
             squeezed = fit < wanted;
