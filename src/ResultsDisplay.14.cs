@@ -175,7 +175,7 @@ internal static partial class ResultsDisplay
         {
             if (control == null) return;
             var pointer = control.Pointer;
-            if (seen.Contains(pointer)) return;
+            if (!seen.Add(pointer)) return;
 
             bool active;
             try { active = control.gameObject.activeInHierarchy; }
