@@ -248,7 +248,7 @@ internal static partial class ResultsDisplay
             return;
         }
 
-        if (_grid == null || _content == null || _page == null || !_page.gameObject.activeInHierarchy)
+        if (_grid == null || _content == null || _page == null || !PageActive(_page))
         {
             // A page that is missing or inactive is reported separately from a live page that has
             // not been placed yet, because the two call for different follow-up.
