@@ -543,7 +543,7 @@ internal static partial class ResultsDisplay
 			var depth = 0;
 			while (current != null && depth++ < 32)
 			{
-				var group = current.TryCast<CanvasGroup>();
+				var group = current.GetComponent<CanvasGroup>();
 				if (group != null && float.IsFinite(group.alpha))
 				{
 					alpha *= Mathf.Clamp01(group.alpha);
