@@ -345,12 +345,14 @@ namespace SelroTra.GTFOCombatPanel
                 incoming.EnemyDamage, incoming.Flags, SyncFlags.EnemyDamageObserved, SyncFlags.EnemyDamageEstimated, incomingIsHost,
                 true, out enemy, out flags);
             result.EnemyDamage = enemy;
+            result.Flags = (result.Flags & ~((uint)SyncFlags.EnemyDamageObserved | (uint)SyncFlags.EnemyDamageEstimated)) | flags;
             float friendly;
             uint friendlyFlags;
             Choose(existing.FriendlyFire, existing.Flags, SyncFlags.FriendlyFireObserved, SyncFlags.FriendlyFireEstimated, existingIsHost,
                 incoming.FriendlyFire, incoming.Flags, SyncFlags.FriendlyFireObserved, SyncFlags.FriendlyFireEstimated, incomingIsHost,
                 true, out friendly, out friendlyFlags);
             result.FriendlyFire = friendly;
+            result.Flags = (result.Flags & ~((uint)SyncFlags.FriendlyFireObserved | (uint)SyncFlags.FriendlyFireEstimated)) | friendlyFlags;
             uint shots;
             uint accuracyFlags;
             // Shots, hits and weak hits move as one set, following whoever wins on shots. Mixing
@@ -369,8 +371,8 @@ namespace SelroTra.GTFOCombatPanel
                 result.Hits = existing.Hits;
                 result.WeakHits = existing.WeakHits;
             }
-            // Only the accuracy pair is replaced here. The damage flags chosen above are not
-            // written back into Flags at this point.
+            // Only the accuracy pair is replaced here. The damage flags chosen above were already
+            // written back into Flags.
             result.Flags = (result.Flags & ~((uint)SyncFlags.AccuracyObserved | (uint)SyncFlags.AccuracyEstimated))
                 | accuracyFlags;
             MergeWeapon(in existing, in incoming, incomingIsHost, ref result, existingIsHost, SyncFlags.PrimaryPresent,
@@ -561,13 +563,21 @@ namespace SelroTra.GTFOCombatPanel
             bool primary = (present == SyncFlags.PrimaryPresent);
             uint shots;
             uint flags;
-            Choose(primary ? existing.PrimaryShots : existing.SpecialShots, existing.Flags, accuracyObserved, accuracyEstimated, existingIsHost,
+            bool takeShots = Choose(primary ? existing.PrimaryShots : existing.SpecialShots, existing.Flags, accuracyObserved, accuracyEstimated, existingIsHost,
                 primary ? incoming.PrimaryShots : incoming.SpecialShots, incoming.Flags, accuracyObserved, accuracyEstimated, incomingIsHost,
                 false, out shots, out flags);
             if (primary)
+            {
                 result.PrimaryShots = shots;
+                result.PrimaryHits = takeShots ? incoming.PrimaryHits : existing.PrimaryHits;
+                result.PrimaryWeakHits = takeShots ? incoming.PrimaryWeakHits : existing.PrimaryWeakHits;
+            }
             else
+            {
                 result.SpecialShots = shots;
+                result.SpecialHits = takeShots ? incoming.SpecialHits : existing.SpecialHits;
+                result.SpecialWeakHits = takeShots ? incoming.SpecialWeakHits : existing.SpecialWeakHits;
+            }
             result.Flags = (result.Flags & ~((uint)accuracyObserved | (uint)accuracyEstimated)) | flags;
             float damage;
             uint damageFlags;
