@@ -802,7 +802,7 @@ public static class SyncProtocol
         // Only the primary and special flags are passed here; anything other than primary is
         // handled as special.
         bool primary = present == SyncFlags.PrimaryPresent;
-        Choose(
+        bool shotsFromIncoming = Choose(
             primary ? existing.PrimaryShots : existing.SpecialShots, existing.Flags,
             accuracyObserved, accuracyEstimated, existingIsHost,
             primary ? incoming.PrimaryShots : incoming.SpecialShots, incoming.Flags,
@@ -811,10 +811,14 @@ public static class SyncProtocol
         if (primary)
         {
             result.PrimaryShots = shots;
+            result.PrimaryHits = shotsFromIncoming ? incoming.PrimaryHits : existing.PrimaryHits;
+            result.PrimaryWeakHits = shotsFromIncoming ? incoming.PrimaryWeakHits : existing.PrimaryWeakHits;
         }
         else
         {
             result.SpecialShots = shots;
+            result.SpecialHits = shotsFromIncoming ? incoming.SpecialHits : existing.SpecialHits;
+            result.SpecialWeakHits = shotsFromIncoming ? incoming.SpecialWeakHits : existing.SpecialWeakHits;
         }
 
         result.Flags = (result.Flags & ~((uint)accuracyObserved | (uint)accuracyEstimated)) | accuracyFlags;
@@ -917,6 +921,16 @@ public static class SyncProtocol
 
         result.Set(present);
         var names = new[] { existingName0, existingName1, existingName2, existingName3, existingName4, existingName5 };
+        var incomingNames = new[] { incomingName0, incomingName1, incomingName2, incomingName3, incomingName4, incomingName5 };
+        bool useIncoming = incoming.Has(present)
+            && (!existing.Has(present)
+                || !string.IsNullOrEmpty(UnpackName(incomingNames))
+                || string.IsNullOrEmpty(UnpackName(names)));
+        uint id = useIncoming ? incomingId : existingId;
+        if (useIncoming)
+        {
+            names = incomingNames;
+        }
         if (present == SyncFlags.ClassPresent)
         {
             result.ClassName0 = names[0];
@@ -925,7 +939,7 @@ public static class SyncProtocol
             result.ClassName3 = names[3];
             result.ClassName4 = names[4];
             result.ClassName5 = names[5];
-            result.ClassArchetypeId = existingId;
+            result.ClassArchetypeId = id;
         }
         else
         {
@@ -935,7 +949,7 @@ public static class SyncProtocol
             result.MeleeName3 = names[3];
             result.MeleeName4 = names[4];
             result.MeleeName5 = names[5];
-            result.MeleeArchetypeId = existingId;
+            result.MeleeArchetypeId = id;
         }
     }
 

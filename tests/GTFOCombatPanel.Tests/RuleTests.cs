@@ -226,6 +226,20 @@ public sealed class RuleTests
         Assert.Equal((5L, 0L, 2L), (row.Impact.Stagger, row.Impact.MinorKills, row.Impact.EliteKills));
     }
 
+    [Fact]
+    public void Merge_HostAndPeerCopiesKeepShotsWithTheirHitsAndThePeersClassName()
+    {
+        SyncSnapshot host = Snapshot(Peer, damage: 0, estimated: false), peer = host;
+        host.Set(SyncFlags.PrimaryPresent); host.Set(SyncFlags.PrimaryAccuracyObserved);
+        host.PrimaryShots = 20; host.PrimaryHits = 15; host.PrimaryWeakHits = 4;
+        peer.Set(SyncFlags.PrimaryPresent); peer.Set(SyncFlags.PrimaryAccuracyObserved); peer.Set(SyncFlags.PrimaryAccuracyEstimated);
+        peer.PrimaryShots = 30; peer.PrimaryHits = 5; peer.PrimaryWeakHits = 1;
+        peer.Set(SyncFlags.ClassPresent); peer.SetClassName("Bio Tracker"); peer.ClassArchetypeId = 7;
+        SyncSnapshot merged = SyncProtocol.Combine(host, true, peer, false);
+        Assert.Equal((20u, 15u, 4u), (merged.PrimaryShots, merged.PrimaryHits, merged.PrimaryWeakHits));
+        Assert.Equal(("Bio Tracker", 7u), (merged.GetClassName(), merged.ClassArchetypeId));
+    }
+
     // ---- protocol ----
 
     [Fact]
