@@ -77,7 +77,7 @@ namespace SelroTra.GTFOCombatPanel
             {
                 if (!SNetwork.SNet.IsMaster) return CombatSync.SquadTotal;   // clients never see unmapped damage
                 // EnemyDamage alone: SquadEnemyDamage documents itself as enemy damage,
-                // but Total sums all four streams (SelfDamage, FriendlyFireDealt). #129
+                // but Total sums all four streams (SelfDamage, FriendlyFireDealt).
                 var total = 0.0;
                 foreach (var player in CombatSync.DisplayRows())
                 {
@@ -257,7 +257,7 @@ namespace SelroTra.GTFOCombatPanel
         // The game's GearCategoryData block for what is held. pHitData ships this very
         // id to every client, so the host can tell same-slot tools apart — the thermic
         // from the infection analyser both sit in the special slot. 0 for tools, which
-        // are not GearCategoryData. #127
+        // are not GearCategoryData.
         internal static uint GearCategoryOf(ItemEquippable item)
         {
             // Any failure to read the block is treated as no category, 0.
@@ -347,7 +347,7 @@ namespace SelroTra.GTFOCombatPanel
                     // beam or burst weapon's hit rate forced to 0%. Mark the
                     // shot as the run's attack (for explosions that may follow
                     // it) and let EWC's own per-weapon entry and damage rows
-                    // carry the row. #128
+                    // carry the row.
                     NoteAttack(capture.Player.Lookup, capture.Entry.Slot);
                     ReportEwcFallbackBlind(capture);
                     return;
@@ -357,7 +357,7 @@ namespace SelroTra.GTFOCombatPanel
                 fired = capture.Weapon.TryCast<Shotgun>() != null || capture.Weapon.TryCast<ShotgunSynced>() != null
                     ? System.Math.Max(1, capture.Weapon.ArchetypeData.ShotgunBulletCount)
                     : 1;
-                estimated = true;   // an empty clip to a ray-less shot (crossbow etc.) is an estimate, not the native count #110
+                estimated = true;   // an empty clip to a ray-less shot (crossbow etc.) is an estimate, not the native count
             }
 
             // No ray and no ammunition spent means no shot happened, so neither accuracy nor an
