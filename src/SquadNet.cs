@@ -6,8 +6,7 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using HarmonyLib;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
-using SNetNet = SNetwork.SNet;
-using SNetPlayer = SNetwork.SNet_Player;
+using SNetwork;
 
 namespace SelroTra.GTFOCombatPanel
 {
@@ -449,7 +448,7 @@ namespace SelroTra.GTFOCombatPanel
             }
         }
 
-        private static bool TryApiSend(byte[] packet, SNetPlayer target)
+        private static bool TryApiSend(byte[] packet, SNet_Player target)
         {
             if (!_apiBound || _apiDisabled || _apiSend == null) return false;
             try
@@ -515,25 +514,25 @@ namespace SelroTra.GTFOCombatPanel
             return true;
         }
 
-        internal static void SendHello(SNetPlayer target, ulong owner, uint generation)
+        internal static void SendHello(SNet_Player target, ulong owner, uint generation)
         {
             if (target == null) return;
             Send(SquadPacketKind.Hello, SquadPackets.Hello(owner, generation, 8u), target);
         }
 
-        internal static void SendSnapshot(SNetPlayer target, in SyncSnapshot snapshot, uint generation)
+        internal static void SendSnapshot(SNet_Player target, in SyncSnapshot snapshot, uint generation)
         {
             if (target == null) return;
             Send(SquadPacketKind.Snapshot, SquadPackets.Snapshot(in snapshot, generation, 8u), target);
         }
 
-        internal static void SendSupplyKinds(SNetPlayer target, in SyncProtocol.SupplyKinds kinds, uint generation)
+        internal static void SendSupplyKinds(SNet_Player target, in SyncProtocol.SupplyKinds kinds, uint generation)
         {
             if (target == null) return;
             Send(SquadPacketKind.SupplyKinds, SquadPackets.SupplyKinds(kinds, generation, 8u), target);
         }
 
-        private static void Send(SquadPacketKind kind, byte[] packet, SNetPlayer target)
+        private static void Send(SquadPacketKind kind, byte[] packet, SNet_Player target)
         {
             if (packet == null) return;
             if (!MaySpeakTo(kind, target, out var evidence))
@@ -570,7 +569,7 @@ namespace SelroTra.GTFOCombatPanel
 
         /// <summary>Sends a probe over one transport only: the learned route when there is one, otherwise
         /// alternating by the probe count kept here.</summary>
-        private static void SendProbe(byte[] packet, SNetPlayer target, ulong lookup)
+        private static void SendProbe(byte[] packet, SNet_Player target, ulong lookup)
         {
             ProbePackets.TryGetValue(lookup, out int probes);
             probes++;
@@ -594,17 +593,17 @@ namespace SelroTra.GTFOCombatPanel
             return _apiBound && !_apiDisabled && _apiSend != null;
         }
 
-        private static void SendRaw(byte[] packet, SNetPlayer target)
+        private static void SendRaw(byte[] packet, SNet_Player target)
         {
             // GetSendSettings fills in quality and channel for the GameNonCritical channel type.
             var channelType = SNetwork.SNet_ChannelType.GameNonCritical;
-            SNetNet.GetSendSettings(ref channelType, out var _group, out var quality, out var channel);
+            SNet.GetSendSettings(ref channelType, out var _group, out var quality, out var channel);
             var array = (Il2CppStructArray<byte>)packet;
-            SNetNet.Core.SendBytes(array, quality, channel, target);
+            SNet.Core.SendBytes(array, quality, channel, target);
         }
 
         /// <summary>Asks <see cref="MaySend"/> on what grounds this peer may be sent a packet of this kind; false when there are none or it cannot be asked.</summary>
-        private static bool MaySpeakTo(SquadPacketKind kind, SNetPlayer target, out SquadEvidence why)
+        private static bool MaySpeakTo(SquadPacketKind kind, SNet_Player target, out SquadEvidence why)
         {
             why = SquadEvidence.Nothing;
             try
