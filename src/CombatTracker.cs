@@ -921,8 +921,8 @@ namespace SelroTra.GTFOCombatPanel
             if (!Store.TryGet(attacker, out var player)) return;
             // The scoring file's thresholds win; when it and the config entries are missing, 120 and
             // 1000 are used as the size thresholds.
-            var minorMax = Plugin.Scoring != null ? Plugin.Scoring.KillMinorMaxHealth : Plugin.KillMinorMaxHealth != null ? Plugin.KillMinorMaxHealth.Value : 120.0;
-            var eliteMax = Plugin.Scoring != null ? Plugin.Scoring.KillEliteMaxHealth : Plugin.KillEliteMaxHealth != null ? Plugin.KillEliteMaxHealth.Value : 1000.0;
+            var minorMax = Plugin.Scoring != null ? Plugin.Scoring.KillMinorMaxHealth : Plugin.KillMinorMaxHealth != null ? Plugin.KillMinorMaxHealth.Value : KillClassifier.DefaultMinorMaxHealth;
+            var eliteMax = Plugin.Scoring != null ? Plugin.Scoring.KillEliteMaxHealth : Plugin.KillEliteMaxHealth != null ? Plugin.KillEliteMaxHealth.Value : KillClassifier.DefaultEliteMaxHealth;
             var tier = KillClassifier.Classify(healthMax, minorMax, eliteMax);
             KillClassifier.Credit(player.Impact, tier, cause, isScout, sleeping);
             if (!_loggedKill)

@@ -27,7 +27,7 @@ public static class FailureAlignment
         if (!float.IsFinite(screenHeight) || screenHeight <= 0f ||
             !float.IsFinite(gap) || gap < 0f) return false;
         if (!messageMeasured || !float.IsFinite(messageBottom) || messageBottom < 0f ||
-            messageBottom >= screenHeight - 8f) return false;
+            messageBottom >= screenHeight - ResultsBounds.ScreenMargin) return false;
         // A button top at exactly screenHeight is allowed, while one at 0 is not.
         if (!buttonMeasured || !float.IsFinite(buttonTop) || buttonTop <= 0f ||
             buttonTop > screenHeight) return false;
@@ -52,7 +52,7 @@ public static class FailureAlignment
         // Mirrors the message checks in Resolve so the logged source agrees with what was
         // measured.
         if (!messageMeasured || !float.IsFinite(messageBottom) || !float.IsFinite(screenHeight) ||
-            !(messageBottom >= 0f) || !(messageBottom < screenHeight - 8f)) return "none";
+            !(messageBottom >= 0f) || !(messageBottom < screenHeight - ResultsBounds.ScreenMargin)) return "none";
 
         return "mission-failed-text";
     }

@@ -595,7 +595,7 @@ public static class ResultNoFooterSafeArea
     public static bool TryResolve(float measuredTop, float screenHeight, out ResultsSafeArea area, float lowerWallTop = float.NaN, float gap = 0f)
     {
         area = default;
-        if (!float.IsFinite(measuredTop) || !float.IsFinite(screenHeight) || screenHeight <= 8f) return false;
+        if (!float.IsFinite(measuredTop) || !float.IsFinite(screenHeight) || screenHeight <= ResultsBounds.ScreenMargin) return false;
         // NaN means there is no lower wall. Any other non-finite wall, or a negative or non-finite
         // gap, rejects the area.
         if (!float.IsNaN(lowerWallTop) && (!float.IsFinite(lowerWallTop) || !float.IsFinite(gap) || gap < 0f)) return false;
@@ -603,7 +603,7 @@ public static class ResultNoFooterSafeArea
         float top = Math.Max(0f, measuredTop);
         // The bottom is kept 8 px above the screen edge, and it is lowered further to the wall's
         // top minus the gap. A bottom that does not lie below the top fails.
-        float bottom = screenHeight - 8f;
+        float bottom = screenHeight - ResultsBounds.ScreenMargin;
         if (float.IsFinite(lowerWallTop)) bottom = Math.Min(bottom, lowerWallTop - gap);
         if (!(bottom > top)) return false;
 

@@ -371,7 +371,7 @@ internal sealed class SquadExchange
         // One late hello to a host that has still not answered after its bounded probe was spent.
         // It carries no row and is sent at most once per expedition.
         if (LateHelloDue(now) && ClientHost(out ulong late) && !_handshake.IsAnswered(late)
-            && _discovery.ProbesSent(late) >= 3
+            && _discovery.ProbesSent(late) >= SquadCapability.ProbeBudget
             && _discovery.NoteLateProbe(late))
         {
             // NoteLateProbe is evaluated last, so it is reached only when the late greeting is

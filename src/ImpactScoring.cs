@@ -427,9 +427,9 @@ namespace SelroTra.GTFOCombatPanel
             }
             if (!loneSurvivorCounts)
             {
-                // Index 8 is the ninth enum position; this relies on LoneSurvivor staying at that
+                // LoneSurvivor's value (8) is its enum position; this relies on LoneSurvivor staying at that
                 // position in Order.
-                int loneIndex = 8;
+                int loneIndex = (int)ImpactMetric.LoneSurvivor;
                 for (int player = 0; player < n; player++) raw[player][loneIndex] = 0.0;
             }
 

@@ -381,7 +381,7 @@ public sealed class PanelBehaviour : MonoBehaviour
                 _loggedAnchorFailure = true;
                 string detail = string.IsNullOrEmpty(sample.Error) ? string.Empty : ", the read itself threw: " + sample.Error;
                 Plugin.Logger.LogWarning(
-                    $"[DIAG] the flashlight anchor could not be measured yet ({AnchorSamplePolicy.Describe(failure)}{detail}, attempt {_anchorPolicy.Attempts} of {12}); the table uses PositionX/PositionY meanwhile and the measurement is retried in {AnchorSamplePolicy.DelayAfter(_anchorPolicy.Failures):0.##}s, {System.Math.Max(0, 12 - _anchorPolicy.Failures)} retry(s) left.");
+                    $"[DIAG] the flashlight anchor could not be measured yet ({AnchorSamplePolicy.Describe(failure)}{detail}, attempt {_anchorPolicy.Attempts} of {AnchorSamplePolicy.Budget}); the table uses PositionX/PositionY meanwhile and the measurement is retried in {AnchorSamplePolicy.DelayAfter(_anchorPolicy.Failures):0.##}s, {System.Math.Max(0, AnchorSamplePolicy.Budget - _anchorPolicy.Failures)} retry(s) left.");
             }
             // A failed measurement lets the table use the configured position.
             _anchorFallback = true;

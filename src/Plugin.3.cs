@@ -20,7 +20,7 @@ public sealed class Plugin : BasePlugin
     /// rate, supply, tool efficiency, lone survivor, downs, friendly fire, melee kills, Scout
     /// kills.
     /// </summary>
-    private const string DefaultWeights = "0.95,1.4,0.7,0.28,0.44,0.28,0.78,0.8,1.6,0.55,0.75,0.55,0.6";
+    private const string DefaultWeights = ImpactScoring.DefaultWeightsText;
     /// <summary>
     /// Matched as case-insensitive substrings against the class tool name. The localized names are
     /// listed so the same kits are recognized under either language.
@@ -296,12 +296,12 @@ public sealed class Plugin : BasePlugin
         // that are not bound yet. The sleeping multipliers are fixed at 2 here, and the
         // friendly-fire grace at 10, because the .cfg has no entries for them.
         ImpactScoring.SetKillWeights(
-            MinorKillWeight != null ? MinorKillWeight.Value : 0.5f,
-            EliteKillWeight != null ? EliteKillWeight.Value : 1f,
-            BossKillWeight != null ? BossKillWeight.Value : 1.5f);
-        ImpactScoring.SetSleepingKillMultiplier(2d);
-        ImpactScoring.SetSleepingKillMultipliers(2d, 2d);
-        ImpactScoring.SetFriendlyFireGrace(10d);
+            MinorKillWeight != null ? MinorKillWeight.Value : ImpactScoring.DefaultMinorKillWeight,
+            EliteKillWeight != null ? EliteKillWeight.Value : ImpactScoring.DefaultEliteKillWeight,
+            BossKillWeight != null ? BossKillWeight.Value : ImpactScoring.DefaultBossKillWeight);
+        ImpactScoring.SetSleepingKillMultiplier(ImpactScoring.DefaultSleepingKillMultiplier);
+        ImpactScoring.SetSleepingKillMultipliers(ImpactScoring.DefaultSleepingKillMultiplier, ImpactScoring.DefaultSleepingKillMultiplier);
+        ImpactScoring.SetFriendlyFireGrace(ImpactScoring.DefaultFriendlyFireGrace);
     }
 
     /// <summary>

@@ -238,7 +238,7 @@ public static class ResultsBandFit
     /// 1.45 em scaled by the preset density, floored at
     /// <paramref name="rowEm"/> em.
     /// </summary>
-    public static float RowHeight(float fontPixels, PanelDensity density, float rowEm = 1.5f)
+    public static float RowHeight(float fontPixels, PanelDensity density, float rowEm = PanelGeometry.MinimumRowEm)
     {
         if (!float.IsFinite(fontPixels) || fontPixels <= 0f)
             return 0f;
@@ -246,23 +246,23 @@ public static class ResultsBandFit
         float rowFactor = float.IsFinite(density.Row) && density.Row > 0f
             ? density.Row : PanelDensity.Compact.Row;
         // A rowEm that is NaN or 1 or less is replaced by 1.5.
-        float em = float.IsFinite(rowEm) && rowEm > 1f ? rowEm : 1.5f;
+        float em = float.IsFinite(rowEm) && rowEm > 1f ? rowEm : PanelGeometry.MinimumRowEm;
         // Example: 12 px at row factor 1 gives max(17.4, 18) = 18.
-        return Math.Max(fontPixels * 1.45f * rowFactor, fontPixels * em);
+        return Math.Max(fontPixels * PanelGeometry.RowFactor * rowFactor, fontPixels * em);
     }
 
     /// <summary>
     /// The factor that converts a glyph height to its row height, using the
     /// same rule as <see cref="RowHeight"/>.
     /// </summary>
-    public static float EmPerGlyphPixel(PanelDensity density, float rowEm = 1.5f)
+    public static float EmPerGlyphPixel(PanelDensity density, float rowEm = PanelGeometry.MinimumRowEm)
     {
         // This must stay the same rule as RowHeight, so that RowHeight(f) equals f times this
         // factor for any positive f. FontForBand relies on that to invert it.
         float rowFactor = float.IsFinite(density.Row) && density.Row > 0f
             ? density.Row : PanelDensity.Compact.Row;
-        float em = float.IsFinite(rowEm) && rowEm > 1f ? rowEm : 1.5f;
-        return Math.Max(1.45f * rowFactor, em);
+        float em = float.IsFinite(rowEm) && rowEm > 1f ? rowEm : PanelGeometry.MinimumRowEm;
+        return Math.Max(PanelGeometry.RowFactor * rowFactor, em);
     }
 
     /// <summary>
@@ -272,7 +272,7 @@ public static class ResultsBandFit
     /// <see cref="AbsoluteMinimumPixels"/>.
     /// </summary>
     public static int FontForBand(float bandHeight, int rows, PanelDensity density,
-        int ceiling, float rowEm = 1.5f)
+        int ceiling, float rowEm = PanelGeometry.MinimumRowEm)
     {
         float per = RowBudget(bandHeight, rows);
         // This also catches a NaN budget.
@@ -295,7 +295,7 @@ public static class ResultsBandFit
     /// absolute pixel floor.
     /// </summary>
     public static int FloorForBand(float bandHeight, int rows, PanelDensity density,
-        int readableFloor, out bool squeezed, float rowEm = 1.5f)
+        int readableFloor, out bool squeezed, float rowEm = PanelGeometry.MinimumRowEm)
     {
         int floor = readableFloor < AbsoluteMinimumPixels ? AbsoluteMinimumPixels : readableFloor;
         // The fit is uncapped, so squeezed compares the true fit with the floor.

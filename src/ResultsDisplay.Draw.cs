@@ -288,9 +288,9 @@ internal static partial class ResultsDisplay
                 // When a fallback-placed board still reaches into the button's
                 // clearance, fade the board rather than move the page.
                 if (_fallbackPlaced && buttonMeasured && float.IsFinite(buttonTop)
-                    && held.Bottom > (buttonTop - 6f) + 0.5f)
+                    && held.Bottom > (buttonTop - ResultBoardHold.ButtonClearance) + 0.5f)
                 {
-                    _holdOpacity = Math.Min(_holdOpacity, 0.55f);
+                    _holdOpacity = Math.Min(_holdOpacity, ResultFallbackLayout.OverlapOpacity);
                 }
 
                 opacity = _holdOpacity;

@@ -17,7 +17,7 @@ namespace SelroTra.GTFOCombatPanel
             top = 0f;
             // The default bottom keeps an 8 px margin from the window edge, so on a 1080 px window
             // the strip may reach 1072.
-            bottom = Screen.height - 8f;
+            bottom = Screen.height - ResultsBounds.ScreenMargin;
             opacity = 1f;
             buttonMeasured = false;
             buttonTop = float.NaN;
@@ -236,7 +236,7 @@ namespace SelroTra.GTFOCombatPanel
                     // top, so the panel never starts inside the scanned board. The bottom keeps
                     // MessageGap above the highest button and the 8 px window margin.
                     top = Math.Max(ResultsPlacement.Top(messageBottom, Plugin.ResultsOffsetY.Value, MessageGap), controls.BoardTop);
-                    bottom = buttonMeasured ? Math.Min(buttonTop - MessageGap, Screen.height - 8f) : Screen.height - 8f;
+                    bottom = buttonMeasured ? Math.Min(buttonTop - MessageGap, Screen.height - ResultsBounds.ScreenMargin) : Screen.height - ResultsBounds.ScreenMargin;
                 }
 
                 var waitBottom = float.NaN;

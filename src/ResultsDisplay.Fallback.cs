@@ -68,7 +68,7 @@ internal static partial class ResultsDisplay
             float safeTop = Math.Max(0f, area.Top) + OffsetY();
             // The strip bottom is capped 8px above the screen edge; for example a 1080px screen
             // caps it at 1072 even if the region reaches lower.
-            float stripBottom = Math.Min(area.Bottom, Screen.height - 8f);
+            float stripBottom = Math.Min(area.Bottom, Screen.height - ResultsBounds.ScreenMargin);
             // NaN or infinite edges, or an inverted strip, leave no usable space, so the check
             // refuses instead of comparing against them.
             if (!float.IsFinite(safeTop)
@@ -99,7 +99,7 @@ internal static partial class ResultsDisplay
             // board must stay above that common edge with clearance, not
             // merely inside another height fallback.
             if (!belowActions && footerMeasured
-                && board.Bottom > footerTop - 6f + 2f)
+                && board.Bottom > footerTop - ResultBoardHold.ButtonClearance + 2f)
             {
                 // The board must end at least 6px above the footer, less the 2px tolerance: a
                 // footer top of 500 allows a board bottom up to 496.
@@ -107,7 +107,7 @@ internal static partial class ResultsDisplay
                     "boardBottom=" + board.Bottom.ToString("0")
                     + "," + ResultFooterProvenance.LobbyWall(
                         footerSource, footerTop, footerMeasured)
-                    + ",clearance=" + (6f).ToString("0"));
+                    + ",clearance=" + ResultBoardHold.ButtonClearance.ToString("0"));
                 return false;
             }
             // Without a measured footer, a non-guest board is allowed only when the no-footer
@@ -135,7 +135,7 @@ internal static partial class ResultsDisplay
             // that would cross the held edge is refused even if the board rectangle fits.
             if (!ResultBoardHold.HeldGridFits(_holdStrip, strip,
                     new LayoutRect(_origin.X, _origin.Y, _grid.Width, _grid.Height),
-                    _grid.Height, Screen.height, 2f))
+                    _grid.Height, Screen.height, BoardSlack))
             {
                 ReportHeldBack("success-strip", "grid-would-reach-edge",
                     "boardBottom=" + (board.Y + _grid.Height).ToString("0")
@@ -163,7 +163,7 @@ internal static partial class ResultsDisplay
         if (!GuestClient() && !failControls.Complete)
         {
             ReportIncompleteScan("failure", failControls, failTop,
-                Math.Min(failBottom, Screen.height - 8f) - failTop, failFooterSource);
+                Math.Min(failBottom, Screen.height - ResultsBounds.ScreenMargin) - failTop, failFooterSource);
             return false;
         }
         // An unsettled title edge means the strip top could still move, so the board is held back
@@ -179,13 +179,13 @@ internal static partial class ResultsDisplay
         if (failControls.OverlapsBoard)
         {
             ReportBoardOverlap("failure", failControls, failTop,
-                Math.Min(failBottom, Screen.height - 8f) - failTop, failFooterSource);
+                Math.Min(failBottom, Screen.height - ResultsBounds.ScreenMargin) - failTop, failFooterSource);
             return false;
         }
         // Every accepted mutation must restate the same strip before public
         // result setters touch the page; the strip is capped at the
         // screen-height edge.
-        float effectiveBottom = Math.Min(failBottom, Screen.height - 8f);
+        float effectiveBottom = Math.Min(failBottom, Screen.height - ResultsBounds.ScreenMargin);
         // The same 2px tolerance as the success strip, measured against the capped bottom rather
         // than the raw failure bottom.
         if (board.Y < failTop - 2f || board.Bottom > effectiveBottom + 2f)
@@ -200,14 +200,14 @@ internal static partial class ResultsDisplay
         }
         // Same 6px footer clearance with 2px tolerance as the success page, applied only when the
         // footer was measured.
-        if (failFooterMeasured && board.Bottom > failFooterTop - 6f + 2f)
+        if (failFooterMeasured && board.Bottom > failFooterTop - ResultBoardHold.ButtonClearance + 2f)
         {
             ReportHeldBack("failure-strip", "board-reaches-button",
                 "boardBottom=" + board.Bottom.ToString("0")
                 + ",footerTop=" + (float.IsFinite(failFooterTop)
                     ? failFooterTop.ToString("0")
                     : "unmeasurable")
-                + ",clearance=" + (6f).ToString("0"));
+                + ",clearance=" + ResultBoardHold.ButtonClearance.ToString("0"));
             return false;
         }
         // A non-guest failure page without a measured footer needs the same three proofs as the
@@ -234,7 +234,7 @@ internal static partial class ResultsDisplay
         // HeldGridFits disagrees, report and refuse.
         if (!ResultBoardHold.HeldGridFits(_holdStrip, failStrip,
                 new LayoutRect(_origin.X, _origin.Y, _grid.Width, _grid.Height),
-                _grid.Height, Screen.height, 2f))
+                _grid.Height, Screen.height, BoardSlack))
         {
             // The reported bottom uses the origin plus the full grid height, the same value the
             // hold check tested.
@@ -670,7 +670,7 @@ internal static partial class ResultsDisplay
                 + $" page's own edges have moved since this board was placed - the strip it was measured into was "
                 + $"({_holdStrip.Top:0}..{_holdStrip.Bottom:0}) and it is ({top:0}..{bottom:0}) now - "
                 + "so the board is fitted again against what the page really offers, once, instead of staying at "
-                + $"the size of a page that is no longer there. {Drift.Recoveries}/{2} "
+                + $"the size of a page that is no longer there. {Drift.Recoveries}/{ResultAnchorDrift.MaximumRecoveries} "
                 + "re-measures of this page have been spent; no F8 toggle is needed for this.");
         RearmSettle();
         return true;
@@ -716,7 +716,7 @@ internal static partial class ResultsDisplay
                 // Same top and bottom formulas the strict check uses, so drift is judged in the
                 // same terms as placement.
                 top = Math.Max(0f, area.Top) + OffsetY();
-                bottom = Math.Min(area.Bottom, Screen.height - 8f);
+                bottom = Math.Min(area.Bottom, Screen.height - ResultsBounds.ScreenMargin);
                 return float.IsFinite(top) && float.IsFinite(bottom) && bottom > top;
             }
             if (!FailureStrip(page, out float stripTop, out float stripBottom,
@@ -737,7 +737,7 @@ internal static partial class ResultsDisplay
             }
             top = stripTop;
             // The bottom is capped at the same 8px screen margin as the strict failure check.
-            bottom = Math.Min(stripBottom, Screen.height - 8f);
+            bottom = Math.Min(stripBottom, Screen.height - ResultsBounds.ScreenMargin);
             return float.IsFinite(top) && float.IsFinite(bottom) && bottom > top;
         }
         catch

@@ -219,7 +219,7 @@ internal static partial class ResultsDisplay
     }
 
     private static int _hitFrame = -1;
-    private static int _fontFloor = 6;
+    private static int _fontFloor = ResultsFontGrowth.MinimumReadablePixels;
     private static readonly HashSet<string> HeadingReports = new();
     private static readonly ResultNoFooterGate SuccessNoFooter = new();
     private static readonly ResultNoFooterGate FailureNoFooter = new();

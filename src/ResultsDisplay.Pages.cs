@@ -149,7 +149,7 @@ internal static partial class ResultsDisplay
 		var clientWall = new ResultsRegion.LobbyEdgeReading();
 		try
 		{
-			var parts = new List<CompletionPart>(6)
+			var parts = new List<CompletionPart>(CompletionParts)
 			{
 				Read(success.m_sectorsWhiteBox),
 				Read(success.m_sectorHeader),
@@ -266,7 +266,7 @@ internal static partial class ResultsDisplay
 					? default
 					// No button yet: the band runs down to a small margin
 					// above the bottom of the window.
-					: new ResultsSafeArea(Math.Max(0f, completionBottom) + MessageGap, Screen.height - 8f)
+					: new ResultsSafeArea(Math.Max(0f, completionBottom) + MessageGap, Screen.height - ResultsBounds.ScreenMargin)
 				: ResultsRegion.Resolve(measured, completionBottom, buttonMeasured, buttonTop, Screen.height, MessageGap);
 			// Every reading below is exclusive: a control the scan could not
 			// test, however small the round wall it reports, is not clear

@@ -32,7 +32,7 @@ internal static partial class ResultsDisplay
             // Only a local page defers on an incomplete interaction scan.
             if (!GuestClient() && !failureControls.Complete)
             {
-                ReportIncompleteScan("failure", failureControls, top, Math.Min(actionsTop, Screen.height - 8f) - top, failureFooterSource);
+                ReportIncompleteScan("failure", failureControls, top, Math.Min(actionsTop, Screen.height - ResultsBounds.ScreenMargin) - top, failureFooterSource);
                 return false;
             }
             if (GuestClient())
@@ -84,7 +84,7 @@ internal static partial class ResultsDisplay
             strip = new BoardStrip(top, actionsTop, !GuestClient() && measuredFooter, footerTop, footerBottom, titleSettled, failureFooterSource);
             // Failure room is capped 8px above the window bottom, matching the success path; a
             // strip that ends at or above top returns false.
-            room = Math.Min(actionsTop, Screen.height - 8f) - top;
+            room = Math.Min(actionsTop, Screen.height - ResultsBounds.ScreenMargin) - top;
             return room > 0;
         }
         // A success page is never placed before its completion section reports ready.
@@ -157,7 +157,7 @@ internal static partial class ResultsDisplay
         top = Math.Max(0f, safe.Top) + OffsetY();
         // Room stops 8px above the window bottom as well as at the safe bottom. Example:
         // safe.Bottom=1070 on a 1080 window with top=400 gives room=min(1070,1072)-400=670.
-        room = Math.Min(safe.Bottom, Screen.height - 8f) - top;
+        room = Math.Min(safe.Bottom, Screen.height - ResultsBounds.ScreenMargin) - top;
 
         // A guest strip shorter than the minimum board height after the offset is not used.
         if (GuestClient() && room < MinimumGuestStripHeight)

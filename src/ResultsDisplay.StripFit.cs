@@ -21,7 +21,7 @@ internal static partial class ResultsDisplay
         float spanWidth = UnityEngine.Screen.width;
         float spanHeight = UnityEngine.Screen.height;
         // Below-panel failure placement is a fallback, tried only after the strip refuses.
-        bool placed = ResultBoardHold.TryPlace(spanWidth, spanHeight, strip, grid.Width, grid.Height, Plugin.ResultsOffsetX.Value, out LayoutRect fresh, 2f, false);
+        bool placed = ResultBoardHold.TryPlace(spanWidth, spanHeight, strip, grid.Width, grid.Height, Plugin.ResultsOffsetX.Value, out LayoutRect fresh, BoardSlack, false);
         // The band fallback is tried only when the board was already placed by the fallback path;
         // any other refused placement falls through to the held board or to drawing nothing.
         if (!placed && _fallbackPlaced)
@@ -40,7 +40,7 @@ internal static partial class ResultsDisplay
             {
                 // Math.Min only ever lowers the opacity, so once it is capped it stays at 0.55 or
                 // below for as long as _fallbackOpacity is not reset.
-                _fallbackOpacity = Math.Min(_fallbackOpacity, 0.55f);
+                _fallbackOpacity = Math.Min(_fallbackOpacity, ResultFallbackLayout.OverlapOpacity);
                 // Each HeadingReports key logs once per set, which keeps these per-frame paths
                 // from filling the log.
                 if (HeadingReports.Add("fallback-over-band"))
@@ -83,7 +83,7 @@ internal static partial class ResultsDisplay
             // A held grid keeps its place only while it still fits the newly measured strip.
             if (!ResultBoardHold.HeldGridFits(_holdStrip, strip, _holdBoard,
                     grid.Height, UnityEngine.Screen.height,
-                    2f))
+                    BoardSlack))
             {
                 if (HeadingReports.Add("board-growth-refused"))
                     Plugin.Logger?.LogInfo($"[DIAG] result board kept at its measured size: a refreshed {grid.Width:0}x{grid.Height:0} board would cross the wall the held grid has to stay above (wall={(float.IsFinite(strip.ButtonTop) ? strip.ButtonTop.ToString("0") : "unmeasurable")}, source={DescribeBand(strip.FooterSource)}) or run past the strip it was measured into ({_holdStrip.Top:0}..{_holdStrip.Bottom:0}), so the grid already on the page is kept and the next snapshot asks again.");

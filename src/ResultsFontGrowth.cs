@@ -125,10 +125,10 @@ public static class ResultsFontGrowth
     // at least 6 and at most 32 pixels. An unusable button height yields the 6px minimum.
     public static int ReadabilityFloor(float buttonHeight)
     {
-        if (!float.IsFinite(buttonHeight) || buttonHeight <= 0f) return 6;
+        if (!float.IsFinite(buttonHeight) || buttonHeight <= 0f) return MinimumReadablePixels;
         // A 100px button gives round(15) = 15px; 300px would give 45, capped at 32.
         int floor = (int)System.Math.Round(buttonHeight * ButtonHeightShare);
-        if (floor < 6) floor = 6;
+        if (floor < MinimumReadablePixels) floor = MinimumReadablePixels;
         if (floor > MaximumReadabilityFloor) floor = MaximumReadabilityFloor;
         return floor;
     }
@@ -167,7 +167,7 @@ public static class ResultsFontGrowth
 
         int ceiling = Ceiling(seed, maximumPixels);
         // The floor never drops below 6px, but it yields to a ceiling smaller than it.
-        int floor = floorPixels < 6 ? 6 : floorPixels;
+        int floor = floorPixels < MinimumReadablePixels ? MinimumReadablePixels : floorPixels;
         if (floor > ceiling) floor = ceiling;
 
         var whole = Measured(measure, seed);
@@ -222,7 +222,7 @@ public static class ResultsFontGrowth
         System.Func<int, ResultTableSize> measure,
         out int usedFloor)
     {
-        int floor = floorPixels < 6 ? 6 : floorPixels;
+        int floor = floorPixels < MinimumReadablePixels ? MinimumReadablePixels : floorPixels;
         usedFloor = floor;
         int size = FitIntoStrip(seedPixels, floor, maximumPixels, stripHeight, boardWidth, measure);
         // A null measurer has already returned the seed, and re-measuring would fail.
@@ -233,10 +233,10 @@ public static class ResultsFontGrowth
         // triggers the retry.
         if (!measurement.Usable || Inside(measurement, stripHeight, boardWidth)) return size;
         // The retry needs a floor above 6, otherwise it would repeat the same search.
-        if (floor <= 6) return size;
+        if (floor <= MinimumReadablePixels) return size;
 
-        usedFloor = 6;
-        return FitIntoStrip(seedPixels, 6, maximumPixels, stripHeight, boardWidth, measure);
+        usedFloor = MinimumReadablePixels;
+        return FitIntoStrip(seedPixels, MinimumReadablePixels, maximumPixels, stripHeight, boardWidth, measure);
     }
 
     static bool Inside(ResultTableSize size, float stripHeight, float boardWidth)

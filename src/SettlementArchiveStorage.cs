@@ -683,7 +683,7 @@ public sealed class SquadCapability
         _lateProbes.TryGetValue(peer, out int sent);
         // At most one late greeting per peer until ResetProbes, Forget or SetBroadcast(false). It
         // does not require the regular budget to be spent.
-        if (sent >= 1)
+        if (sent >= LateProbeBudget)
         {
             return false;
         }
@@ -924,7 +924,7 @@ public sealed class SquadCapability
                 // EvidenceOf returns Probe while it is not.
                 return Broadcast && ProbesSent(peer) >= ProbeBudget
                     ? "the bounded probe of " + ProbeBudget + " greeting(s) for this peer is spent, so nothing more is sent"
-                    + (LateProbesSent(peer) >= 1 ? " - the late greeting for a host is spent as well -" : " except the one late greeting this machine reserves for this expedition's host")
+                    + (LateProbesSent(peer) >= LateProbeBudget ? " - the late greeting for a host is spent as well -" : " except the one late greeting this machine reserves for this expedition's host")
                     + " until it answers, a new expedition starts or the seat changes hands"
                     : "there is no evidence it runs this build, so it is sent nothing";
         }

@@ -97,7 +97,7 @@ namespace SelroTra.GTFOCombatPanel
         public static byte[] Hello(ulong sender, uint generation, uint version)
         {
             var packet = new byte[HelloBytes];
-            WriteHeader(packet, 1, generation, version);
+            WriteHeader(packet, SyncProtocol.KindHello, generation, version);
             WriteU64(packet, HeaderBytes, sender);
             return packet;
         }
@@ -109,7 +109,7 @@ namespace SelroTra.GTFOCombatPanel
             // receiver to use it.
             var encoded = SyncProtocol.Encode(snapshot);
             var packet = new byte[HeaderBytes + encoded.Length];
-            WriteHeader(packet, 2, generation, version);
+            WriteHeader(packet, SyncProtocol.KindSnapshot, generation, version);
             Buffer.BlockCopy(encoded, 0, packet, HeaderBytes, encoded.Length);
             return packet;
         }
@@ -118,7 +118,7 @@ namespace SelroTra.GTFOCombatPanel
         {
             var encoded = SyncProtocol.EncodeSupplyKinds(kinds);
             var packet = new byte[HeaderBytes + encoded.Length];
-            WriteHeader(packet, 3, generation, version);
+            WriteHeader(packet, SyncProtocol.KindSupplyKinds, generation, version);
             Buffer.BlockCopy(encoded, 0, packet, HeaderBytes, encoded.Length);
             return packet;
         }
@@ -141,21 +141,21 @@ namespace SelroTra.GTFOCombatPanel
             ushort kind = ReadU16(buffer, 6);
             uint version = ReadU32(buffer, 8);
             uint generation = ReadU32(buffer, 12);
-            // Only version 8 is accepted, matching the 8u written by the Send methods. A
+            // Only version 8 is accepted, matching SyncProtocol.Version written by the Send methods. A
             // mismatched packet is still ours and is consumed, but its body is never read.
-            if (version != 8u)
+            if (version != SyncProtocol.Version)
                 return new SquadPacket(SquadPacketKind.VersionMismatch, 0, generation, version, default);
 
             switch (kind)
             {
-                case 1:
+                case SyncProtocol.KindHello:
                 {
                     // A hello is exactly 16 + 8 = 24 bytes. Any other length is ours but unusable.
                     if (length != HelloBytes) return new SquadPacket(SquadPacketKind.Malformed, 0, generation, version, default);
                     var sender = ReadU64(buffer, HeaderBytes);
                     return new SquadPacket(SquadPacketKind.Hello, sender, generation, version, default);
                 }
-                case 2:
+                case SyncProtocol.KindSnapshot:
                 {
                     // The body length must match exactly before Decode is asked.
                     if (length - HeaderBytes != SyncProtocol.SnapshotSize) return new SquadPacket(SquadPacketKind.Malformed, 0, generation, version, default);
@@ -163,7 +163,7 @@ namespace SelroTra.GTFOCombatPanel
                         return new SquadPacket(SquadPacketKind.Malformed, 0, generation, version, default);
                     return new SquadPacket(SquadPacketKind.Snapshot, 0, generation, version, snapshot);
                 }
-                case 3:
+                case SyncProtocol.KindSupplyKinds:
                 {
                     // The body length must match exactly before DecodeSupplyKinds is asked.
                     if (length - HeaderBytes != SyncProtocol.SupplyKindsSize)
@@ -194,9 +194,9 @@ namespace SelroTra.GTFOCombatPanel
             int packetLength;
             switch (ReadU16(buffer, 6))
             {
-                case 1: packetLength = HelloBytes;        break;
-                case 2: packetLength = SnapshotBytes;     break;
-                case 3: packetLength = SupplyKindsBytes;  break;
+                case SyncProtocol.KindHello: packetLength = HelloBytes;        break;
+                case SyncProtocol.KindSnapshot: packetLength = SnapshotBytes;     break;
+                case SyncProtocol.KindSupplyKinds: packetLength = SupplyKindsBytes;  break;
                 default: return 0;
             }
             // A header whose kind is known but whose body has not fully arrived gives 0, the same
@@ -517,19 +517,19 @@ namespace SelroTra.GTFOCombatPanel
         internal static void SendHello(SNet_Player target, ulong owner, uint generation)
         {
             if (target == null) return;
-            Send(SquadPacketKind.Hello, SquadPackets.Hello(owner, generation, 8u), target);
+            Send(SquadPacketKind.Hello, SquadPackets.Hello(owner, generation, SyncProtocol.Version), target);
         }
 
         internal static void SendSnapshot(SNet_Player target, in SyncSnapshot snapshot, uint generation)
         {
             if (target == null) return;
-            Send(SquadPacketKind.Snapshot, SquadPackets.Snapshot(in snapshot, generation, 8u), target);
+            Send(SquadPacketKind.Snapshot, SquadPackets.Snapshot(in snapshot, generation, SyncProtocol.Version), target);
         }
 
         internal static void SendSupplyKinds(SNet_Player target, in SyncProtocol.SupplyKinds kinds, uint generation)
         {
             if (target == null) return;
-            Send(SquadPacketKind.SupplyKinds, SquadPackets.SupplyKinds(kinds, generation, 8u), target);
+            Send(SquadPacketKind.SupplyKinds, SquadPackets.SupplyKinds(kinds, generation, SyncProtocol.Version), target);
         }
 
         private static void Send(SquadPacketKind kind, byte[] packet, SNet_Player target)

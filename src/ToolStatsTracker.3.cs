@@ -595,9 +595,9 @@ internal static partial class ToolStatsTracker
                 return;
             }
             player.Impact.CreditMineTrigger();
-            // A trigger also records the owner as an attacker with the value 3 passed to
+            // A trigger also records the owner as an attacker, with the class slot passed to
             // NoteAttack.
-            CombatTracker.NoteAttack(owner, 3);
+            CombatTracker.NoteAttack(owner, (int)InventorySlot.GearClass);
         }
         catch (Exception error) {CombatTracker.LogToolError("mine trigger", error);}
     }

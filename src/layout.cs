@@ -415,7 +415,7 @@ namespace SelroTra.GTFOCombatPanel
             var fieldWidths = new float[columnCount][];
             // This equals PaddingFactor on both sides, scaled by the density's column factor: a 20
             // px font at normal gives 0.2 × 20 × 2 × 1 = 8 px per cell.
-            var padding = 0.2f * scaledFont * 2f * density.Column;
+            var padding = PaddingFactor * scaledFont * 2f * density.Column;
             for (var index = 0; index < columnCount; index++)
             {
                 var measured = columns[index].FieldWidths;

@@ -403,8 +403,8 @@ public class GuiManager : MonoBehaviour
         page.m_ArtifactInventoryDisplay = Block(root.transform, "ArtifactInventoryDisplay", 960f, 640f, 600f, 80f);
         page.m_artifactInfo_text = Text(root.transform, "ArtifactInfo", "Artifacts found: 0", 960f, 700f, 600f, 40f, 24f);
         page.m_checkpointUsage = Block(root.transform, "CheckpointUsage", 960f, 740f, 600f, 30f);
-        var reports = new RectTransform[4];
-        var aligns = new RectTransform[4];
+        var reports = new RectTransform[SNet_PlayerSlotManager.SlotCount];
+        var aligns = new RectTransform[SNet_PlayerSlotManager.SlotCount];
         for (int i = 0; i < reports.Length; i++)
         {
             float x = 600f + i * 240f;

@@ -161,7 +161,7 @@ namespace TMPro
         /// <summary>Where the rendered text sits in the rect's local space: its preferred size placed by the alignment.</summary>
         internal Bounds LocalTextBounds()
         {
-            Rect r = rectTransform != null ? rectTransform.rect : new Rect(0f, 0f, 0f, 0f);
+            Rect r = rectTransform != null ? rectTransform.rect : Rect.zero;
             Vector2 size = GetPreferredValues(_text);
             if (enableWordWrapping && r.width > 0f && size.x > r.width)
             {

@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Text;
+using Player;
 using SelroTra.GTFOCombatPanel;
 using Xunit;
 
@@ -186,11 +187,11 @@ public sealed class RuleTests
     {
         var row = new CombatPlayer(Peer);
         row.Total.RestoreEnemyDamage(50, observed: true, estimated: true);
-        CombatMerge.ApplyRemote(row, Snapshot(Peer, damage: 90, estimated: false), 1, 2, 3, 10, Local);
+        CombatMerge.ApplyRemote(row, Snapshot(Peer, damage: 90, estimated: false), (int)InventorySlot.GearStandard, (int)InventorySlot.GearSpecial, (int)InventorySlot.GearClass, (int)InventorySlot.GearMelee, Local);
         Assert.Equal((90.0, false), (row.Total.EnemyDamage, row.Total.EnemyDamageEstimated));
-        CombatMerge.ApplyRemote(row, Snapshot(Peer, damage: 120, estimated: true), 1, 2, 3, 10, Local);
+        CombatMerge.ApplyRemote(row, Snapshot(Peer, damage: 120, estimated: true), (int)InventorySlot.GearStandard, (int)InventorySlot.GearSpecial, (int)InventorySlot.GearClass, (int)InventorySlot.GearMelee, Local);
         Assert.Equal(90.0, row.Total.EnemyDamage);
-        CombatMerge.ApplyRemote(row, Snapshot(Peer, damage: 150, estimated: false), 1, 2, 3, 10, Local);
+        CombatMerge.ApplyRemote(row, Snapshot(Peer, damage: 150, estimated: false), (int)InventorySlot.GearStandard, (int)InventorySlot.GearSpecial, (int)InventorySlot.GearClass, (int)InventorySlot.GearMelee, Local);
         Assert.Equal(90.0, row.Total.EnemyDamage);
     }
 
@@ -203,13 +204,13 @@ public sealed class RuleTests
         var own = new CombatPlayer(Local);
         own.Total.RestoreAccuracy(10, 5, 1, observed: true, estimated: false);
         own.Impact.GlueShots = 2;
-        CombatMerge.ApplyRemote(own, snap, 1, 2, 3, 10, Local);
+        CombatMerge.ApplyRemote(own, snap, (int)InventorySlot.GearStandard, (int)InventorySlot.GearSpecial, (int)InventorySlot.GearClass, (int)InventorySlot.GearMelee, Local);
         Assert.Equal((10L, 5L, 2L, 0L), (own.Total.ShotsFired, own.Total.Hits, own.Impact.GlueShots, own.Impact.SupplyUses));
 
         snap.Owner = Peer;
         var peer = new CombatPlayer(Peer);
         peer.Total.RestoreAccuracy(10, 5, 1, observed: true, estimated: true);
-        CombatMerge.ApplyRemote(peer, snap, 1, 2, 3, 10, Local);
+        CombatMerge.ApplyRemote(peer, snap, (int)InventorySlot.GearStandard, (int)InventorySlot.GearSpecial, (int)InventorySlot.GearClass, (int)InventorySlot.GearMelee, Local);
         Assert.Equal((40L, 30L, 9L, 4L), (peer.Total.ShotsFired, peer.Total.Hits, peer.Impact.GlueShots, peer.Impact.SupplyUses));
     }
 
@@ -219,10 +220,10 @@ public sealed class RuleTests
         var row = new CombatPlayer(Peer);
         row.Impact.Stagger = 3; row.Impact.MinorKills = 4; row.Impact.EliteKills = 1;
         SyncSnapshot snap = Snapshot(Peer, damage: 0, estimated: false);
-        CombatMerge.ApplyRemote(row, snap, 1, 2, 3, 10, Local);
+        CombatMerge.ApplyRemote(row, snap, (int)InventorySlot.GearStandard, (int)InventorySlot.GearSpecial, (int)InventorySlot.GearClass, (int)InventorySlot.GearMelee, Local);
         Assert.Equal((3L, 4L, 1L), (row.Impact.Stagger, row.Impact.MinorKills, row.Impact.EliteKills));
         snap.Stagger = 5; snap.KillElite = 2;
-        CombatMerge.ApplyRemote(row, snap, 1, 2, 3, 10, Local);
+        CombatMerge.ApplyRemote(row, snap, (int)InventorySlot.GearStandard, (int)InventorySlot.GearSpecial, (int)InventorySlot.GearClass, (int)InventorySlot.GearMelee, Local);
         Assert.Equal((5L, 0L, 2L), (row.Impact.Stagger, row.Impact.MinorKills, row.Impact.EliteKills));
     }
 
@@ -246,14 +247,14 @@ public sealed class RuleTests
     public void Protocol_CaptureEncodeParseApplyRoundTrip()
     {
         var source = new CombatPlayer(Peer) { StatisticsAvailable = true, SupportRole = true };
-        WeaponCombatStats rifle = source.Weapon(1, 101, "Пулемёт Калашникова Модернизированный", 11);
+        WeaponCombatStats rifle = source.Weapon((int)InventorySlot.GearStandard, 101, "Пулемёт Калашникова Модернизированный", 11);
         source.RecordAccuracy(rifle, 20, 12, 3);
         source.RecordDamage(rifle, 240.5, friendly: false);
-        source.Weapon(3, 4, "Enemy Scanner");
+        source.Weapon((int)InventorySlot.GearClass, 4, "Enemy Scanner");
         source.Impact.MinorKills = 6; source.Impact.BossKills = 1; source.Impact.Revives = 2; source.Impact.Downs = 1;
         source.Impact.SentryShots = 7; source.Impact.MineDamage = 60; source.Impact.AddHealthLost(35);
 
-        SyncSnapshot captured = SyncProtocol.Capture(source, 1, 2, 3, 10, 1000, squadDamageKnown: true);
+        SyncSnapshot captured = SyncProtocol.Capture(source, (int)InventorySlot.GearStandard, (int)InventorySlot.GearSpecial, (int)InventorySlot.GearClass, (int)InventorySlot.GearMelee, 1000, squadDamageKnown: true);
         byte[] packet = SquadPackets.Snapshot(captured, 5, SyncProtocol.Version);
         Assert.Equal(SquadPackets.SnapshotBytes, packet.Length);
         Assert.Equal(packet.Length, SquadPackets.FramedLength(packet.Concat(new byte[9]).ToArray(), packet.Length + 9));
@@ -261,16 +262,16 @@ public sealed class RuleTests
         Assert.Equal((SquadPacketKind.Snapshot, 5u, 1000f), (parsed.Kind, parsed.Generation, parsed.Snapshot.SquadEnemyDamage));
 
         var target = new CombatPlayer(Peer);
-        SyncProtocol.Apply(target, parsed.Snapshot, 1, 2, 3, 10);
+        SyncProtocol.Apply(target, parsed.Snapshot, (int)InventorySlot.GearStandard, (int)InventorySlot.GearSpecial, (int)InventorySlot.GearClass, (int)InventorySlot.GearMelee);
         Assert.Equal((20L, 12L, 3L, 240.5), (target.Total.ShotsFired, target.Total.Hits, target.Total.WeakspotHits, target.Total.EnemyDamage));
         Assert.True(target.StatisticsAvailable && target.SupportRole);
         Assert.Equal((6L, 1L, 2L, 1, 7L, 60.0, 35.0), (target.Impact.MinorKills, target.Impact.BossKills, target.Impact.Revives,
             target.Impact.Downs, target.Impact.SentryShots, target.Impact.MineDamage, target.Impact.HealthLost));
-        WeaponCombatStats copy = target.FindWeapon(1, 101);
+        WeaponCombatStats copy = target.FindWeapon((int)InventorySlot.GearStandard, 101);
         Assert.Equal((12L, 240.5, 11u), (copy.Counters.Hits, copy.Counters.EnemyDamage, copy.GearCategoryId));
         Assert.True(Encoding.UTF8.GetByteCount(copy.Name) <= SyncSnapshot.NameCapacity);
         Assert.StartsWith(copy.Name, rifle.Name);
-        Assert.Equal("Enemy Scanner", target.FindWeapon(3, 4).Name);
+        Assert.Equal("Enemy Scanner", target.FindWeapon((int)InventorySlot.GearClass, 4).Name);
     }
 
     [Fact]
