@@ -97,8 +97,7 @@ public static class EwcReconcile
 
         // Against an all-zero EWC pair, any observed fired or hit count fills, so observed weak
         // hits count too. Example: observed (5,3,1) with applied (2,1,0) gives (3,2,1).
-        AccuracyCounts target = Resolve(new AccuracyCounts(0, 0, 0), observed, out _);
-        return Delta(applied, target);
+        return Delta(applied, Resolve(new AccuracyCounts(0, 0, 0), observed, out _));
     }
 
     /// <summary>

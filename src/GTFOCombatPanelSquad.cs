@@ -688,10 +688,9 @@ internal sealed class SquadExchange
             return Refuse("supply kinds", "the split describes a player outside the current squad roster",
                 sender, generation);
 
-        SyncProtocol.SupplyKinds candidate = kinds;
         // A split whose parts do not add up to its claimed total is refused before it can prove
         // anything or touch the handshake.
-        if (!candidate.IsUsable)
+        if (!kinds.IsUsable)
             return Refuse("supply kinds", "the split does not add up to the total it claims", sender, generation);
 
         // Unlike a hello or a row, a split proves the sender's build only after it has passed

@@ -62,9 +62,7 @@ namespace SelroTra.GTFOCombatPanel
                 ulong lookup = 0UL;
                 try
                 {
-                    // checked turns a negative Lookup into an exception, which leaves the lookup
-                    // at zero instead of a wrapped huge value.
-                    lookup = checked((ulong)(player != null ? player.Lookup : 0L));
+                    lookup = player != null ? player.Lookup : 0L;
                 }
                 catch (Exception)
                 {

@@ -49,7 +49,7 @@ public static class ImpactBoard
         int mergedGlyph = GlyphFor(room, merged, emPerGlyph);
         // With an em size of 1, a room of 180 gives split cells of 6 glyphs, which reaches the
         // cap, so the split rows are kept.
-        if (GlyphFor(room, split, emPerGlyph) >= 6) return true;
+        if (splitGlyph >= 6) return true;
         // Merged wins only when it gives a strictly larger glyph. A room of 150 floors to 5 for
         // both layouts and stays split, while 140 gives 4 against 5 and goes merged.
         return mergedGlyph <= splitGlyph;
@@ -199,8 +199,7 @@ public static class ImpactBoard
             }
         }
 
-        var figure = SettlementSpawns.Figure(report.Spawns);
-        return new ImpactBoardLayout { Columns = columnKinds, Text = text, Tones = tones, Kinds = kinds, Figure = figure };
+        return new ImpactBoardLayout { Columns = columnKinds, Text = text, Tones = tones, Kinds = kinds, Figure = SettlementSpawns.Figure(report.Spawns) };
     }
 
     /// <summary>The human-readable reason shown beside the fixed rating (empty when the rating suppresses its reason).</summary>
@@ -562,7 +561,6 @@ public static class ImpactBoard
         long numerator = weakspot ? input.WeakspotHits : input.Hits;
         long denominator = weakspot ? input.Hits : input.ShotsFired;
         if (denominator <= 0 || numerator < 0) return CombatStrings.Placeholder;
-        string estimated = input.AccuracyEstimated ? "~" : string.Empty;
-        return estimated + Percent(numerator, denominator);
+        return (input.AccuracyEstimated ? "~" : string.Empty) + Percent(numerator, denominator);
     }
 }

@@ -69,7 +69,6 @@ namespace SelroTra.GTFOCombatPanel
                 {
                 }
 
-                var titleBottom = titleBounds;
                 // Opacity follows the title alpha only while the live title is the anchor. A
                 // non-finite reading falls back to fully opaque.
                 opacity = anchorActive && float.IsFinite(rawAlpha) ? Mathf.Clamp01(rawAlpha) : 1f;
@@ -102,7 +101,7 @@ namespace SelroTra.GTFOCombatPanel
                     // Each branch feeds one tracker and resets or blanks the other, so a stale
                     // edge from the path that was not taken can never settle the anchor.
                     FailureLayoutTitle.Forget();
-                    anchorSettled = Title.Observe(Time.frameCount, anchorActive, rawAlpha, titleGeometryMeasured, titleGeometryMeasured ? titleBottom.Bottom : float.NaN);
+                    anchorSettled = Title.Observe(Time.frameCount, anchorActive, rawAlpha, titleGeometryMeasured, titleGeometryMeasured ? titleBounds.Bottom : float.NaN);
                     if (anchorSettled)
                     {
                         messageBottom = Title.Edge;
@@ -113,7 +112,7 @@ namespace SelroTra.GTFOCombatPanel
                     // Title is given a frame of invalid readings instead of being cleared, so its
                     // miss count keeps rising and the unsettled report below can still fire.
                     Title.Observe(Time.frameCount, false, float.NaN, false, float.NaN);
-                    anchorSettled = FailureLayoutTitle.Observe(Time.frameCount, titleGeometryMeasured, titleGeometryMeasured ? titleBottom.Bottom : float.NaN);
+                    anchorSettled = FailureLayoutTitle.Observe(Time.frameCount, titleGeometryMeasured, titleGeometryMeasured ? titleBounds.Bottom : float.NaN);
                     if (anchorSettled)
                     {
                         messageBottom = FailureLayoutTitle.Edge;

@@ -498,13 +498,12 @@ internal static partial class ResultsDisplay
                 Plugin.ResultsOffsetX.Value, out LayoutRect placed))
             return;
 
-        float wantedOpacity = _fallbackOpacity;
         // Over its band means the placed board ends more than 0.5px past a finite, non-inverted
         // strip bottom.
         bool overBand = float.IsFinite(strip.Bottom)
             && placed.Bottom > strip.Bottom + 0.5f
             && strip.Bottom > strip.Top;
-        float opacity = ResultFallbackOpacity.Resolve(wantedOpacity, placed.Bottom,
+        float opacity = ResultFallbackOpacity.Resolve(_fallbackOpacity, placed.Bottom,
             strip.Top, strip.Bottom);
         // Changes of 0.001 or less count as no fade, so float noise does not trigger a redraw or a
         // log.

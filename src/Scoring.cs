@@ -297,7 +297,7 @@ namespace SelroTra.GTFOCombatPanel
         private static SlotWeapon SlotWeaponNote(WeaponCombatStats row, int slot, bool shown)
         {
             PlayerCombatStats stats = row != null ? row.Counters : null;
-            SlotWeapon weapon = new SlotWeapon { Slot = slot, ArchetypeId = row != null ? (uint)row.ArchetypeId : 0U,
+            SlotWeapon weapon = new SlotWeapon { Slot = slot, ArchetypeId = row != null ? row.ArchetypeId : 0U,
                 Name = row == null ? string.Empty : (CombatStatsFormatter.VisibleName(row.Name) ?? string.Empty), Shown = shown };
             if (stats == null) return weapon;
             // Damage stays null unless observed, and the accuracy fields stay null unless accuracy

@@ -284,7 +284,6 @@ public sealed class ScoringSettings
 
     private void Read(JsonProperty property)
     {
-        JsonElement value = property.Value;
         switch (property.Name)
         {
             case "Weights":

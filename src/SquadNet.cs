@@ -598,8 +598,7 @@ namespace SelroTra.GTFOCombatPanel
             // GetSendSettings fills in quality and channel for the GameNonCritical channel type.
             var channelType = SNetwork.SNet_ChannelType.GameNonCritical;
             SNet.GetSendSettings(ref channelType, out var _group, out var quality, out var channel);
-            var array = (Il2CppStructArray<byte>)packet;
-            SNet.Core.SendBytes(array, quality, channel, target);
+            SNet.Core.SendBytes((Il2CppStructArray<byte>)packet, quality, channel, target);
         }
 
         /// <summary>Asks <see cref="MaySend"/> on what grounds this peer may be sent a packet of this kind; false when there are none or it cannot be asked.</summary>

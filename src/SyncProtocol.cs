@@ -20,8 +20,7 @@ public static class SyncProtocol
     public static byte[] Encode(in SyncSnapshot snapshot)
     {
         var buffer = new byte[SnapshotSize];
-        SyncSnapshot local = snapshot;
-        MemoryMarshal.Write(buffer, in local);
+        MemoryMarshal.Write(buffer, in snapshot);
         return buffer;
     }
 
@@ -50,8 +49,7 @@ public static class SyncProtocol
     public static byte[] EncodeSupplyKinds(in SupplyKinds kinds)
     {
         var buffer = new byte[SupplyKindsSize];
-        SupplyKinds local = kinds;
-        MemoryMarshal.Write(buffer, in local);
+        MemoryMarshal.Write(buffer, in kinds);
         return buffer;
     }
 

@@ -169,8 +169,7 @@ namespace BepInEx.Unity.IL2CPP
         private static Assembly LoadAssembly(string file)
         {
             AssemblyName name = AssemblyName.GetAssemblyName(file);
-            Assembly loaded = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => AssemblyName.ReferenceMatchesDefinition(a.GetName(), name) && a.GetName().Name == name.Name);
-            return loaded ?? AssemblyLoadContext.Default.LoadFromAssemblyPath(Path.GetFullPath(file));
+            return AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => AssemblyName.ReferenceMatchesDefinition(a.GetName(), name) && a.GetName().Name == name.Name) ?? AssemblyLoadContext.Default.LoadFromAssemblyPath(Path.GetFullPath(file));
         }
 
         /// <summary>Dependencies that sit beside the plug-ins are found there.</summary>

@@ -246,8 +246,7 @@ public static class GameHost
     /// <summary>The reviver holds the revive interaction on the downed player until it completes.</summary>
     public static void Revive(SNet_Player reviver, SNet_Player downed)
     {
-        PlayerAgent target = RequireAgent(downed);
-        target.GetComponent<Interact_Revive>()?.Revive(RequireAgent(reviver));
+        RequireAgent(downed).GetComponent<Interact_Revive>()?.Revive(RequireAgent(reviver));
     }
 
     /// <summary>The owner places a sentry (the owner's tool must be the sentry).</summary>

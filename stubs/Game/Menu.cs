@@ -118,8 +118,7 @@ namespace CellMenu
 
         public void RegisterItems()
         {
-            iCellMenuCursorItem[] items = GetComponentsInChildren<iCellMenuCursorItem>(true);
-            m_allItems = new Il2CppReferenceArray<iCellMenuCursorItem>(items);
+            m_allItems = new Il2CppReferenceArray<iCellMenuCursorItem>(GetComponentsInChildren<iCellMenuCursorItem>(true));
         }
     }
 

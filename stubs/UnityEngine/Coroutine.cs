@@ -101,8 +101,7 @@ namespace UnityEngine
                     _stack.Pop();
                     continue;
                 }
-                object yielded = top.Current;
-                switch (yielded)
+                switch (top.Current)
                 {
                     case null:
                         return;

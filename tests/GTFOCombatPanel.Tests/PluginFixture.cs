@@ -108,8 +108,7 @@ public sealed class PluginFixture : IDisposable
     {
         Type owner = typeof(Plugin).Assembly.GetType("SelroTra.GTFOCombatPanel." + type, true);
         const BindingFlags flags = BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
-        object value = owner.GetField(member, flags)?.GetValue(null) ?? owner.GetProperty(member, flags)?.GetValue(null);
-        return (T)value;
+        return (T)(owner.GetField(member, flags)?.GetValue(null) ?? owner.GetProperty(member, flags)?.GetValue(null));
     }
 
     public static CombatPlayer Row(SNet_Player player) => Store.TryGet(player.Lookup, out CombatPlayer row) ? row : null;
