@@ -186,16 +186,16 @@ public static class AnchorCameraLadder
         {
             var lhs = candidates[left];
             var rhs = candidates[right];
-            var source = Rank(lhs.Source).CompareTo(Rank(rhs.Source));
-            if (source != 0) return source;
+            var bySource = Rank(lhs.Source).CompareTo(Rank(rhs.Source));
+            if (bySource != 0) return bySource;
             // false sorts before true, so window cameras come before texture cameras of the same
             // rank.
-            var target = lhs.TargetTexture.CompareTo(rhs.TargetTexture);
-            if (target != 0) return target;
+            var byTarget = lhs.TargetTexture.CompareTo(rhs.TargetTexture);
+            if (byTarget != 0) return byTarget;
             // The operands are swapped so that higher depth comes first: depths 0 and 5 order as
             // 5, then 0.
-            var depth = rhs.Depth.CompareTo(lhs.Depth);
-            return depth != 0 ? depth : left.CompareTo(right);
+            var byDepth = rhs.Depth.CompareTo(lhs.Depth);
+            return byDepth != 0 ? byDepth : left.CompareTo(right);
         });
         return indexes;
     }

@@ -49,14 +49,14 @@ public static class AnchorRectProjection
         if (!float.IsFinite(pivotX) || !float.IsFinite(pivotY)
             || !float.IsFinite(width) || !float.IsFinite(height)) return false;
         // Negative sizes measure like positive ones. A zero size on either axis is refused.
-        var x = Math.Abs(width);
-        var y = Math.Abs(height);
-        if (x <= 0 || y <= 0) return false;
+        var spanX = Math.Abs(width);
+        var spanY = Math.Abs(height);
+        if (spanX <= 0 || spanY <= 0) return false;
         // Pivot 0.5 and width 100 give -50..50. Pivot 0 gives 0..100.
-        minX = -pivotX * x;
-        maxX = (1 - pivotX) * x;
-        minY = -pivotY * y;
-        maxY = (1 - pivotY) * y;
+        minX = -pivotX * spanX;
+        maxX = (1 - pivotX) * spanX;
+        minY = -pivotY * spanY;
+        maxY = (1 - pivotY) * spanY;
         return true;
     }
 

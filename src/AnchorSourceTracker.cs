@@ -11,9 +11,9 @@ public sealed class AnchorSourceTracker
     public bool Observe(AnchorElementSource source)
     {
         // The previous source is read before it is overwritten, so the ladder sees the change.
-        bool cleared = AnchorSourceLadder.RestartsSettle(Source, source);
+        bool restartsSettle = AnchorSourceLadder.RestartsSettle(Source, source);
         Source = source;
-        return cleared;
+        return restartsSettle;
     }
 
     public void Restart()

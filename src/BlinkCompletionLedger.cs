@@ -15,7 +15,7 @@ public sealed class BlinkCompletionLedger
     /// </summary>
     private sealed class Entry
     {
-        public bool Name;
+        public bool IsName;
         public bool Done;
         public bool Scheduled;
         public bool Ended;
@@ -36,11 +36,11 @@ public sealed class BlinkCompletionLedger
 
     private bool All(bool name)
     {
-        return _targets.Values.Where( e => e.Name == name && Counted( e ) ).All( e => e.Done );
+        return _targets.Values.Where( e => e.IsName == name && Counted( e ) ).All( e => e.Done );
     }
 
-    public int Names { get { return _targets.Values.Count( e => e.Name && Counted( e ) ); } }
-    public int Artwork { get { return _targets.Values.Count( e => !e.Name && Counted( e ) ); } }
+    public int Names { get { return _targets.Values.Count( e => e.IsName && Counted( e ) ); } }
+    public int Artwork { get { return _targets.Values.Count( e => !e.IsName && Counted( e ) ); } }
     public int Completed { get { return _targets.Values.Count( e => e.Done && Counted( e ) ); } }
     public int Count { get { return _targets.Values.Count( Counted ); } }
     /// <summary>
@@ -79,7 +79,7 @@ public sealed class BlinkCompletionLedger
         if (!_targets.TryGetValue(target, out entry))
             _targets[target] = entry = new Entry();
         // A target once required as a name stays a name.
-        entry.Name = entry.Name || name;
+        entry.IsName = entry.IsName || name;
     }
 
     /// <summary>

@@ -56,11 +56,11 @@ public static class CompletionBounds
     }
 
     /// <summary>
-    /// Picks the largest finite bottom; NaN with deepest -1 for a null or fully unmeasured list.
+    /// Picks the largest finite bottom; NaN with deepestIndex -1 for a null or fully unmeasured list.
     /// </summary>
-    public static float Deepest(System.Collections.Generic.IReadOnlyList<CompletionPart> parts, out int deepest)
+    public static float Deepest(System.Collections.Generic.IReadOnlyList<CompletionPart> parts, out int deepestIndex)
     {
-        deepest = -1;
+        deepestIndex = -1;
         float value = float.NaN;
         if (parts is null) return value;
 
@@ -75,7 +75,7 @@ public static class CompletionBounds
             if (!float.IsFinite(value) || bottom > value)
             {
                 value = bottom;
-                deepest = index;
+                deepestIndex = index;
             }
         }
 

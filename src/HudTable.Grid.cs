@@ -63,8 +63,8 @@ internal static partial class HudTable
                 var point = font.fontSize;
                 // Example: lineHeight 30 at point size 20 gives 1.5 em; a point size of 0 yields
                 // 0, which fails the range check.
-                var metrics = point > 0 ? font.lineHeight / point : 0f;
-                if (metrics >= 1.02f && metrics <= 2.5f) _rowEm = metrics;
+                var lineEm = point > 0 ? font.lineHeight / point : 0f;
+                if (lineEm >= 1.02f && lineEm <= 2.5f) _rowEm = lineEm;
             }
         }
         catch
@@ -165,10 +165,10 @@ internal static partial class HudTable
                 style.fontStyle = FontStyle.Bold;
                 // With includeBold the wider of the normal and bold widths is used, so a cell that
                 // Draw later renders bold still fits its measured width.
-                var bold = includeBold ? Mathf.Max(normal, style.CalcSize(new GUIContent(text)).x) : normal;
+                var width = includeBold ? Mathf.Max(normal, style.CalcSize(new GUIContent(text)).x) : normal;
                 // Zero, negative, NaN or infinite widths are reported as 0 so they cannot poison
                 // column sizing.
-                return bold > 0f && float.IsFinite(bold) ? bold : 0f;
+                return width > 0f && float.IsFinite(width) ? width : 0f;
             }
             finally
             {
@@ -209,9 +209,9 @@ internal static partial class HudTable
                 {
                     // The joined string is exactly what Draw renders for separator tables, so the
                     // measurement matches the drawn text.
-                    var tokens = string.Join(content.FieldSeparator!, content.Cell(r, c));
+                    var joined = string.Join(content.FieldSeparator!, content.Cell(r, c));
                     cellWidth = Mathf.Max(cellWidth, Mathf.Max(
-                        PanelGeometry.EstimateTextWidth(tokens, fontSize), Measure(tokens, fontSize, includeBold: true)));
+                        PanelGeometry.EstimateTextWidth(joined, fontSize), Measure(joined, fontSize, includeBold: true)));
                 }
                 separatorColumnWidths[c] = cellWidth;
             }
@@ -270,18 +270,18 @@ internal static partial class HudTable
                 var floorPixels = minimumPixels < 1 ? 1 : minimumPixels;
                 // The first candidate size scales by the fit factor, clamped to 0.45..1. Example:
                 // size 20 with fit 0.6 starts at 12; the size never starts below floorPixels.
-                var fontSizeFloor = Mathf.Max(
+                var trialFontSize = Mathf.Max(
                     floorPixels,
                     Mathf.FloorToInt(fontSize * Mathf.Clamp(fit, 0.45f, 1f)));
                 var iterations = 0;
                 while (true)
                 {
-                    grid = PanelGeometry.Build(metrics, unitGap, fontSize, content.Rows, density, fontSizeFloor / (float)fontSize, rightColumns, minimumRowEm: RowEm(fontSizeFloor));
+                    grid = PanelGeometry.Build(metrics, unitGap, fontSize, content.Rows, density, trialFontSize / (float)fontSize, rightColumns, minimumRowEm: RowEm(trialFontSize));
                     if (Fits(grid, maxWidth, maxHeight)) break;
-                    fontSizeFloor--;
+                    trialFontSize--;
                     // The loop stops at the pixel floor or after 400 steps even if the grid still
                     // does not fit; the last grid built is returned.
-                    if (fontSizeFloor <= floorPixels || iterations++ >= 400) break;
+                    if (trialFontSize <= floorPixels || iterations++ >= 400) break;
                 }
             }
             else
@@ -360,12 +360,12 @@ internal static partial class HudTable
                 }
             }
             GUI.color = new Color(1f, 1f, 1f, (content.Kinds != null ? 0.12f : PanelAppearance.Frame(plateAlpha)) * opacity);
-            var ft = 1f;
+            var hairline = 1f;
             // Four hairlines frame the plate.
-            GUI.DrawTexture(new Rect(originX, originY, grid.Width, ft), backdrop);
-            GUI.DrawTexture(new Rect(originX, originY + grid.Height - ft, grid.Width, ft), backdrop);
-            GUI.DrawTexture(new Rect(originX, originY, ft, grid.Height), backdrop);
-            GUI.DrawTexture(new Rect(originX + grid.Width - ft, originY, ft, grid.Height), backdrop);
+            GUI.DrawTexture(new Rect(originX, originY, grid.Width, hairline), backdrop);
+            GUI.DrawTexture(new Rect(originX, originY + grid.Height - hairline, grid.Width, hairline), backdrop);
+            GUI.DrawTexture(new Rect(originX, originY, hairline, grid.Height), backdrop);
+            GUI.DrawTexture(new Rect(originX + grid.Width - hairline, originY, hairline, grid.Height), backdrop);
             GUI.color = saved;
         }
 

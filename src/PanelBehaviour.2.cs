@@ -461,7 +461,7 @@ public sealed class PanelBehaviour : MonoBehaviour
     {
         rect = default;
         Bounds bounds = renderer.bounds;
-        float left = float.MaxValue; float bottom = float.MaxValue; float right = float.MinValue; float top = float.MinValue;
+        float left = float.MaxValue; float top = float.MaxValue; float right = float.MinValue; float bottom = float.MinValue;
         for (int i = 0; i < 8; i++)
         {
             // The low three bits of i pick the sign on x, y and z, so the loop visits all eight
@@ -473,13 +473,13 @@ public sealed class PanelBehaviour : MonoBehaviour
             // partial corners.
             if (screen.z < 0 || !float.IsFinite(screen.x) || !float.IsFinite(screen.y)) return false;
             // WorldToScreenPoint measures y up from the bottom, while IMGUI measures it down from
-            // the top. After the flip, "bottom" holds the smaller value, which is the top edge on
-            // screen, and "top" holds the lower edge.
+            // the top. After the flip, "top" holds the smaller value, which is the top edge on
+            // screen, and "bottom" holds the lower edge.
             float flippedY = Screen.height - screen.y;
             left = Mathf.Min(left, screen.x); right = Mathf.Max(right, screen.x);
-            bottom = Mathf.Min(bottom, flippedY); top = Mathf.Max(top, flippedY);
+            top = Mathf.Min(top, flippedY); bottom = Mathf.Max(bottom, flippedY);
         }
-        rect = new LayoutRect(left, bottom, right - left, top - bottom);
+        rect = new LayoutRect(left, top, right - left, bottom - top);
         // A rect of half a pixel or less in either direction is treated as a failed measurement,
         // which keeps a collapsed or hidden sprite from being locked as the anchor.
         return rect.Width > 0.5f && rect.Height > 0.5f;
@@ -523,12 +523,12 @@ public sealed class PanelBehaviour : MonoBehaviour
         }
         else
         {
-            float px = Plugin.PositionX.Value;
-            float py = Plugin.PositionY.Value;
-            // A negative fraction counts from the right or bottom edge. For example, px = -0.05 on
+            float fractionX = Plugin.PositionX.Value;
+            float fractionY = Plugin.PositionY.Value;
+            // A negative fraction counts from the right or bottom edge. For example, fractionX = -0.05 on
             // a 1920 px screen with a 300 px grid gives 1920 - 300 - 96 = 1524.
-            x = (px < 0f ? Screen.width - grid.Width + px * Screen.width : px * Screen.width) + Plugin.OffsetX.Value;
-            y = (py < 0f ? Screen.height - grid.Height + py * Screen.height : py * Screen.height) + Plugin.OffsetY.Value;
+            x = (fractionX < 0f ? Screen.width - grid.Width + fractionX * Screen.width : fractionX * Screen.width) + Plugin.OffsetX.Value;
+            y = (fractionY < 0f ? Screen.height - grid.Height + fractionY * Screen.height : fractionY * Screen.height) + Plugin.OffsetY.Value;
         }
         // Max(0, ...) keeps the clamp range valid when the grid is larger than the screen; the
         // table then starts at 0.

@@ -154,14 +154,14 @@ public static class ResultBoardHold
         }
 
         // Keep the whole card above the button, but never above topBound.
-        var moved = Math.Max(0f, limit - placed.Height);
+        var heldY = Math.Max(0f, limit - placed.Height);
         if (float.IsFinite(topBound))
         {
-            moved = Math.Max(moved, Math.Max(0f, topBound));
+            heldY = Math.Max(heldY, Math.Max(0f, topBound));
         }
 
         // Only Y changes; X, width and height are kept.
-        rect = new LayoutRect(placed.X, moved, placed.Width, placed.Height);
+        rect = new LayoutRect(placed.X, heldY, placed.Width, placed.Height);
         return true;
     }
 

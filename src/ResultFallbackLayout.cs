@@ -63,7 +63,7 @@ namespace SelroTra.GTFOCombatPanel
             float comfortableBottom = screenHeight - ScreenMargin;
             // An unmeasured or non-positive floor becomes 0, so any band with positive height then
             // qualifies for the opaque tiers.
-            float softBottom = float.IsFinite(boardFloor) && boardFloor > 0f ? boardFloor : 0f;
+            float requiredHeight = float.IsFinite(boardFloor) && boardFloor > 0f ? boardFloor : 0f;
 
             // The anchor is kept inside the screen, with room left below it.
             float anchor = float.IsFinite(anchorBottom)
@@ -90,7 +90,7 @@ namespace SelroTra.GTFOCombatPanel
                 float bandHeight = Math.Min(bandBottom, safeBottom) - Math.Max(bandTop, 0f);
                 // The half pixel absorbs rounding in measured edges; the band must also start no
                 // higher than the anchor, so it cannot cover the host's controls.
-                if (bandHeight > 0.5f && bandHeight + 0.5f >= softBottom
+                if (bandHeight > 0.5f && bandHeight + 0.5f >= requiredHeight
                     && bandTop >= anchor - 0.5f)
                 {
                     plan = new ResultFallbackPlan(Math.Max(0f, bandTop), Math.Min(bandBottom, safeBottom),
@@ -101,7 +101,7 @@ namespace SelroTra.GTFOCombatPanel
 
             // Second tier: from the anchor down to the footer clamp, opaque, and only when that
             // span reaches the board's floor.
-            if (safeBottom > anchor + 0.5f && safeBottom - anchor + 0.5f >= softBottom)
+            if (safeBottom > anchor + 0.5f && safeBottom - anchor + 0.5f >= requiredHeight)
             {
                 plan = new ResultFallbackPlan(anchor, safeBottom, 1f, ResultFallbackReason.ScreenSafeArea);
                 return plan.Placed;
@@ -162,10 +162,10 @@ namespace SelroTra.GTFOCombatPanel
                  + ", room=" + plan.Height.ToString("0") + "px"
                  + ", opacity=" + plan.Opacity.ToString("0.00")
                  + ", boardFloor=" + (float.IsFinite(boardFloor) ? boardFloor.ToString("0") : "unmeasured") + "px"
-                 + ", screen=" + Screen0(screenHeight);
+                 + ", screen=" + DescribeScreen(screenHeight);
         }
 
-        private static string Screen0(float screenHeight)
+        private static string DescribeScreen(float screenHeight)
         {
             return float.IsFinite(screenHeight) ? "height " + screenHeight.ToString("0") : "unmeasured";
         }

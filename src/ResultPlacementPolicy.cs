@@ -107,10 +107,10 @@ namespace SelroTra.GTFOCombatPanel
             float floor = float.IsFinite(measuredFloor) && measuredFloor > 0f ? measuredFloor : drawable;
             // A scale above 1 never grows the floor; a bad scale leaves it unshrunk.
             float shrink = float.IsFinite(scale) && scale > 0f ? Math.Min(1f, scale) : 1f;
-            float measured = floor * shrink;
+            float scaled = floor * shrink;
             // For a floor of 600 at scale 0.49, 294 is required, unless the smallest drawable
             // height is larger.
-            return measured < drawable ? drawable : measured;
+            return scaled < drawable ? drawable : scaled;
         }
     }
 }

@@ -21,7 +21,7 @@ internal static partial class ResultsDisplay
         _boardFloor = ResultsFontGrowth.MinimumBoardHeight(
             ImpactBoard.RowCount(true), HudTable.RowEm(6), Plugin.Density);
 
-        bool placeable = Placement(page, succeeded, out float buttonTop, out float room, out BoardStrip strip);
+        bool placeable = Placement(page, succeeded, out float boardTop, out float room, out BoardStrip strip);
 
         var report = BuildReport(succeeded);
         // With no retained counters there is nothing to draw, and the misses are not spent, so
@@ -79,7 +79,7 @@ internal static partial class ResultsDisplay
 
         // The strict measure spent its budget: place on the screen's own geometry and report how
         // well it fit.
-        if (!FallbackPlacement(page, succeeded, out buttonTop, out room, out strip, out string fallbackWhy))
+        if (!FallbackPlacement(page, succeeded, out boardTop, out room, out strip, out string fallbackWhy))
         {
             _fallbackMisses = ResultPlacementPolicy.Spend(_fallbackMisses);
             ReportHeldBack("prepare", "fallback-unavailable", fallbackWhy + ", misses=" + _fallbackMisses
@@ -282,13 +282,13 @@ internal static partial class ResultsDisplay
         float boardWidth = Mathf.Max(320f, Screen.width - 48f);
         // The refresh first tries the current font and current height, so unchanged shape reuses
         // the existing container.
-        PanelGrid theGrid = HudTable.BuildGrid(content, Mathf.Max(1, Mathf.RoundToInt(_grid.FontPixels)),
+        PanelGrid refreshedGrid = HudTable.BuildGrid(content, Mathf.Max(1, Mathf.RoundToInt(_grid.FontPixels)),
             Plugin.Density, boardWidth, _grid.Height, _fontFloor);
 
         // Only when new text no longer fits within the old field widths is the board re-fitted
         // against freshly measured room.
-        if (theGrid != null && !GridCovers(_grid, theGrid)
-            && Placement(page, succeeded, out float buttonTop, out float room, out BoardStrip strip) && room > 0)
+        if (refreshedGrid != null && !GridCovers(_grid, refreshedGrid)
+            && Placement(page, succeeded, out float boardTop, out float room, out BoardStrip strip) && room > 0)
         {
             PanelGrid strictFit = FitBoard(content, room, boardWidth, succeeded, strip.ButtonHeight);
             // After a re-fit, a refused or replaced grid already carries the new content, so the

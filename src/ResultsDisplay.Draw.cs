@@ -27,7 +27,7 @@ internal static partial class ResultsDisplay
     private static bool _loggedDraw;
     private static bool _loggedHidden;
     private static bool _loggedMeasure;
-    private static bool _appliedSuccessBlocks;
+    private static bool _appliedArtifacts;
     private static bool _appliedPrisonerReports;
     private static bool _appliedFailBlocks;
     private static bool _appliedAny;
@@ -388,10 +388,10 @@ internal static partial class ResultsDisplay
 
     private static float OffsetY()
     {
-        float v = Plugin.ResultsOffsetY.Value;
+        float offset = Plugin.ResultsOffsetY.Value;
         // Only positive finite offsets apply. NaN, infinity, 0 and negatives such as -20 all give
         // 0, so the board is never lifted above its computed top.
-        return (!float.IsFinite(v) || !(v > 0f)) ? 0f : v;
+        return (!float.IsFinite(offset) || !(offset > 0f)) ? 0f : offset;
     }
 
     private static void ReportHeldBack(string where, string reason, string detail)

@@ -30,21 +30,21 @@ namespace SelroTra.GTFOCombatPanel
             {
                 // The page null check comes before TryCast because an IL2CPP cast on a null page
                 // would throw, and a page that is not the failure page has no title to anchor to.
-                var page2 = page != null ? page.TryCast<CM_PageExpeditionFail>() : null;
-                if (page2 == null || page == null)
+                var failPage = page != null ? page.TryCast<CM_PageExpeditionFail>() : null;
+                if (failPage == null || page == null)
                 {
                     return false;
                 }
 
-                var title = page2.m_missionFailed_text;
-                var perkLine = page2.m_returnToLobby_text;
+                var title = failPage.m_missionFailed_text;
+                var waitingStatus = failPage.m_returnToLobby_text;
                 var missionTitlePresent = title != null;
                 var missionTitleActive = missionTitlePresent && title.gameObject.activeInHierarchy;
                 var missionTextPresent = false;
                 // Reading the text of a native component can throw, so an unreadable title counts
                 // as having no text.
                 try { missionTextPresent = missionTitlePresent && !string.IsNullOrWhiteSpace(title.text); } catch { }
-                nativeFooterVisible = page2.m_lobbyButtonVisible;
+                nativeFooterVisible = failPage.m_lobbyButtonVisible;
                 var clientFailure = ResultPageRolePolicy.IsClient(Role());
                 var titleBounds = default(LayoutRect);
                 var titleBoundsMeasured = missionTitlePresent && TryScreenRect(title, out titleBounds);
@@ -133,7 +133,7 @@ namespace SelroTra.GTFOCombatPanel
                     {
                         if (HeadingReports.Add("failure-title-unsettled"))
                         {
-                            Plugin.Logger?.LogInfo($"[DIAG] failure board held back: titleSource={titleSource}; pageActive={page.gameObject.activeInHierarchy.ToString().ToLowerInvariant()}; missionTitlePresent={missionTitlePresent.ToString().ToLowerInvariant()},missionTitleActive={missionTitleActive.ToString().ToLowerInvariant()},missionTextPresent={missionTextPresent.ToString().ToLowerInvariant()}; waitingStatusPresent={(perkLine != null).ToString().ToLowerInvariant()},waitingStatusActive={(perkLine != null && perkLine.gameObject.activeInHierarchy).ToString().ToLowerInvariant()},nativeLobbyVisible={nativeFooterVisible.ToString().ToLowerInvariant()},failureSequenceFinished={failureSequenceFinished.ToString().ToLowerInvariant()}; anchorActive={anchorActive.ToString().ToLowerInvariant()},alpha={(float.IsFinite(rawAlpha) ? rawAlpha.ToString("0.00") : "unreadable")},rawTextAlpha={(float.IsFinite(rawTextAlpha) ? rawTextAlpha.ToString("0.00") : "unreadable")},geometryMeasured={titleGeometryMeasured.ToString().ToLowerInvariant()},renderer={hasRenderer.ToString().ToLowerInvariant()}/{rendererEnabled.ToString().ToLowerInvariant()},rectTransform={hasRectTransform.ToString().ToLowerInvariant()},menuCamera={hasMenuCamera.ToString().ToLowerInvariant()},mainCamera={hasMainCamera.ToString().ToLowerInvariant()},opaqueReadings={Title.OpaqueFrames},sameFrameInvalidations={Title.SameFrameInvalidations}; native mission-title completion/geometry proof is not ready, so vanilla is retained.");
+                            Plugin.Logger?.LogInfo($"[DIAG] failure board held back: titleSource={titleSource}; pageActive={page.gameObject.activeInHierarchy.ToString().ToLowerInvariant()}; missionTitlePresent={missionTitlePresent.ToString().ToLowerInvariant()},missionTitleActive={missionTitleActive.ToString().ToLowerInvariant()},missionTextPresent={missionTextPresent.ToString().ToLowerInvariant()}; waitingStatusPresent={(waitingStatus != null).ToString().ToLowerInvariant()},waitingStatusActive={(waitingStatus != null && waitingStatus.gameObject.activeInHierarchy).ToString().ToLowerInvariant()},nativeLobbyVisible={nativeFooterVisible.ToString().ToLowerInvariant()},failureSequenceFinished={failureSequenceFinished.ToString().ToLowerInvariant()}; anchorActive={anchorActive.ToString().ToLowerInvariant()},alpha={(float.IsFinite(rawAlpha) ? rawAlpha.ToString("0.00") : "unreadable")},rawTextAlpha={(float.IsFinite(rawTextAlpha) ? rawTextAlpha.ToString("0.00") : "unreadable")},geometryMeasured={titleGeometryMeasured.ToString().ToLowerInvariant()},renderer={hasRenderer.ToString().ToLowerInvariant()}/{rendererEnabled.ToString().ToLowerInvariant()},rectTransform={hasRectTransform.ToString().ToLowerInvariant()},menuCamera={hasMenuCamera.ToString().ToLowerInvariant()},mainCamera={hasMainCamera.ToString().ToLowerInvariant()},opaqueReadings={Title.OpaqueFrames},sameFrameInvalidations={Title.SameFrameInvalidations}; native mission-title completion/geometry proof is not ready, so vanilla is retained.");
                         }
                     }
 
@@ -156,7 +156,7 @@ namespace SelroTra.GTFOCombatPanel
                 var waitingStatusProtected = false;
                 try
                 {
-                    waitingStatusProtected = perkLine != null && perkLine.gameObject.activeInHierarchy && !string.IsNullOrWhiteSpace(perkLine.text);
+                    waitingStatusProtected = waitingStatus != null && waitingStatus.gameObject.activeInHierarchy && !string.IsNullOrWhiteSpace(waitingStatus.text);
                 }
                 catch
                 {
@@ -164,8 +164,8 @@ namespace SelroTra.GTFOCombatPanel
 
                 // The waiting-status line is passed to the footer scan only while it is visible
                 // and has text, so that it is treated as a lower protected region.
-                var board = waitingStatusProtected ? perkLine : null;
-                controls = ScanFooterControls(page, messageBottom, MessageGap, board, overlapBoard, inspectBoard);
+                var protectedText = waitingStatusProtected ? waitingStatus : null;
+                controls = ScanFooterControls(page, messageBottom, MessageGap, protectedText, overlapBoard, inspectBoard);
                 // The non-short-circuit | evaluates both operands. Any footer that is not proven
                 // empty, or that is natively visible, resets the no-footer tracker.
                 if (!controls.ProvenEmpty | nativeFooterVisible)
@@ -175,8 +175,8 @@ namespace SelroTra.GTFOCombatPanel
 
                 var restartRect = default(LayoutRect);
                 var lobbyRect = default(LayoutRect);
-                var hasRestart = ButtonActive(page2.m_btnRestartCheckpoint) && TryScreenRect(page2.m_btnRestartCheckpoint, out restartRect);
-                var hasLobby = ButtonActive(page2.m_btnGoToLobby) && TryScreenRect(page2.m_btnGoToLobby, out lobbyRect);
+                var hasRestart = ButtonActive(failPage.m_btnRestartCheckpoint) && TryScreenRect(failPage.m_btnRestartCheckpoint, out restartRect);
+                var hasLobby = ButtonActive(failPage.m_btnGoToLobby) && TryScreenRect(failPage.m_btnGoToLobby, out lobbyRect);
                 // A button counts only when it starts at or below BoardTop, with 0.5 px of
                 // tolerance, and extends past it. Buttons above the board cannot shrink the strip.
                 var restartBelowBoard = hasRestart && restartRect.Y >= controls.BoardTop - .5f && restartRect.Bottom > controls.BoardTop;
@@ -198,12 +198,12 @@ namespace SelroTra.GTFOCombatPanel
                 // remains is at least MinimumGuestStripHeight.
                 if (GuestClient())
                 {
-                    var gap = Plugin.ResultsOffsetY.Value;
+                    var configuredOffset = Plugin.ResultsOffsetY.Value;
                     // A negative or non-finite configured offset is treated as 0 so that the strip
                     // never starts above the title edge.
-                    if (!float.IsFinite(gap) || gap < 0f) gap = 0f;
+                    if (!float.IsFinite(configuredOffset) || configuredOffset < 0f) configuredOffset = 0f;
                     ResultsSafeArea geometry;
-                    if (!ResultsGuestPageGeometry.TryResolve(messageBottom + gap, Screen.width, Screen.height, MessageGap, MinimumGuestStripHeight, out geometry))
+                    if (!ResultsGuestPageGeometry.TryResolve(messageBottom + configuredOffset, Screen.width, Screen.height, MessageGap, MinimumGuestStripHeight, out geometry))
                     {
                         if (HeadingReports.Add("failure-guest-geometry-unusable"))
                         {
@@ -238,12 +238,12 @@ namespace SelroTra.GTFOCombatPanel
                     bottom = buttonMeasured ? Math.Min(buttonTop - MessageGap, Screen.height - ResultsBounds.ScreenMargin) : Screen.height - ResultsBounds.ScreenMargin;
                 }
 
-                var waitBottom = float.NaN;
+                var waitingTop = float.NaN;
                 try
                 {
-                    if (perkLine != null && perkLine.gameObject.activeInHierarchy && TryScreenRect(perkLine, out var waiting))
+                    if (waitingStatus != null && waitingStatus.gameObject.activeInHierarchy && TryScreenRect(waitingStatus, out var waiting))
                     {
-                        waitBottom = waiting.Y;
+                        waitingTop = waiting.Y;
                     }
                 }
                 catch
@@ -252,9 +252,9 @@ namespace SelroTra.GTFOCombatPanel
 
                 // The shared bounds resolver can only narrow the strip. It applies only when its
                 // result fits and the footer is not below the actions.
-                if (ResultsBounds.TryResolve(Screen.height, messageBottom, ResultBoundSource.TitleAnchor, buttonMeasured ? buttonTop : float.NaN, waitBottom, controls.FooterTop, out var bounds))
+                if (ResultsBounds.TryResolve(Screen.height, messageBottom, ResultBoundSource.TitleAnchor, buttonMeasured ? buttonTop : float.NaN, waitingTop, controls.FooterTop, out var bounds))
                 {
-                    ReportBand("failure", bounds, float.NaN, waitBottom, _boardFloor);
+                    ReportBand("failure", bounds, float.NaN, waitingTop, _boardFloor);
                     if (bounds.Fits && footerSource != ResultFooterSource.BelowActions)
                     {
                         if (bounds.Top > top)

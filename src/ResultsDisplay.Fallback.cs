@@ -321,23 +321,23 @@ internal static partial class ResultsDisplay
             if (fail != null)
             {
                 var title = fail.m_missionFailed_text;
-                if (title != null && TryScreenRect(title, out LayoutRect tr))
+                if (title != null && TryScreenRect(title, out LayoutRect titleRect))
                 {
-                    anchor = tr.Bottom;
+                    anchor = titleRect.Bottom;
                     anchorSource = ResultBoundSource.TitleAnchor;
                 }
                 // The failure page's own lobby exit, so the failure fallback
                 // has one more wall to clear than its own title, exactly like
                 // the strict gate.
-                var lob = fail.m_returnToLobby_text;
+                var lobbyText = fail.m_returnToLobby_text;
                 // The lobby text counts as a wall only while active and showing non-blank text; a
                 // hidden or empty label adds no edge.
-                if (lob != null && lob.gameObject.activeInHierarchy
-                    && !string.IsNullOrWhiteSpace(lob.text))
+                if (lobbyText != null && lobbyText.gameObject.activeInHierarchy
+                    && !string.IsNullOrWhiteSpace(lobbyText.text))
                 {
-                    lobbyButton = lob;
-                    if (TryScreenRect(lob, out LayoutRect lr))
-                        footerText = lr.Y;
+                    lobbyButton = lobbyText;
+                    if (TryScreenRect(lobbyText, out LayoutRect lobbyRect))
+                        footerText = lobbyRect.Y;
                 }
             }
             else
@@ -632,7 +632,7 @@ internal static partial class ResultsDisplay
             var title = fail.m_missionFailed_text;
             if (title == null || !title.gameObject.activeInHierarchy)
                 return false;
-            if (!TryScreenRect(title, out LayoutRect tr) || !float.IsFinite(tr.Bottom))
+            if (!TryScreenRect(title, out LayoutRect titleRect) || !float.IsFinite(titleRect.Bottom))
                 return false;
             // Either exit row must have a visible, measurable top.
             return float.IsFinite(VisibleTop(fail.m_btnRestartCheckpoint))
@@ -769,12 +769,12 @@ internal static partial class ResultsDisplay
             var success = page != null ? page.TryCast<CM_PageExpeditionSuccess>() : null;
             if (success == null || !ButtonActive(success.m_btnLeaveExpedition))
                 return false;
-            var cp = default(LayoutRect);
+            var buttonRect = default(LayoutRect);
             // A screen rectangle is tried first; the visible-rectangle measurement is the second
             // route to readability.
-            if (TryScreenRect(success.m_btnLeaveExpedition, out cp))
+            if (TryScreenRect(success.m_btnLeaveExpedition, out buttonRect))
                 return true;
-            return VisibleRect(success.m_btnLeaveExpedition, out cp);
+            return VisibleRect(success.m_btnLeaveExpedition, out buttonRect);
         }
         catch
         {

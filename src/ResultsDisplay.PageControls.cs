@@ -62,8 +62,8 @@ internal static partial class ResultsDisplay
         {
             // The live title edge wins. The failure-layout title edge is only the fallback, and
             // with neither finite there is nothing to measure against.
-            float liveEdge = float.IsFinite(Title.Edge) ? Title.Edge : FailureLayoutTitle.Edge;
-            if (!float.IsFinite(liveEdge)) return false;
+            float titleEdge = float.IsFinite(Title.Edge) ? Title.Edge : FailureLayoutTitle.Edge;
+            if (!float.IsFinite(titleEdge)) return false;
 
             CM_PageExpeditionFail fail = page != null ? page.TryCast<CM_PageExpeditionFail>() : null;
             float registeredActionTop = fail != null
@@ -71,7 +71,7 @@ internal static partial class ResultsDisplay
                     VisibleTop(fail.m_btnRestartCheckpoint), VisibleTop(fail.m_btnGoToLobby))
                 : float.NaN;
 
-            FooterControls controls = ScanFooterControls(page, liveEdge, MessageGap);
+            FooterControls controls = ScanFooterControls(page, titleEdge, MessageGap);
             // Coordinates are top-down, so a smaller value is higher on screen. A registered
             // Lobby/Reboot top more than half a pixel above the scanned board top is discarded.
             // For example, 600 against a board top of 640 is dropped, while 640 is kept.
@@ -103,12 +103,12 @@ internal static partial class ResultsDisplay
 
         // A block hidden under a changed setting is put back before the new answer is applied, so flipping a
         // setting between two results restores exactly what was moved rather than rediscovering it half finished.
-        if (_appliedAny && (artifacts != _appliedSuccessBlocks || reports != _appliedPrisonerReports
+        if (_appliedAny && (artifacts != _appliedArtifacts || reports != _appliedPrisonerReports
                             || failBlocks != _appliedFailBlocks))
         {
             RestoreHidden();
         }
-        _appliedSuccessBlocks = artifacts;
+        _appliedArtifacts = artifacts;
         _appliedPrisonerReports = reports;
         _appliedFailBlocks = failBlocks;
         // When nothing is to be hidden the flags stay false, so a later call with a new setting
@@ -118,28 +118,28 @@ internal static partial class ResultsDisplay
 
         if (succeeded)
         {
-            CM_PageExpeditionSuccess ok = page.TryCast<CM_PageExpeditionSuccess>();
-            if (ok == null) return;
+            CM_PageExpeditionSuccess success = page.TryCast<CM_PageExpeditionSuccess>();
+            if (success == null) return;
 
             if (artifacts)
             {
-                Hide(ok.m_ArtifactInventoryDisplay, "artifact inventory");
-                Hide(ok.m_artifactInfo_text, "artifact summary");
-                Hide(ok.m_checkpointUsage, "checkpoint usage");
+                Hide(success.m_ArtifactInventoryDisplay, "artifact inventory");
+                Hide(success.m_artifactInfo_text, "artifact summary");
+                Hide(success.m_checkpointUsage, "checkpoint usage");
             }
             if (reports)
             {
-                if (ok.m_playerReports != null)
+                if (success.m_playerReports != null)
                 {
-                    int sheets = ok.m_playerReports.Length;
+                    int sheets = success.m_playerReports.Length;
                     for (int idx = 0; idx < sheets; idx++)
-                        Hide(ok.m_playerReports[idx], "prisoner report " + idx);
+                        Hide(success.m_playerReports[idx], "prisoner report " + idx);
                 }
-                if (ok.m_playerReportAligns != null)
+                if (success.m_playerReportAligns != null)
                 {
-                    int anchors = ok.m_playerReportAligns.Length;
+                    int anchors = success.m_playerReportAligns.Length;
                     for (int idx = 0; idx < anchors; idx++)
-                        Hide(ok.m_playerReportAligns[idx], "prisoner report anchor " + idx);
+                        Hide(success.m_playerReportAligns[idx], "prisoner report anchor " + idx);
                 }
             }
         }
@@ -174,7 +174,7 @@ internal static partial class ResultsDisplay
         // Clearing after the loop means the next Hide records fresh positions rather than reusing
         // ones from a block that was already put back.
         Hidden.Clear();
-        _appliedAny = _appliedSuccessBlocks = _appliedPrisonerReports = _appliedFailBlocks = false;
+        _appliedAny = _appliedArtifacts = _appliedPrisonerReports = _appliedFailBlocks = false;
     }
 
     // Remember where a block is, then move it off the page and switch its host off. The remembering is what makes the

@@ -420,8 +420,8 @@ internal static partial class ResultsDisplay
 		}
 
 		var containerAlpha = ControlAlpha(element);
-		var container = TryScreenRect(element, out var containerRect) ? containerRect.Bottom : float.NaN;
-		var graphic = float.NaN;
+		var ownBottom = TryScreenRect(element, out var containerRect) ? containerRect.Bottom : float.NaN;
+		var visualBottom = float.NaN;
 		try
 		{
 			var renderers = element.GetComponentsInChildren<Renderer>(true);
@@ -431,7 +431,7 @@ internal static partial class ResultsDisplay
 				{
 					if (renderer != null && renderer.enabled && renderer.gameObject.activeInHierarchy && TryScreenRect(renderer, out var rect))
 					{
-						graphic = ResultsRegion.LowestBottom(rect.Bottom, graphic);
+						visualBottom = ResultsRegion.LowestBottom(rect.Bottom, visualBottom);
 					}
 				}
 			}
@@ -440,7 +440,7 @@ internal static partial class ResultsDisplay
 		{
 		}
 
-		return new CompletionPart(true, active, containerAlpha, container, graphic);
+		return new CompletionPart(true, active, containerAlpha, ownBottom, visualBottom);
 	}
 
 	private static CompletionPart Read(UnityEngine.GameObject host)
@@ -512,17 +512,17 @@ internal static partial class ResultsDisplay
 		}
 
 		var left = 0f;
-		var right = (float)Screen.width;
-		if (TryScreenRect(element, out var box2)
-			&& float.IsFinite(box2.X)
-			&& float.IsFinite(box2.Width)
-			&& box2.Width > 0f)
+		var width = (float)Screen.width;
+		if (TryScreenRect(element, out var ownRect)
+			&& float.IsFinite(ownRect.X)
+			&& float.IsFinite(ownRect.Width)
+			&& ownRect.Width > 0f)
 		{
-			left = box2.X;
-			right = box2.Width;
+			left = ownRect.X;
+			width = ownRect.Width;
 		}
 
-		rect = new LayoutRect(left, top, right, Math.Max(0f, bottom - top));
+		rect = new LayoutRect(left, top, width, Math.Max(0f, bottom - top));
 		return true;
 	}
 

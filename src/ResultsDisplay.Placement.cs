@@ -27,7 +27,7 @@ internal static partial class ResultsDisplay
             // Failure has no completion/Blink section, but it does have vanilla Back
             // and Retry rectangles. Use them as the lower bound instead of exposing
             // the whole lobby behind the board.
-            if (!FailureStrip(page, out top, out var actionsTop, out _, out var measuredFooter, out var footerTop, out var footerBottom, out var titleSettled, out var failureControls, out var nativeLobbyVisible, out var failureFooterSource, default, false))
+            if (!FailureStrip(page, out top, out var actionsTop, out _, out var measuredFooter, out var footerTop, out var footerHeight, out var titleSettled, out var failureControls, out var nativeLobbyVisible, out var failureFooterSource, default, false))
                 return false;
             // Only a local page defers on an incomplete interaction scan.
             if (!GuestClient() && !failureControls.Complete)
@@ -81,7 +81,7 @@ internal static partial class ResultsDisplay
             }
             // The failure strip gates the native footer only for a local page with a measured
             // footer edge.
-            strip = new BoardStrip(top, actionsTop, !GuestClient() && measuredFooter, footerTop, footerBottom, titleSettled, failureFooterSource);
+            strip = new BoardStrip(top, actionsTop, !GuestClient() && measuredFooter, footerTop, footerHeight, titleSettled, failureFooterSource);
             // Failure room is capped 8px above the window bottom, matching the success path; a
             // strip that ends at or above top returns false.
             room = Math.Min(actionsTop, Screen.height - ResultsBounds.ScreenMargin) - top;
@@ -90,7 +90,7 @@ internal static partial class ResultsDisplay
         // A success page is never placed before its completion section reports ready.
         if (!CompletionReady(page)) { ReportHeldBack("success-anchor", "completion-not-ready", $"completion={_completionState},boardFloor={_boardFloor:0}"); return false; }
 
-        var measured = SuccessRegion(page, out var safe, out var measuredComplete, out var succeededFooter, out var succeededFooterBottom, out var controls, out var nativeVisible, out var footerSource, default, false);
+        var measured = SuccessRegion(page, out var safe, out var footerMeasured, out var successFooterTop, out var successFooterHeight, out var controls, out var nativeVisible, out var footerSource, default, false);
         if (!measured)
         {
             ReportHeldBack("success-anchor", "completion-unmeasurable", "completionEdge=" + (float.IsFinite(Completion.Edge) ? Completion.Edge.ToString("0") : "unmeasured") + ",boardFloor=" + _boardFloor.ToString("0"));
@@ -115,9 +115,9 @@ internal static partial class ResultsDisplay
         {
             ButtonSettled(false, float.NaN);
         }
-        else if (measuredComplete)
+        else if (footerMeasured)
         {
-            if (!ButtonSettled(true, succeededFooter))
+            if (!ButtonSettled(true, successFooterTop))
             {
                 if (Footer.Exhausted && HeadingReports.Add("success-footer-unsettled"))
                     Plugin.Logger?.LogInfo($"[DIAG] success board held back: {Footer.Misses} readings without a stable measured interaction edge; vanilla is retained and no guessed footer bound is used.");
@@ -167,10 +167,10 @@ internal static partial class ResultsDisplay
             return false;
         }
         // A strip measured below the action row does not gate the native footer.
-        var exactGap = footerSource == ResultFooterSource.BelowActions;
+        var belowActions = footerSource == ResultFooterSource.BelowActions;
         // The footer-gating flag is false for a guest and for a below-actions strip; otherwise it
-        // follows whether the completion region was fully measured.
-        strip = new BoardStrip(top, top + room, GuestClient() || exactGap ? false : measuredComplete, succeededFooter, succeededFooterBottom, observedCompletion, footerSource);
+        // follows whether the footer was measured.
+        strip = new BoardStrip(top, top + room, GuestClient() || belowActions ? false : footerMeasured, successFooterTop, successFooterHeight, observedCompletion, footerSource);
         return room > 0;
     }
 

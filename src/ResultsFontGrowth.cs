@@ -41,7 +41,7 @@ public static class ResultsFontGrowth
 
     // A board that already fills this share of the width is not a candidate to grow.
     public const float WidthFillRatio = 0.98f;
-    public const float WidthSlack = 0.5f; // pixels granted to the comparisons' rounding
+    public const float MeasurementSlack = 0.5f; // pixels granted to the comparisons' rounding
 
     // Bounds the binary search.
     public const int MaximumMeasurements = 64;
@@ -142,10 +142,10 @@ public static class ResultsFontGrowth
     {
         if (rows < 1) rows = 1;
         float floor = 6f;
-        float width = float.IsFinite(rowEm) && rowEm > 1f ? rowEm : 1.5f;
+        float em = float.IsFinite(rowEm) && rowEm > 1f ? rowEm : 1.5f;
         float row = float.IsFinite(density.Row) && density.Row > 0f ? density.Row : PanelDensity.Compact.Row;
         // With the defaults and one row, the floor is max(6 x 1.45 x row, 6 x 1.5 = 9).
-        return System.Math.Max(floor * 1.45f * row, floor * System.Math.Max(1f, width)) * rows;
+        return System.Math.Max(floor * 1.45f * row, floor * System.Math.Max(1f, em)) * rows;
     }
 
     // Final assertion of the strip squeeze: the ceiling is taken when it fits; otherwise shrink
@@ -170,17 +170,17 @@ public static class ResultsFontGrowth
         int floor = floorPixels < MinimumReadablePixels ? MinimumReadablePixels : floorPixels;
         if (floor > ceiling) floor = ceiling;
 
-        var whole = Measured(measure, seed);
-        if (!whole.Usable) return seed;
+        var seedMeasurement = Measured(measure, seed);
+        if (!seedMeasurement.Usable) return seed;
 
         if (ceiling > seed)
         {
-            var certificate = Measured(measure, ceiling);
+            var ceilingMeasurement = Measured(measure, ceiling);
             // When the ceiling is above the seed, only the ceiling is tried here; a seed that fits
             // but does not fill the strip still goes to the search.
-            if (certificate.Usable && Fits(certificate, stripHeight, boardWidth)) return ceiling;
+            if (ceilingMeasurement.Usable && Fits(ceilingMeasurement, stripHeight, boardWidth)) return ceiling;
         }
-        else if (Fits(whole, stripHeight, boardWidth))
+        else if (Fits(seedMeasurement, stripHeight, boardWidth))
         {
             return seed;
         }
@@ -189,7 +189,7 @@ public static class ResultsFontGrowth
         // The high bound is never measured again; the search only tests sizes strictly between the
         // floor and it.
         int high = ceiling; // measured not to fit above the floor
-        var lowMeasurement = low == seed ? whole : Measured(measure, low);
+        var lowMeasurement = low == seed ? seedMeasurement : Measured(measure, low);
         // If even the floor does not fit, the seed is returned unchanged rather than a size known
         // to overflow.
         if (!lowMeasurement.Usable || !Fits(lowMeasurement, stripHeight, boardWidth)) return seed;
@@ -241,15 +241,15 @@ public static class ResultsFontGrowth
 
     static bool Inside(ResultTableSize size, float stripHeight, float boardWidth)
     {
-        return size.Height <= stripHeight + WidthSlack && size.Width <= boardWidth + WidthSlack;
+        return size.Height <= stripHeight + MeasurementSlack && size.Width <= boardWidth + MeasurementSlack;
     }
 
     static bool Fits(ResultTableSize size, float stripHeight, float boardWidth)
     {
         // Height is held to 96% of the strip plus half a pixel; width may use the whole board plus
         // the slack.
-        return size.Height <= (stripHeight * StripFillCeiling) + WidthSlack
-            && size.Width <= boardWidth + WidthSlack;
+        return size.Height <= (stripHeight * StripFillCeiling) + MeasurementSlack
+            && size.Width <= boardWidth + MeasurementSlack;
     }
 
     static bool Filled(ResultTableSize size, float stripHeight, float boardWidth)
@@ -275,10 +275,10 @@ public static class ResultsFontGrowth
     {
         double scaled = System.Math.Floor(seed * (double)MaximumSeedMultiple);
         // Very large seeds saturate at int.MaxValue instead of overflowing the cast.
-        int informative = scaled >= int.MaxValue ? int.MaxValue : (int)scaled;
+        int scaledCeiling = scaled >= int.MaxValue ? int.MaxValue : (int)scaled;
         // A maximum below 1 means no explicit cap; the seed multiple alone bounds growth.
-        int cap = maximumPixels < 1 ? informative : maximumPixels;
-        int ceiling = System.Math.Min(informative, cap);
+        int cap = maximumPixels < 1 ? scaledCeiling : maximumPixels;
+        int ceiling = System.Math.Min(scaledCeiling, cap);
         // A maximum below the seed never shrinks the ceiling beneath the seed.
         return ceiling < seed ? seed : ceiling;
     }

@@ -99,8 +99,8 @@ public static class ResultsScroll
             return MinimumVisibleRows;
         // The small addend keeps a room that should be an exact multiple but falls just short in
         // float, such as 299.99998 over 30, from losing a row.
-        int y = (int)Math.Floor(room / rowHeight + WheelDeadZone);
-        return y < 1 ? 1 : y;
+        int rows = (int)Math.Floor(room / rowHeight + WheelDeadZone);
+        return rows < 1 ? 1 : rows;
     }
 
     // The height the plate is given for that many rows, never more than the
@@ -109,18 +109,18 @@ public static class ResultsScroll
     {
         if (!float.IsFinite(rowHeight) || rowHeight <= 0f)
             return 0f;
-        int y = visibleRows < 1 ? 1 : visibleRows;
+        int rows = visibleRows < 1 ? 1 : visibleRows;
         if (float.IsFinite(room) && room > 0f)
         {
             int fits = (int)Math.Floor(room / rowHeight + WheelDeadZone);
             if (fits < 1)
                 fits = 1;
-            if (y > fits)
-                y = fits;
+            if (rows > fits)
+                rows = fits;
         }
         // For example, 5 rows of 30 in a room of 100 give 90, since only 3 whole rows fit. A
         // non-finite or non-positive room sets no cap.
-        return y * rowHeight;
+        return rows * rowHeight;
     }
 
     // The room left for rows once the header is taken off.
