@@ -94,20 +94,20 @@ namespace SelroTra.GTFOCombatPanel
             // Only ever switches on; the own player's role comes from the local pipeline.
             if (!own) display.SupportRole = display.SupportRole || snap.Has(SyncFlags.SupportRole);
 
-            var i = display.Impact;
+            var impact = display.Impact;
             // KillDetail is a group: kill kinds absent from a group snapshot mean none,
             // not unknown.
             if (KillGroupReported(snap))
             {
                 // The whole group is overwritten, zeros included, so a kind missing from a
                 // reported group drops to zero.
-                i.MinorKills  = snap.KillMinor;  i.EliteKills  = snap.KillElite;  i.BossKills = snap.KillBoss;
-                i.SleepingMinorKills = snap.SleepingMinorKills;
-                i.SleepingEliteKills = snap.SleepingEliteKills;
-                i.SleepingBossKills  = snap.SleepingBossKills;
-                i.UnknownStateMinorKills = snap.UnknownStateMinorKills;
-                i.UnknownStateEliteKills = snap.UnknownStateEliteKills;
-                i.UnknownStateBossKills  = snap.UnknownStateBossKills;
+                impact.MinorKills  = snap.KillMinor;  impact.EliteKills  = snap.KillElite;  impact.BossKills = snap.KillBoss;
+                impact.SleepingMinorKills = snap.SleepingMinorKills;
+                impact.SleepingEliteKills = snap.SleepingEliteKills;
+                impact.SleepingBossKills  = snap.SleepingBossKills;
+                impact.UnknownStateMinorKills = snap.UnknownStateMinorKills;
+                impact.UnknownStateEliteKills = snap.UnknownStateEliteKills;
+                impact.UnknownStateBossKills  = snap.UnknownStateBossKills;
             }
             // Melee and Scout own flag groups; a group is restored when it is flagged
             // as observed or carries a kill of any state.
@@ -115,67 +115,67 @@ namespace SelroTra.GTFOCombatPanel
             {
                 // The observed bit is OR'ed in, so a later snapshot without the flag does not
                 // clear it.
-                i.MeleeKills = snap.KillMelee; i.MeleeKillsObserved |= snap.Has(SyncFlags.MeleeKillsObserved);
-                i.SleepingMeleeKills = snap.SleepingMeleeKills;
-                i.UnknownStateMeleeKills = snap.UnknownStateMeleeKills;
+                impact.MeleeKills = snap.KillMelee; impact.MeleeKillsObserved |= snap.Has(SyncFlags.MeleeKillsObserved);
+                impact.SleepingMeleeKills = snap.SleepingMeleeKills;
+                impact.UnknownStateMeleeKills = snap.UnknownStateMeleeKills;
             }
             if (snap.Has(SyncFlags.ScoutKillsObserved) || AnyFigure(snap.KillScout, snap.SleepingScoutKills, snap.UnknownStateScoutKills))
             {
-                i.ScoutKills = snap.KillScout; i.ScoutKillsObserved |= snap.Has(SyncFlags.ScoutKillsObserved);
-                i.SleepingScoutKills = snap.SleepingScoutKills;
-                i.UnknownStateScoutKills = snap.UnknownStateScoutKills;
+                impact.ScoutKills = snap.KillScout; impact.ScoutKillsObserved |= snap.Has(SyncFlags.ScoutKillsObserved);
+                impact.SleepingScoutKills = snap.SleepingScoutKills;
+                impact.UnknownStateScoutKills = snap.UnknownStateScoutKills;
             }
             if (snap.Has2(SyncFlags2.ScoutDamageObserved))
             {
                 // A non-finite or non-positive figure is stored as 0 but still marked observed.
                 // The estimated bit is replaced, not OR'ed.
-                i.ScoutDamage = double.IsFinite(snap.ScoutEnemyDamage) && snap.ScoutEnemyDamage > 0 ? snap.ScoutEnemyDamage : 0;
-                i.ScoutDamageObserved = true; i.ScoutDamageEstimated = snap.Has2(SyncFlags2.ScoutDamageEstimated);
+                impact.ScoutDamage = double.IsFinite(snap.ScoutEnemyDamage) && snap.ScoutEnemyDamage > 0 ? snap.ScoutEnemyDamage : 0;
+                impact.ScoutDamageObserved = true; impact.ScoutDamageEstimated = snap.Has2(SyncFlags2.ScoutDamageEstimated);
             }
             // Every count below keeps the local value when the snapshot carries 0.
-            i.Stagger       = MergeCount(i.Stagger, snap.Stagger);
-            i.Revives       = MergeCount(i.Revives, snap.Revives);
-            long downs      = MergeCount(i.Downs, snap.Downs);
+            impact.Stagger       = MergeCount(impact.Stagger, snap.Stagger);
+            impact.Revives       = MergeCount(impact.Revives, snap.Revives);
+            long downs      = MergeCount(impact.Downs, snap.Downs);
             // The int fields saturate rather than wrap. E.g. a merged 3,000,000,000 is stored as
             // int.MaxValue.
-            i.Downs         = downs > int.MaxValue ? int.MaxValue : (int)downs;
-            long loneSurvivor = MergeCount(i.LoneSurvivor, snap.LoneSurvivor);
-            i.LoneSurvivor    = loneSurvivor > int.MaxValue ? int.MaxValue : (int)loneSurvivor;
-            long friendlyFireDeaths = MergeCount(i.FriendlyFireDeaths, snap.FriendlyFireDeaths);
-            i.FriendlyFireDeaths    = friendlyFireDeaths > int.MaxValue ? int.MaxValue : (int)friendlyFireDeaths;
-            i.SentryShots   = MergeCount(i.SentryShots, snap.SentryShots);
-            i.SentryHits    = MergeCount(i.SentryHits, snap.SentryHits);
+            impact.Downs         = downs > int.MaxValue ? int.MaxValue : (int)downs;
+            long loneSurvivor = MergeCount(impact.LoneSurvivor, snap.LoneSurvivor);
+            impact.LoneSurvivor    = loneSurvivor > int.MaxValue ? int.MaxValue : (int)loneSurvivor;
+            long friendlyFireDeaths = MergeCount(impact.FriendlyFireDeaths, snap.FriendlyFireDeaths);
+            impact.FriendlyFireDeaths    = friendlyFireDeaths > int.MaxValue ? int.MaxValue : (int)friendlyFireDeaths;
+            impact.SentryShots   = MergeCount(impact.SentryShots, snap.SentryShots);
+            impact.SentryHits    = MergeCount(impact.SentryHits, snap.SentryHits);
             // Only a positive finite figure replaces local sentry damage; 0 or NaN keeps it.
-            i.SentryDamage  = float.IsFinite(snap.SentryDamage) && snap.SentryDamage > 0 ? snap.SentryDamage : i.SentryDamage;
-            i.MineDeployments = MergeCount(i.MineDeployments, snap.MineDeployments);
-            i.MinePickups   = MergeCount(i.MinePickups, snap.MinePickups);
-            i.MineTriggers  = MergeCount(i.MineTriggers, snap.MineTriggers);
-            i.MineDamage    = float.IsFinite(snap.MineDamage) && snap.MineDamage > 0 ? snap.MineDamage : i.MineDamage;
+            impact.SentryDamage  = float.IsFinite(snap.SentryDamage) && snap.SentryDamage > 0 ? snap.SentryDamage : impact.SentryDamage;
+            impact.MineDeployments = MergeCount(impact.MineDeployments, snap.MineDeployments);
+            impact.MinePickups   = MergeCount(impact.MinePickups, snap.MinePickups);
+            impact.MineTriggers  = MergeCount(impact.MineTriggers, snap.MineTriggers);
+            impact.MineDamage    = float.IsFinite(snap.MineDamage) && snap.MineDamage > 0 ? snap.MineDamage : impact.MineDamage;
             // Glue totals are counted by the owning client; the local player's own
             // figures are never replaced by the synced copy.
             if (!own && snap.GlueShots > 0)
             {
                 // The three glue figures are replaced together so hits and glued enemies stay
                 // paired with their shot count.
-                i.GlueShots = snap.GlueShots; i.GlueHits = snap.GlueHits; i.GluedEnemies = snap.GluedEnemies;
+                impact.GlueShots = snap.GlueShots; impact.GlueHits = snap.GlueHits; impact.GluedEnemies = snap.GluedEnemies;
             }
             // Scans: a known scan figure stays authoritative and is not overwritten
             // by a remote one.
-            if (!own && !i.ScanUsesKnown)
+            if (!own && !impact.ScanUsesKnown)
             {
-                i.ScanUses = MergeCount(i.ScanUses, snap.ScanUses);
-                i.ScanFirstMarks = MergeCount(i.ScanFirstMarks, snap.ScanFirstMarks);
-                i.ScanMarks = MergeCount(i.ScanMarks, snap.ScanMarks);
+                impact.ScanUses = MergeCount(impact.ScanUses, snap.ScanUses);
+                impact.ScanFirstMarks = MergeCount(impact.ScanFirstMarks, snap.ScanFirstMarks);
+                impact.ScanMarks = MergeCount(impact.ScanMarks, snap.ScanMarks);
             }
             // Supply uses are cumulative totals counted by the owning client.
             if (!own && snap.SupplyUses != 0)
             {
                 // Uses and efficiency sum travel together; replacing one alone would skew any
                 // ratio taken from them.
-                i.SupplyUses = snap.SupplyUses; i.SupplyEfficiencySum = snap.SupplyEfficiencySum;
+                impact.SupplyUses = snap.SupplyUses; impact.SupplyEfficiencySum = snap.SupplyEfficiencySum;
             }
             // OR'ed even for the own snapshot, so the estimated mark can only switch on.
-            i.ScanEstimated |= snap.Has(SyncFlags.ScanEstimated);
+            impact.ScanEstimated |= snap.Has(SyncFlags.ScanEstimated);
 
             // Self-supply kind knowledge swaps together with its numerators: when
             // the counts change, the cached kinds no longer match and are reset.
@@ -183,17 +183,17 @@ namespace SelroTra.GTFOCombatPanel
             {
                 // Compared before the counts are overwritten below. E.g. cached 4 uses with known
                 // kinds and a snapshot reporting 5 clears the tool and medical split.
-                if (i.SelfSupplyKindsKnown
-                    && (i.SelfSupplyUses != (long)snap.SelfSupplyUses
-                        || i.SelfAmmoUses != (long)snap.SelfAmmoUses))
+                if (impact.SelfSupplyKindsKnown
+                    && (impact.SelfSupplyUses != (long)snap.SelfSupplyUses
+                        || impact.SelfAmmoUses != (long)snap.SelfAmmoUses))
                 {
-                    i.SelfToolUses = 0;
-                    i.SelfMedicalUses = 0;
-                    i.SelfSupplyKindsKnown = false;
-                    i.SelfMedicalKnown = false;
+                    impact.SelfToolUses = 0;
+                    impact.SelfMedicalUses = 0;
+                    impact.SelfSupplyKindsKnown = false;
+                    impact.SelfMedicalKnown = false;
                 }
-                i.SelfSupplyUses = snap.SelfSupplyUses;
-                i.SelfAmmoUses = snap.SelfAmmoUses;
+                impact.SelfSupplyUses = snap.SelfSupplyUses;
+                impact.SelfAmmoUses = snap.SelfAmmoUses;
             }
 
             // The own player's health figure is only filled while still missing;
@@ -202,9 +202,9 @@ namespace SelroTra.GTFOCombatPanel
             {
                 // For the own player a synced figure only fills a missing (zero or negative) local
                 // value.
-                if (i.HealthLost <= 0 && snap.HealthLost > 0 && float.IsFinite(snap.HealthLost)) i.HealthLost = snap.HealthLost;
+                if (impact.HealthLost <= 0 && snap.HealthLost > 0 && float.IsFinite(snap.HealthLost)) impact.HealthLost = snap.HealthLost;
             }
-            else if (snap.HealthLost > 0 && float.IsFinite(snap.HealthLost)) i.HealthLost = snap.HealthLost;
+            else if (snap.HealthLost > 0 && float.IsFinite(snap.HealthLost)) impact.HealthLost = snap.HealthLost;
 
             // Primary and special slots share one merge path; nothing happens when the slot's
             // present flag is missing.

@@ -25,7 +25,7 @@ internal static class CombatSync
     private static bool _armed;
     private static bool _wasMaster;
     private static bool _loggedUnarmed;
-    private static bool _loggedSendError;
+    private static bool _loggedLineError;
     private static readonly SquadExchange Exchange = new();
     // A peer that speaks another protocol version is remembered here so its warning is
     // written once per peer.
@@ -35,7 +35,7 @@ internal static class CombatSync
     /// expedition reset, so after 256 distinct texts no new text is written until then.
     /// </summary>
     private static readonly HashSet<string> ReportedSync = new();
-    private static readonly SyncLogPolicy Packets = new();
+    private static readonly SyncLogPolicy PacketLog = new();
     private static eGameStateName _lastState = eGameStateName.Generating;
     private static readonly LevelDiagnosticClock LevelClock = new();
     /// <summary>
@@ -160,9 +160,9 @@ internal static class CombatSync
             SquadNet.MaySend = MayBeSpokenTo;
             BindDiscoveryConfig();
             // Callbacks, MaySend and the share mode are in place before the transport is bound.
-            var api = SquadNet.TryBindApi();
+            var apiBound = SquadNet.TryBindApi();
             Plugin.Logger.LogInfo(
-                $"[DIAG] squad sync armed: sharing with {(ShareMode ? "every unproven player in the slot list through a bounded probe of 3 greeting(s) per expedition, and with named and proven players in full" : "named and proven players only")}; transport={(api ? "GTFO-API free-sized event" : "SNet.Core.SendBytes with a key+magic gate")}. The greeting runs at its usual cadence (2s burst, 10s keep-alive) for a peer that may be greeted, the host sends its squad rows each second and a client sends only its own measurements. Received rows are queued for main-thread authority checks and display projection; snapshot Owner identifies the player described, not the sender.");
+                $"[DIAG] squad sync armed: sharing with {(ShareMode ? "every unproven player in the slot list through a bounded probe of 3 greeting(s) per expedition, and with named and proven players in full" : "named and proven players only")}; transport={(apiBound ? "GTFO-API free-sized event" : "SNet.Core.SendBytes with a key+magic gate")}. The greeting runs at its usual cadence (2s burst, 10s keep-alive) for a peer that may be greeted, the host sends its squad rows each second and a client sends only its own measurements. Received rows are queued for main-thread authority checks and display projection; snapshot Owner identifies the player described, not the sender.");
         }
         catch (Exception exception)
         {
@@ -583,9 +583,9 @@ internal static class CombatSync
         }
         catch (Exception exception)
         {
-            // Packets.Error decides whether this occurrence earns a line, so a packet stream that
+            // PacketLog.Error decides whether this occurrence earns a line, so a packet stream that
             // keeps failing cannot flood the log.
-            if (Packets.Error("row", exception.Message, out var occurrence))
+            if (PacketLog.Error("row", exception.Message, out var occurrence))
             {
                 Plugin.Logger.LogWarning(
                     $"squad sync snapshot could not be applied ({occurrence} time(s) so far): {Short(exception.Message)}");
@@ -615,7 +615,7 @@ internal static class CombatSync
         }
         catch (Exception exception)
         {
-            if (Packets.Error("supply kinds", exception.Message, out var occurrence))
+            if (PacketLog.Error("supply kinds", exception.Message, out var occurrence))
             {
                 Plugin.Logger.LogWarning(
                     $"squad sync supply kinds could not be applied ({occurrence} time(s) so far): {Short(exception.Message)}");
@@ -787,9 +787,9 @@ internal static class CombatSync
         }
         catch (Exception exception)
         {
-            if (!_loggedSendError)
+            if (!_loggedLineError)
             {
-                _loggedSendError = true;
+                _loggedLineError = true;
                 Plugin.Logger?.LogWarning($"a squad diagnostic line could not be written: {exception.Message}");
             }
         }
@@ -804,7 +804,7 @@ internal static class CombatSync
     private static void PacketLine(
         string kind, ulong peer, string objectKey, string state, bool anomaly, string text)
     {
-        var ticket = Packets.Reserve(kind, peer, objectKey, state, anomaly);
+        var ticket = PacketLog.Reserve(kind, peer, objectKey, state, anomaly);
         // An invalid ticket means the policy suppresses this line. The packet itself has already
         // been handled.
         if (!ticket.Valid)
@@ -814,11 +814,11 @@ internal static class CombatSync
 
         if (Line(text))
         {
-            Packets.Commit(ticket);
+            PacketLog.Commit(ticket);
         }
         else
         {
-            Packets.Cancel(ticket);
+            PacketLog.Cancel(ticket);
         }
     }
 
@@ -835,9 +835,9 @@ internal static class CombatSync
     // Prints and clears the packet log buckets.
     private static void FlushPacketSummary(string where)
     {
-        var summary = Packets.Summary();
+        var summary = PacketLog.Summary();
         // Reset even when the summary is empty, so a new period starts from empty buckets.
-        Packets.Reset();
+        PacketLog.Reset();
         if (string.IsNullOrEmpty(summary))
         {
             return;
@@ -850,9 +850,9 @@ internal static class CombatSync
         }
         catch (Exception exception)
         {
-            if (!_loggedSendError)
+            if (!_loggedLineError)
             {
-                _loggedSendError = true;
+                _loggedLineError = true;
                 Plugin.Logger?.LogWarning($"a squad diagnostic line could not be written: {exception.Message}");
             }
         }

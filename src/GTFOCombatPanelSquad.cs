@@ -257,7 +257,7 @@ internal sealed class SquadExchange
 
     private void Prune()
     {
-        bool holdingHostRow = false;
+        bool removedAnyRow = false;
         // The walk runs backwards because entries are removed by index during it.
         for (int i = _known.Count - 1; i >= 0; i--)
         {
@@ -274,12 +274,12 @@ internal sealed class SquadExchange
             bool removedRow = _cache.Has(lookup);
             _cache.Remove(lookup);
             // This is set when any departing peer had a cached row, whatever that peer's role was.
-            holdingHostRow |= removedRow;
+            removedAnyRow |= removedRow;
             Report($"[DIAG] squad roster departed: lookup={lookup}; cachedRowRemoved={removedRow.ToString().ToLowerInvariant()}; handshake state removed.");
         }
         // If a cached row has gone, the squad total is recomputed from what is left rather than
         // holding a number we can no longer attribute to anyone's measurement.
-        if (holdingHostRow)
+        if (removedAnyRow)
         {
             if (_cache.TryGetSquadTotal(out double total, out bool partial))
             {
@@ -370,14 +370,14 @@ internal sealed class SquadExchange
 
         // One late hello to a host that has still not answered after its bounded probe was spent.
         // It carries no row and is sent at most once per expedition.
-        if (LateHelloDue(now) && ClientHost(out ulong late) && !_handshake.IsAnswered(late)
-            && _discovery.ProbesSent(late) >= SquadCapability.ProbeBudget
-            && _discovery.NoteLateProbe(late))
+        if (LateHelloDue(now) && ClientHost(out ulong host) && !_handshake.IsAnswered(host)
+            && _discovery.ProbesSent(host) >= SquadCapability.ProbeBudget
+            && _discovery.NoteLateProbe(host))
         {
             // NoteLateProbe is evaluated last, so it is reached only when the late greeting is
             // due, the host is a real unanswered roster peer, and at least 3 probes went to it.
-            sends.Add(new SquadSend(SquadSendKind.Hello, late, default, _generation));
-            Report($"[DIAG] squad sync discovery: host={late} has still not answered although this "
+            sends.Add(new SquadSend(SquadSendKind.Hello, host, default, _generation));
+            Report($"[DIAG] squad sync discovery: host={host} has still not answered although this "
                 + "machine's bounded probe for it was spent at the start of this expedition, so one "
                 + "late greeting is sent to it now - the 1 late greeting "
                 + "a host costs per expedition. It is one packet on this build's own channel rotation, "

@@ -19,7 +19,7 @@ public sealed class PackApplyLedger
     /// <summary>
     /// _nextId is not reset by Clear, so pack ids stay distinct across rounds and never reach 0.
     /// </summary>
-    private long _unbracketed, _excluded, _mismatchedGivers, _brackets, _nextId;
+    private long _unbracketed, _excluded, _mismatchedGives, _brackets, _nextId;
     // Open brackets, innermost last; a nested application gets its own bracket.
     private readonly List<PackBracket> _open = new();
 
@@ -37,7 +37,7 @@ public sealed class PackApplyLedger
 
     public long UnbracketedGives => _unbracketed;
     public long ExcludedGives => _excluded;
-    public long MismatchedGives => _mismatchedGivers;
+    public long MismatchedGives => _mismatchedGives;
 
     /// <summary>
     /// Summed across owners on each read.
@@ -91,7 +91,7 @@ public sealed class PackApplyLedger
     {
         _open.Clear();
         _byOwner.Clear();
-        _unbracketed = _excluded = _mismatchedGivers = _brackets = 0;
+        _unbracketed = _excluded = _mismatchedGives = _brackets = 0;
     }
 
     public PackBracket Begin(ulong owner, bool bot)
@@ -123,7 +123,7 @@ public sealed class PackApplyLedger
             // The giver does not match the bracket.
             bracket.Mismatches++;
             // Mismatches go to the bracket and the ledger total, never to an owner tally.
-            _mismatchedGivers++;
+            _mismatchedGives++;
             return false;
         }
         if (!bracket.Receivers.Add(receiver))
@@ -156,7 +156,7 @@ public sealed class PackApplyLedger
         _excluded++;
     }
 
-    public void NoteGiverMismatch() => _mismatchedGivers++;
+    public void NoteGiverMismatch() => _mismatchedGives++;
 
     public PackApplyResult End(PackBracket bracket, Exception? error)
     {

@@ -481,7 +481,7 @@ public static class ScoringFileLocation
                 Message = "[DIAG] scoring file: the plugin folder carried " + legacy + " and it was imported once into " + inUse + "; it is kept as the player's copy from now on - whatever it contained, the freshly extracted package default never replaces it."
             };
         }
-        catch (Exception t)
+        catch (Exception exception)
         {
             // On failure the legacy path stays in use, so the player's settings still apply.
             // Nothing records the attempt, so the next Resolve tries the import again.
@@ -489,7 +489,7 @@ public static class ScoringFileLocation
             {
                 Path = legacy,
                 ImportedFromLegacy = false,
-                Message = "[DIAG] scoring file: the legacy copy at " + legacy + " could not be imported (" + t.Message + ") and was left untouched; it is still the file in use - no defaults are written, and the import is retried on the next launch."
+                Message = "[DIAG] scoring file: the legacy copy at " + legacy + " could not be imported (" + exception.Message + ") and was left untouched; it is still the file in use - no defaults are written, and the import is retried on the next launch."
             };
         }
     }
@@ -770,12 +770,12 @@ public sealed class SquadCapability
             {
                 continue;
             }
-            string digits = text.Substring(start, index - start);
+            string token = text.Substring(start, index - start);
             start = index + 1;
             // Example: "12, 34;;12 x 56" yields 12, 34 and 56. Empty tokens between adjacent
             // separators, the repeated 12 and "x" are skipped, and skipped tokens do not count
             // toward the limit.
-            if (digits.Length == 0 || !TryParseLookup(digits, out ulong lookup) || Contains(into, lookup))
+            if (token.Length == 0 || !TryParseLookup(token, out ulong lookup) || Contains(into, lookup))
             {
                 continue;
             }
@@ -891,9 +891,9 @@ public sealed class SquadCapability
         {
             return SquadEvidence.Nothing;
         }
-        if (_evidence.TryGetValue(peer, out SquadEvidence sent) && sent != SquadEvidence.Nothing)
+        if (_evidence.TryGetValue(peer, out SquadEvidence stored) && stored != SquadEvidence.Nothing)
         {
-            return sent;
+            return stored;
         }
         if (_allowlist.Contains(peer))
         {

@@ -38,12 +38,12 @@ namespace SelroTra.GTFOCombatPanel
 
             if (_rows.TryGetValue(owner, out var row))
             {
-                uint old = fromHost ? row.HostGeneration : row.PeerGeneration;
+                uint cachedGeneration = fromHost ? row.HostGeneration : row.PeerGeneration;
                 bool hadSlot = fromHost ? row.HasHost : row.HasPeer;
                 // An equal generation is accepted, so a resend of the same fragment replaces the
                 // cached one.
                 if (hadSlot && !recovered &&
-                    !SyncProtocol.IsNewerOrSame(generation, old)) return false;
+                    !SyncProtocol.IsNewerOrSame(generation, cachedGeneration)) return false;
 
                 // A recovery on an occupied slot clears the whole row, the other slot included, so
                 // the row rebuilds from the recovered fragment alone.

@@ -234,16 +234,16 @@ namespace SelroTra.GTFOCombatPanel
 
         private static uint ReadU32(byte[] buffer, int at)
         {
-            uint v = 0;
-            for (int i = 0; i < 4; i++) v |= (uint)buffer[at + i] << (8 * i);
-            return v;
+            uint value = 0;
+            for (int i = 0; i < 4; i++) value |= (uint)buffer[at + i] << (8 * i);
+            return value;
         }
 
         private static ulong ReadU64(byte[] buffer, int at)
         {
-            ulong v = 0;
-            for (int i = 0; i < 8; i++) v |= (ulong)buffer[at + i] << (8 * i);
-            return v;
+            ulong value = 0;
+            for (int i = 0; i < 8; i++) value |= (ulong)buffer[at + i] << (8 * i);
+            return value;
         }
 
         /// <summary>
@@ -698,27 +698,27 @@ namespace SelroTra.GTFOCombatPanel
             // Each drain handles at most MaxQueue packets. Packets that arrive while it runs wait
             // for the next call.
             int budget = MaxQueue;
-            while (budget-- > 0 && Queue.TryDequeue(out var p))
+            while (budget-- > 0 && Queue.TryDequeue(out var queued))
             {
                 // The counter is lowered for each dequeue so Enqueue's bound keeps tracking the
                 // real depth.
                 Interlocked.Decrement(ref _queued);
                 try
                 {
-                    switch (p.Kind)
+                    switch (queued.Kind)
                     {
                         // Sender is the transport's sender id, while HelloOwner is the u64 carried
                         // in the hello body. The two may differ.
-                        case SquadPacketKind.Hello:          OnHello?.Invoke(p.Sender, p.Generation, p.HelloOwner); break;
-                        case SquadPacketKind.Snapshot:       OnSnapshot?.Invoke(p.Sender, p.Generation, p.Snapshot); break;
-                        case SquadPacketKind.SupplyKinds:    OnSupplyKinds?.Invoke(p.Sender, p.Generation, p.Kinds); break;
+                        case SquadPacketKind.Hello:          OnHello?.Invoke(queued.Sender, queued.Generation, queued.HelloOwner); break;
+                        case SquadPacketKind.Snapshot:       OnSnapshot?.Invoke(queued.Sender, queued.Generation, queued.Snapshot); break;
+                        case SquadPacketKind.SupplyKinds:    OnSupplyKinds?.Invoke(queued.Sender, queued.Generation, queued.Kinds); break;
                         // This passes the transport sender and the version the peer sent, not
                         // ours.
-                        case SquadPacketKind.VersionMismatch: OnProtocolMismatch?.Invoke(p.Sender, p.Version); break;
+                        case SquadPacketKind.VersionMismatch: OnProtocolMismatch?.Invoke(queued.Sender, queued.Version); break;
                         // Malformed and UnknownSquadPacket arrive here. They were consumed on
                         // receipt and are only counted and logged.
                         default:
-                            ReportUnusable(p);
+                            ReportUnusable(queued);
                             break;
                     }
                 }

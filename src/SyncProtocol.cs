@@ -643,14 +643,14 @@ public static class SyncProtocol
         merged.Flags2 = (merged.Flags2 & ~((uint)SyncFlags2.ScoutDamageObserved | (uint)SyncFlags2.ScoutDamageEstimated))
             | scoutFlags;
 
-        float sentryDamage = PositiveFinite(existing.SentryDamage);
+        float existingSentryDamage = PositiveFinite(existing.SentryDamage);
         float incomingSentryDamage = PositiveFinite(incoming.SentryDamage);
-        float mineDamage = PositiveFinite(existing.MineDamage);
+        float existingMineDamage = PositiveFinite(existing.MineDamage);
         float incomingMineDamage = PositiveFinite(incoming.MineDamage);
         // A positive incoming damage always wins. Otherwise existing's value is used after NaN,
         // infinity and negatives are turned to 0.
-        merged.SentryDamage = incomingSentryDamage > 0F ? incomingSentryDamage : sentryDamage;
-        merged.MineDamage = incomingMineDamage > 0F ? incomingMineDamage : mineDamage;
+        merged.SentryDamage = incomingSentryDamage > 0F ? incomingSentryDamage : existingSentryDamage;
+        merged.MineDamage = incomingMineDamage > 0F ? incomingMineDamage : existingMineDamage;
 
         // A zero incoming supply count keeps existing. A host copy also cannot overwrite a nonzero
         // existing count, so a peer's figure stands against the host's. Uses and efficiency sum
@@ -967,11 +967,11 @@ public static class SyncProtocol
     /// </summary>
     private static float CombineAmount(float existing, bool existingIsHost, float incoming, bool incomingIsHost)
     {
-        float best = PositiveFinite(existing);
+        float existingValue = PositiveFinite(existing);
         float incomingValue = PositiveFinite(incoming);
-        if (incomingValue <= 0F) return best;
-        if (best <= 0F) return incomingValue;
-        if (!incomingIsHost & existingIsHost) return best;
+        if (incomingValue <= 0F) return existingValue;
+        if (existingValue <= 0F) return incomingValue;
+        if (!incomingIsHost & existingIsHost) return existingValue;
         return incomingValue;
     }
 
@@ -1062,12 +1062,12 @@ public static class SyncProtocol
     {
         int existingRank = Rank2(existingFlags, existingObserved, existingEstimated);
         int incomingRank = Rank2(incomingFlags, incomingObserved, incomingEstimated);
-        bool take = incomingRank > existingRank
+        bool takeIncoming = incomingRank > existingRank
             || (incomingRank == existingRank && incomingRank > 0
                 && (existingIsHost == incomingIsHost || preferHostOnTie == incomingIsHost));
-        value = take ? incomingValue : existingValue;
-        flags = (take ? incomingFlags : existingFlags) & ((uint)existingObserved | (uint)existingEstimated);
-        return take;
+        value = takeIncoming ? incomingValue : existingValue;
+        flags = (takeIncoming ? incomingFlags : existingFlags) & ((uint)existingObserved | (uint)existingEstimated);
+        return takeIncoming;
     }
 
     private static int Rank2(uint flags, SyncFlags2 observed, SyncFlags2 estimated)

@@ -130,17 +130,17 @@ namespace SelroTra.GTFOCombatPanel
         /// existing contents; the result is written back word by word because a struct field set
         /// cannot be passed as an array.
         /// </summary>
-        public void SetPrimaryName(string name) { var b = new uint[NameWords]; b[0] = PrimaryName0; b[1] = PrimaryName1; b[2] = PrimaryName2; b[3] = PrimaryName3; b[4] = PrimaryName4; b[5] = PrimaryName5; SyncProtocol.PackName(name, b); PrimaryName0 = b[0]; PrimaryName1 = b[1]; PrimaryName2 = b[2]; PrimaryName3 = b[3]; PrimaryName4 = b[4]; PrimaryName5 = b[5]; }
+        public void SetPrimaryName(string name) { var words = new uint[NameWords]; words[0] = PrimaryName0; words[1] = PrimaryName1; words[2] = PrimaryName2; words[3] = PrimaryName3; words[4] = PrimaryName4; words[5] = PrimaryName5; SyncProtocol.PackName(name, words); PrimaryName0 = words[0]; PrimaryName1 = words[1]; PrimaryName2 = words[2]; PrimaryName3 = words[3]; PrimaryName4 = words[4]; PrimaryName5 = words[5]; }
         /// <summary>
         /// Rebuilds the same six-word order the setter wrote, so the order must match PackName's
         /// layout.
         /// </summary>
         public string GetPrimaryName() { return SyncProtocol.UnpackName(new[] { PrimaryName0, PrimaryName1, PrimaryName2, PrimaryName3, PrimaryName4, PrimaryName5 }); }
-        public void SetSpecialName(string name) { var b = new uint[NameWords]; b[0] = SpecialName0; b[1] = SpecialName1; b[2] = SpecialName2; b[3] = SpecialName3; b[4] = SpecialName4; b[5] = SpecialName5; SyncProtocol.PackName(name, b); SpecialName0 = b[0]; SpecialName1 = b[1]; SpecialName2 = b[2]; SpecialName3 = b[3]; SpecialName4 = b[4]; SpecialName5 = b[5]; }
+        public void SetSpecialName(string name) { var words = new uint[NameWords]; words[0] = SpecialName0; words[1] = SpecialName1; words[2] = SpecialName2; words[3] = SpecialName3; words[4] = SpecialName4; words[5] = SpecialName5; SyncProtocol.PackName(name, words); SpecialName0 = words[0]; SpecialName1 = words[1]; SpecialName2 = words[2]; SpecialName3 = words[3]; SpecialName4 = words[4]; SpecialName5 = words[5]; }
         public string GetSpecialName() { return SyncProtocol.UnpackName(new[] { SpecialName0, SpecialName1, SpecialName2, SpecialName3, SpecialName4, SpecialName5 }); }
-        public void SetClassName(string name) { var b = new uint[NameWords]; b[0] = ClassName0; b[1] = ClassName1; b[2] = ClassName2; b[3] = ClassName3; b[4] = ClassName4; b[5] = ClassName5; SyncProtocol.PackName(name, b); ClassName0 = b[0]; ClassName1 = b[1]; ClassName2 = b[2]; ClassName3 = b[3]; ClassName4 = b[4]; ClassName5 = b[5]; }
+        public void SetClassName(string name) { var words = new uint[NameWords]; words[0] = ClassName0; words[1] = ClassName1; words[2] = ClassName2; words[3] = ClassName3; words[4] = ClassName4; words[5] = ClassName5; SyncProtocol.PackName(name, words); ClassName0 = words[0]; ClassName1 = words[1]; ClassName2 = words[2]; ClassName3 = words[3]; ClassName4 = words[4]; ClassName5 = words[5]; }
         public string GetClassName() { return SyncProtocol.UnpackName(new[] { ClassName0, ClassName1, ClassName2, ClassName3, ClassName4, ClassName5 }); }
-        public void SetMeleeName(string name) { var b = new uint[NameWords]; b[0] = MeleeName0; b[1] = MeleeName1; b[2] = MeleeName2; b[3] = MeleeName3; b[4] = MeleeName4; b[5] = MeleeName5; SyncProtocol.PackName(name, b); MeleeName0 = b[0]; MeleeName1 = b[1]; MeleeName2 = b[2]; MeleeName3 = b[3]; MeleeName4 = b[4]; MeleeName5 = b[5]; }
+        public void SetMeleeName(string name) { var words = new uint[NameWords]; words[0] = MeleeName0; words[1] = MeleeName1; words[2] = MeleeName2; words[3] = MeleeName3; words[4] = MeleeName4; words[5] = MeleeName5; SyncProtocol.PackName(name, words); MeleeName0 = words[0]; MeleeName1 = words[1]; MeleeName2 = words[2]; MeleeName3 = words[3]; MeleeName4 = words[4]; MeleeName5 = words[5]; }
         public string GetMeleeName() { return SyncProtocol.UnpackName(new[] { MeleeName0, MeleeName1, MeleeName2, MeleeName3, MeleeName4, MeleeName5 }); }
     }
 }
