@@ -410,11 +410,11 @@ public static class ScanRoundComparison
         {
             ImpactEntry? e = report.Entries[i];
             if (e?.Input == null) continue;
-            long planted = ScanRoundEstimates.TryRounds(e.Input.Lookup, out long r) ? r : 0;
-            if (planted <= 0) continue;
-            string current = Measured(e.Counters);
+            long estimate = ScanRoundEstimates.TryRounds(e.Input.Lookup, out long r) ? r : 0;
+            if (estimate <= 0) continue;
+            string measured = Measured(e.Counters);
             string line = "[DIAG] scan rounds (host estimate vs measured): " + Label(e.Name)
-                + "; estimate=" + Count(planted) + "; measured=" + current
+                + "; estimate=" + Count(estimate) + "; measured=" + measured
                 + "; firstMarks=" + Count(FirstMarks(e.Counters))
                 + "; cumulativeMarks=" + Count(CumulativeMarks(e.Counters))
                 + "; estimated rounds are a grouping of confirmed marks, never the native activation count.";

@@ -122,13 +122,13 @@ internal sealed partial class EnemyHealthBudget
              i--)
         {
             Estimate estimate = row.Estimates[i];
-            double back = Math.Min(estimate.Amount, unsupported - removed);
-            if (back <= Epsilon) continue;
-            estimate.Amount -= back;
-            removed += back;
-            estimate.Player?.Total.WithdrawEnemyDamage(back);
-            estimate.Weapon?.Counters.WithdrawEnemyDamage(back);
-            if (estimate.Scout) estimate.Player?.Impact.WithdrawScoutDamage(back);
+            double refund = Math.Min(estimate.Amount, unsupported - removed);
+            if (refund <= Epsilon) continue;
+            estimate.Amount -= refund;
+            removed += refund;
+            estimate.Player?.Total.WithdrawEnemyDamage(refund);
+            estimate.Weapon?.Counters.WithdrawEnemyDamage(refund);
+            if (estimate.Scout) estimate.Player?.Impact.WithdrawScoutDamage(refund);
             // Removing at i while counting down leaves the lower indexes still to be visited
             // unchanged.
             if (estimate.Amount <= Epsilon) row.Estimates.RemoveAt(i);

@@ -42,12 +42,12 @@ public static class EwcReconcile
         int target = Math.Max(ewcFired, observedFired);
         // Both hit counts are capped at the larger fired count, so hits never exceed the shots
         // fired.
-        int hits = Bound(ewc.Hits, target);
+        int ewcHits = Bound(ewc.Hits, target);
         int observedHits = Bound(observed.Hits, target);
-        int finalHits = Math.Max(hits, observedHits);
+        int finalHits = Math.Max(ewcHits, observedHits);
         // Filled when the observed hits went past EWC's, or the observed fired count did. Example:
         // EWC (10,6,2) with observed (12,8,5) resolves to (12,8,5), filled.
-        filled = finalHits > hits || target > ewcFired;
+        filled = finalHits > ewcHits || target > ewcFired;
         // Without filling, observed weak hits are ignored. Example: EWC (10,6,2) with observed
         // (8,4,5) resolves to (10,6,2).
         int weak = Math.Max(Bound(ewc.Weak, finalHits), filled ? Bound(observed.Weak, finalHits) : 0);

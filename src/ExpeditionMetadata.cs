@@ -26,28 +26,28 @@ public readonly struct ExpeditionMetadata
 
     public static string ComposeLevelName(string prefix, string publicName)
     {
-        string compact = Clean(prefix);
-        string level = Clean(publicName);
-        if (compact.Length == 0)
+        string cleanPrefix = Clean(prefix);
+        string cleanName = Clean(publicName);
+        if (cleanPrefix.Length == 0)
         {
-            return level;
+            return cleanName;
         }
 
-        if (level.Length == 0)
+        if (cleanName.Length == 0)
         {
-            return compact;
+            return cleanPrefix;
         }
 
         // The prefix counts as already present only when followed by a space or colon, ignoring
         // case. "A1" with "a1: Deep Dive" is kept as is, but "A1Deep" becomes "A1 A1Deep".
-        if (level.Equals(compact, StringComparison.OrdinalIgnoreCase)
-            || level.StartsWith(compact + " ", StringComparison.OrdinalIgnoreCase)
-            || level.StartsWith(compact + ":", StringComparison.OrdinalIgnoreCase))
+        if (cleanName.Equals(cleanPrefix, StringComparison.OrdinalIgnoreCase)
+            || cleanName.StartsWith(cleanPrefix + " ", StringComparison.OrdinalIgnoreCase)
+            || cleanName.StartsWith(cleanPrefix + ":", StringComparison.OrdinalIgnoreCase))
         {
-            return level;
+            return cleanName;
         }
 
-        return compact + " " + level;
+        return cleanPrefix + " " + cleanName;
     }
 
     private static string Clean(string value)

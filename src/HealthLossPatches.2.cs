@@ -70,13 +70,13 @@ namespace SelroTra.GTFOCombatPanel
 
                 // The mark is updated before the state check, so a drop outside the level sets the
                 // baseline but is not counted later.
-                double observation = Ledger.Observe(__instance.Pointer, lookup, __instance.Health, __instance.HealthMax);
-                if (!(observation > 0d)) return;
+                double healthLost = Ledger.Observe(__instance.Pointer, lookup, __instance.Health, __instance.HealthMax);
+                if (!(healthLost > 0d)) return;
                 if (GameStateManager.CurrentStateName != eGameStateName.InLevel) return;
 
                 ImpactCounters impact = CombatTracker.ObservePlayer(player).Impact;
                 // Keeps the running total finite instead of overflowing to infinity.
-                impact.HealthLost = Math.Min(double.MaxValue, impact.HealthLost + observation);
+                impact.HealthLost = Math.Min(double.MaxValue, impact.HealthLost + healthLost);
             }
             catch (Exception error)
             {

@@ -180,22 +180,22 @@ public static class ImpactBoard
         }
 
         // Metric rows start right after the separator, at index 15.
-        int row2 = FixedRows + SeparatorRows;
+        int metricRow = FixedRows + SeparatorRows;
         foreach (var metric in ImpactScoring.Order)
         {
             // In split mode the kills entry expands into the three tier rows, with melee and scout
             // placed straight after them.
             if (metric == ImpactMetric.Kills && splitKillTiers)
             {
-                row2 = MetricRow(report, text, tones, kinds, row2, entries, ImpactMetric.Kills, KillTier.Minor, true, expeditionSucceeded, squadDamage);
-                row2 = MetricRow(report, text, tones, kinds, row2, entries, ImpactMetric.Kills, KillTier.Elite, true, expeditionSucceeded, squadDamage);
-                row2 = MetricRow(report, text, tones, kinds, row2, entries, ImpactMetric.Kills, KillTier.Boss, true, expeditionSucceeded, squadDamage);
-                row2 = MetricRow(report, text, tones, kinds, row2, entries, ImpactMetric.MeleeKills, KillTier.Minor, false, expeditionSucceeded, squadDamage);
-                row2 = MetricRow(report, text, tones, kinds, row2, entries, ImpactMetric.ScoutKills, KillTier.Minor, false, expeditionSucceeded, squadDamage);
+                metricRow = MetricRow(report, text, tones, kinds, metricRow, entries, ImpactMetric.Kills, KillTier.Minor, true, expeditionSucceeded, squadDamage);
+                metricRow = MetricRow(report, text, tones, kinds, metricRow, entries, ImpactMetric.Kills, KillTier.Elite, true, expeditionSucceeded, squadDamage);
+                metricRow = MetricRow(report, text, tones, kinds, metricRow, entries, ImpactMetric.Kills, KillTier.Boss, true, expeditionSucceeded, squadDamage);
+                metricRow = MetricRow(report, text, tones, kinds, metricRow, entries, ImpactMetric.MeleeKills, KillTier.Minor, false, expeditionSucceeded, squadDamage);
+                metricRow = MetricRow(report, text, tones, kinds, metricRow, entries, ImpactMetric.ScoutKills, KillTier.Minor, false, expeditionSucceeded, squadDamage);
             }
             else if (!((metric == ImpactMetric.MeleeKills || metric == ImpactMetric.ScoutKills) && splitKillTiers))
             {
-                row2 = MetricRow(report, text, tones, kinds, row2, entries, metric, KillTier.Minor, false, expeditionSucceeded, squadDamage);
+                metricRow = MetricRow(report, text, tones, kinds, metricRow, entries, metric, KillTier.Minor, false, expeditionSucceeded, squadDamage);
             }
         }
 
@@ -319,7 +319,7 @@ public static class ImpactBoard
         {
             var entry = entries[i];
             Put(text, tones, row, i + 1, MetricFields(entry, metric, tier, split, expeditionSucceeded, squadDamage),
-                IsMetricGold(report, entry, i, metric, tier, split, expeditionSucceeded));
+                MetricTone(report, entry, i, metric, tier, split, expeditionSucceeded));
         }
         // The caller chains this return value as the next free row.
         return row + 1;
@@ -451,7 +451,7 @@ public static class ImpactBoard
         string toolName = entry.Input.ToolName ?? string.Empty;
         // The scan part appears only for a scanner tool name. The tool part depends on the
         // detected kind.
-        string text = IsScannerTool(toolName) ? ScanCell(counters, entry) : string.Empty;
+        string scan = IsScannerTool(toolName) ? ScanCell(counters, entry) : string.Empty;
         string tool = string.Empty;
         switch (ToolDetailOf(counters, toolName))
         {
@@ -469,8 +469,8 @@ public static class ImpactBoard
         }
         // When only one part exists it is shown alone. When both exist they read as "scan / tool".
         // When neither exists the cell is the placeholder.
-        if (text.Length == 0) return tool.Length == 0 ? CombatStrings.Placeholder : tool;
-        return tool.Length == 0 ? text : text + ValueSeparator + tool;
+        if (scan.Length == 0) return tool.Length == 0 ? CombatStrings.Placeholder : tool;
+        return tool.Length == 0 ? scan : scan + ValueSeparator + tool;
     }
 
     public static bool IsScannerTool(string? name) =>
@@ -498,7 +498,7 @@ public static class ImpactBoard
     }
 
     /// <summary>Whether a metric row cell is the highest of that metric. The split kills rows compare per player per tier.</summary>
-    public static ImpactTone IsMetricGold(ImpactReport report, ImpactEntry entry, int index, ImpactMetric metric, KillTier tier, bool split, bool expeditionSucceeded)
+    public static ImpactTone MetricTone(ImpactReport report, ImpactEntry entry, int index, ImpactMetric metric, KillTier tier, bool split, bool expeditionSucceeded)
     {
         if (report is null || entry is null) return ImpactTone.Neutral;
         // A lone survivor cell is never gold on a failed expedition.
@@ -522,10 +522,10 @@ public static class ImpactBoard
     {
         // Writes outside the board are silently ignored.
         if (text is null || row < 0 || row >= text.Length) return;
-        var visual = text[row];
-        if (visual is null || column < 0 || column >= visual.Length) return;
+        var rowCells = text[row];
+        if (rowCells is null || column < 0 || column >= rowCells.Length) return;
         // Null or empty fields become one empty field, so every cell keeps at least one field.
-        visual[column] = fields is null || fields.Length == 0 ? Single(string.Empty) : fields;
+        rowCells[column] = fields is null || fields.Length == 0 ? Single(string.Empty) : fields;
         if (tones is not null && tones[row] is not null && column >= 0 && column < tones[row].Length) tones[row][column] = tone;
     }
 

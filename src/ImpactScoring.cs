@@ -575,13 +575,13 @@ namespace SelroTra.GTFOCombatPanel
             int sequence = 0;
             for (int metric = 0; metric < Order.Length; metric++)
             {
-                ImpactMetric order = Order[metric];
-                if (!HasValue(row.Input, order) || report.Weights[metric] <= 0.0 || !report.MetricActive(order))
+                ImpactMetric metricKind = Order[metric];
+                if (!HasValue(row.Input, metricKind) || report.Weights[metric] <= 0.0 || !report.MetricActive(metricKind))
                     continue;
 
                 // Kills splits into three tier titles taking three sequence slots, so later
                 // metrics keep a consistent sequence whether or not a tier qualifies.
-                if (order == ImpactMetric.Kills)
+                if (metricKind == ImpactMetric.Kills)
                 {
                     AddKillTierCandidate(report, row, entry, candidates, metric, KillTier.Minor, sequence);
                     AddKillTierCandidate(report, row, entry, candidates, metric, KillTier.Elite, sequence + 1);
@@ -592,16 +592,16 @@ namespace SelroTra.GTFOCombatPanel
 
                 // Penalty metrics pick the single worst offender (highest raw), while other
                 // metrics pick the single leader.
-                if (IsReverse(order) ? !WorstInSquad(report, entry, metric) : !LeadsSquad(report, entry, metric))
+                if (IsReverse(metricKind) ? !WorstInSquad(report, entry, metric) : !LeadsSquad(report, entry, metric))
                 {
                     sequence++;
                     continue;
                 }
                 candidates.Add(new TitleCandidate
                 {
-                    Rating = TitleFor(order, row.Input.Counters),
+                    Rating = TitleFor(metricKind, row.Input.Counters),
                     Metric = metric,
-                    Magnitude = IsReverse(order) ? PenaltyContribution(report, row, metric) : Math.Abs(Contribution(report, row, metric)),
+                    Magnitude = IsReverse(metricKind) ? PenaltyContribution(report, row, metric) : Math.Abs(Contribution(report, row, metric)),
                     Sequence = sequence++
                 });
             }

@@ -6,17 +6,17 @@ using System;
 // health, never the overkill the game passed in, and non-finite input does not become damage.
 internal static class LocalOutgoingRule
 {
-    internal static double Amount(float healthBefore, float healthAfter, float dam)
+    internal static double Amount(float healthBefore, float healthAfter, float damage)
     {
         if (!float.IsFinite(healthBefore) || !float.IsFinite(healthAfter)) return 0;
         // Both healths are clamped at 0 before subtracting, so a kill from 30 to -5 measures 30,
         // not 35.
         double measured = Math.Max(0, Math.Max(0f, healthBefore) - Math.Max(0f, healthAfter));
         if (measured > 0) return measured;
-        if (!float.IsFinite(dam)) return 0;
-        // Health did not drop, so the game's amount is used, capped at the prior health: dam 50 at
+        if (!float.IsFinite(damage)) return 0;
+        // Health did not drop, so the game's amount is used, capped at the prior health: damage 50 at
         // health 20 gives 20.
-        return Math.Max(0, Math.Min(dam, Math.Max(0f, healthBefore)));
+        return Math.Max(0, Math.Min(damage, Math.Max(0f, healthBefore)));
     }
 
     /// <summary>

@@ -88,11 +88,11 @@ internal static class CompletionTargets
     {
         // CloseSchedule is given only this call's targets, so a target handed over by another icon
         // cannot be counted as unscheduled here.
-        var without = Ledger.CloseSchedule(Window);
+        var unscheduled = Ledger.CloseSchedule(Window);
         Window.Clear();
-        if (without <= 0 || _scheduleReported) return;
+        if (unscheduled <= 0 || _scheduleReported) return;
         _scheduleReported = true;
-        Plugin.Logger?.LogInfo("[DIAG] completion target not scheduled: " + without + " target(s) " +
+        Plugin.Logger?.LogInfo("[DIAG] completion target not scheduled: " + unscheduled + " target(s) " +
             "a sector BlinkIn handed over received no SetActiveBlink routine inside that same " +
             "call (required=" + Ledger.Required + ", counted=" + Ledger.Count + ", unscheduled=" +
             Ledger.Unscheduled + "); they are left out of the reveal this page waits on, because " +
@@ -164,7 +164,7 @@ internal static class ConfigWatcher
     /// Replaces any earlier watchers, so calling this again never leaves two watchers arming the
     /// gate. Any failure leaves both null and Watching false.
     /// </summary>
-    internal static void Watch(ConfigFile? config, string? extraFile)
+    internal static void Watch(ConfigFile? config, string? scoringFile)
     {
         try
         {
@@ -190,11 +190,11 @@ internal static class ConfigWatcher
             _watcher.Deleted += changed;
             _watcher.Renamed += (_, _) => Gate.Arm(System.DateTime.UtcNow.Ticks);
             _watcher.EnableRaisingEvents = true;
-            var scoring = string.IsNullOrEmpty(extraFile) ? null : Path.GetDirectoryName(extraFile);
-            if (!string.IsNullOrEmpty(scoring) && Directory.Exists(scoring))
+            var scoringFolder = string.IsNullOrEmpty(scoringFile) ? null : Path.GetDirectoryName(scoringFile);
+            if (!string.IsNullOrEmpty(scoringFolder) && Directory.Exists(scoringFolder))
             {
-                WatchedScoringPath = extraFile;
-                _scoringWatcher = new(scoring, Path.GetFileName(extraFile)!)
+                WatchedScoringPath = scoringFile;
+                _scoringWatcher = new(scoringFolder, Path.GetFileName(scoringFile)!)
                 {
                     NotifyFilter = NotifyFilters.FileName | NotifyFilters.Size |
                         NotifyFilters.LastWrite | NotifyFilters.CreationTime
@@ -659,7 +659,7 @@ internal static class EwcProjectileBridge
             var managed = OptionalProjectileEvents.Read(projectile, "IsManaged");
             // Projectiles the weapon mod does not manage are ignored.
             if (managed is not bool isManaged || !isManaged) return;
-            if (!OptionalProjectileEvents.Identity(projectile, out var enemy, out var id))
+            if (!OptionalProjectileEvents.Identity(projectile, out var pointer, out var token))
             {
                 Warn("spawn identity is missing; event ignored");
                 return;
@@ -691,7 +691,7 @@ internal static class EwcProjectileBridge
             var entry = CombatTracker.ResolveWeapon(character, player, slot, item);
             // A spawn the ledger rejects adds no attack, so the same projectile is not counted
             // twice.
-            if (!Flights.Spawn(enemy, id, character, entry)) return;
+            if (!Flights.Spawn(pointer, token, character, entry)) return;
             if (CombatTracker.ActiveFire is { } fire && fire.Player?.Lookup == character.Lookup &&
                 ReferenceEquals(fire.Entry, entry))
             {
@@ -716,7 +716,7 @@ internal static class EwcProjectileBridge
         _hitDepth++;
         try
         {
-            if (!OptionalProjectileEvents.Identity(projectile, out var enemy, out var id)) return;
+            if (!OptionalProjectileEvents.Identity(projectile, out var pointer, out var token)) return;
             var raw = target as Il2CppObjectBase;
             var limb = raw?.TryCast<Dam_EnemyDamageLimb>();
             var baseTarget = limb?.m_base ?? raw?.TryCast<Dam_EnemyDamageBase>();
@@ -725,13 +725,13 @@ internal static class EwcProjectileBridge
             bool hurtable = baseTarget != null && baseTarget.Owner != null &&
                 baseTarget.TryCast<Dam_StaticEnemyDamage>() == null;
             bool weak = limb != null && limb.m_type == eLimbDamageType.Weakspot;
-            Flights.Hit(enemy, id, hurtable, weak);
+            Flights.Hit(pointer, token, hurtable, weak);
         }
         catch (Exception error) { Warn("hit could not be identified; event ignored", error); }
     }
     static void OnDestroy(object projectile)
     {
-        try { if (OptionalProjectileEvents.Identity(projectile, out var enemy, out var id)) Flights.Destroy(enemy, id); }
+        try { if (OptionalProjectileEvents.Identity(projectile, out var pointer, out var token)) Flights.Destroy(pointer, token); }
         catch (Exception error) { Warn("destroy identity could not be read", error); }
     }
     static void Warn(string message, Exception? error = null)

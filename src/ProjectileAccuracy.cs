@@ -44,8 +44,8 @@ internal sealed class ProjectileAccuracyLedger {
         return true;
     }
 
-    internal bool Hit(nint poolSlot, ulong token, bool enemy, bool weakspot) {
-        if (!enemy || !_flights.TryGetValue(poolSlot, out Flight flight) || flight.Token != token)
+    internal bool Hit(nint poolSlot, ulong token, bool hurtable, bool weakspot) {
+        if (!hurtable || !_flights.TryGetValue(poolSlot, out Flight flight) || flight.Token != token)
             return false;
         // Only what this contact added to the sample is credited, so a contact the sample does not
         // count adds nothing to the player.

@@ -48,15 +48,15 @@ public static class SettlementSpawns
             _run = run;
             _started = true;
         }
-        var total = Describe(report.Spawns);
+        var line = Describe(report.Spawns);
         // Ordinal match on the whole text. A scope change alone, with the same count, still counts
         // as a change and is written.
-        if (string.Equals(_written, total, StringComparison.Ordinal))
+        if (string.Equals(_written, line, StringComparison.Ordinal))
         {
             return string.Empty;
         }
-        _written = total;
-        return total;
+        _written = line;
+        return line;
     }
 
     /// The spawns line for a round: the created-enemy count together with its scope, in [DIAG] style.

@@ -44,18 +44,18 @@ public sealed partial class ToolImpactLedger
     /// A pickup credits a counted mine that has not gone off, once: the mine is forgotten here, so
     /// the local and the synced pickup of the same mine count one recovery.
     /// </summary>
-    public bool TryRecoverMine(nint mine, out ulong owner)
+    public bool TryRecoverMine(nint mineOrCore, out ulong owner)
     {
         owner = 0UL;
-        nint anchored = ResolveMine(mine);
-        if (anchored == IntPtr.Zero)
+        nint mine = ResolveMine(mineOrCore);
+        if (mine == IntPtr.Zero)
             return false;
 
-        bool recoverable = _countedMines.Contains(anchored) && !_triggeredMines.Contains(anchored);
+        bool recoverable = _countedMines.Contains(mine) && !_triggeredMines.Contains(mine);
         if (recoverable)
-            owner = _deployedMines[anchored];
+            owner = _deployedMines[mine];
 
-        ForgetMine(anchored);
+        ForgetMine(mine);
         return recoverable && owner != 0UL;
     }
 

@@ -482,9 +482,9 @@ internal static partial class ToolStatsTracker
             }
             var explosion = mine.m_detonationComp?.TryCast<
                 MineDeployerInstance_Detonate_Explosive>();
-            var coreReference = explosion?.m_core;
+            var core = explosion?.m_core;
             var placer = sourceAgent?.Owner;
-            var coreOwner = coreReference?.Owner?.Owner;
+            var coreOwner = core?.Owner?.Owner;
             // Mines from a consumable deployer are passed to the ledger as carried in rather than
             // counted as deployments.
             bool countsAsDeployment = !deployer.m_isConsumable;
@@ -505,7 +505,7 @@ internal static partial class ToolStatsTracker
             }
             RegisterMine(
                 mine,
-                coreReference?.Pointer ?? IntPtr.Zero,
+                core?.Pointer ?? IntPtr.Zero,
                 owner,
                 "spawn callback",
                 placer,
@@ -647,15 +647,15 @@ internal static partial class ToolStatsTracker
             // The core pointer is looked up first, then the instance pointer; when neither maps,
             // the owner comes from the core's live owner and the blast is not treated as
             // equipment.
-            bool hasMapping = Ledger.TryGetMineOwner(core.Pointer, out ulong namespaced);
+            bool hasMapping = Ledger.TryGetMineOwner(core.Pointer, out ulong ledgerOwner);
             if (!hasMapping && mine != null)
             {
-                hasMapping = Ledger.TryGetMineOwner(mine.Pointer, out namespaced);
+                hasMapping = Ledger.TryGetMineOwner(mine.Pointer, out ledgerOwner);
             }
             bool counted = hasMapping && (
                 Ledger.IsCountedMine(core.Pointer) ||
                 mine != null && Ledger.IsCountedMine(mine.Pointer));
-            _activeMineBlastOwner = hasMapping ? namespaced : core.Owner?.Owner?.Lookup ?? 0;
+            _activeMineBlastOwner = hasMapping ? ledgerOwner : core.Owner?.Owner?.Lookup ?? 0;
             _activeEquipmentMineBlast = counted;
             // The trigger is keyed on the instance pointer when there is one, matching
             // CreditMineTrigger, so the ledger sees one trigger per mine.
@@ -665,7 +665,7 @@ internal static partial class ToolStatsTracker
             {
                 player.Impact.CreditMineTrigger();
             }
-            LogMineDiagnostic($"mine blast owner: core={core.Pointer}; coreOwner={core.Owner?.Owner?.Lookup ?? 0}; ledgerOwner={namespaced}; resolved={_activeMineBlastOwner}; equipment={_activeEquipmentMineBlast}; tracked={hasMapping}");
+            LogMineDiagnostic($"mine blast owner: core={core.Pointer}; coreOwner={core.Owner?.Owner?.Lookup ?? 0}; ledgerOwner={ledgerOwner}; resolved={_activeMineBlastOwner}; equipment={_activeEquipmentMineBlast}; tracked={hasMapping}");
         }
         catch (Exception error) {CombatTracker.LogToolError("mine blast attribution", error);}
         return scope;
@@ -789,9 +789,9 @@ internal static partial class ToolStatsTracker
         {
             return true;
         }
-        if (SNet.TryGetPlayer(lookup, out var sn) && CombatTracker.ShouldTrack(sn))
+        if (SNet.TryGetPlayer(lookup, out var netPlayer) && CombatTracker.ShouldTrack(netPlayer))
         {
-            player = CombatTracker.ObservePlayer(sn)!;
+            player = CombatTracker.ObservePlayer(netPlayer)!;
             return player != null;
         }
         player = null!;

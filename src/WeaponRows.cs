@@ -84,8 +84,8 @@ public static class WeaponRows
         // never null here because Counted already checked it.
         weapons.Sort((left, right) =>
         {
-            int damage = right.Counters.EnemyDamage.CompareTo(left.Counters.EnemyDamage);
-            return damage != 0 ? damage : string.CompareOrdinal(NameOf(left), NameOf(right));
+            int byDamage = right.Counters.EnemyDamage.CompareTo(left.Counters.EnemyDamage);
+            return byDamage != 0 ? byDamage : string.CompareOrdinal(NameOf(left), NameOf(right));
         });
         return weapons;
     }
