@@ -135,17 +135,17 @@ public sealed class JobTests : IDisposable
         Frames(1);
         Act(() => GameHost.Revive(alice, bob));
 
-        CombatPlayer a = Row(alice);
-        WeaponCombatStats rifle = a.FindWeapon((int)InventorySlot.GearStandard, 101);
-        WeaponCombatStats shotgun = a.FindWeapon((int)InventorySlot.GearSpecial, 102);
-        WeaponCombatStats hammer = a.Weapons.Single(w => w.Slot == (int)InventorySlot.GearMelee);
+        CombatPlayer aliceRow = Row(alice);
+        WeaponCombatStats rifle = aliceRow.FindWeapon((int)InventorySlot.GearStandard, 101);
+        WeaponCombatStats shotgun = aliceRow.FindWeapon((int)InventorySlot.GearSpecial, 102);
+        WeaponCombatStats hammer = aliceRow.Weapons.Single(w => w.Slot == (int)InventorySlot.GearMelee);
         Assert.Equal((7L, 5L, 1L), (rifle.Counters.ShotsFired, rifle.Counters.Hits, rifle.Counters.WeakspotHits));
         Assert.Equal((16L, 5L, 0L, 20.0 + 40.0), (shotgun.Counters.ShotsFired, shotgun.Counters.Hits, shotgun.Counters.WeakspotHits, shotgun.Counters.EnemyDamage));
         Assert.Equal(20.0 + 2.0, hammer.Counters.EnemyDamage);
-        Assert.Equal((23L, 10L, 1L), (a.Total.ShotsFired, a.Total.Hits, a.Total.WeakspotHits));
-        Assert.Equal(60 + 60 + 22 + (500 - 20 - 2 - 10) + (1500 - 40), a.Total.EnemyDamage, 3);
-        Assert.Equal(10.0 + 90.0, a.Total.FriendlyFireDamage, 3);
-        ImpactCounters impact = a.Impact;
+        Assert.Equal((23L, 10L, 1L), (aliceRow.Total.ShotsFired, aliceRow.Total.Hits, aliceRow.Total.WeakspotHits));
+        Assert.Equal(60 + 60 + 22 + (500 - 20 - 2 - 10) + (1500 - 40), aliceRow.Total.EnemyDamage, 3);
+        Assert.Equal(10.0 + 90.0, aliceRow.Total.FriendlyFireDamage, 3);
+        ImpactCounters impact = aliceRow.Impact;
         Assert.Equal((1L, 1L, 1L, 1L), (impact.MinorKills, impact.EliteKills, impact.BossKills, impact.MeleeKills));
         Assert.Equal((1L, 1L, 1), (impact.Stagger, impact.Revives, impact.FriendlyFireDeaths));
         Assert.Equal(30.0, impact.HealthLost, 3);
@@ -163,7 +163,7 @@ public sealed class JobTests : IDisposable
     [Fact]
     public void Job4_ToolsSuppliesAndScans()
     {
-        var (alice, bob, bot, bot2) = Squad();
+        var (alice, bob, bot, glueBot) = Squad();
         GameHost.StartLevel();
         Frames(3);
         EnemyAgent big = GameHost.SpawnEnemy("Big", 1500);
@@ -177,7 +177,7 @@ public sealed class JobTests : IDisposable
         Frames(1);
         Act(() => GameHost.PickUpMine(bot, spare));
         LevelGeneration.LG_WeakDoorBladeDamage door = GameHost.SpawnDoor();
-        Act(() => { GameHost.GlueEnemy(bot2, big); GameHost.GlueEnemy(bot2, big); GameHost.GlueDoor(bot2, door); });
+        Act(() => { GameHost.GlueEnemy(glueBot, big); GameHost.GlueEnemy(glueBot, big); GameHost.GlueDoor(glueBot, door); });
         Act(() => { GameHost.EnemyHits(big, bob, 40); GameHost.EnemyHits(big, bot, 40); });
         Act(() => GameHost.GivePack(alice, bob, ResourcePackType.Ammo));
         Act(() => GameHost.GivePack(alice, bot, ResourcePackType.Health));
@@ -193,19 +193,19 @@ public sealed class JobTests : IDisposable
         Frames(1);
         Act(() => GameHost.Fire(alice, InventorySlot.GearStandard, scout, 0, true));
 
-        ImpactCounters b = Row(bob).Impact, m = Row(bot).Impact, g = Row(bot2).Impact, a = Row(alice).Impact;
-        Assert.Equal((3L, 2L, 15.0), (b.SentryShots, b.SentryHits, b.SentryDamage));
-        Assert.Equal((2L, 1L, 1L, 110.0), (m.MineDeployments, m.MineTriggers, m.MinePickups, m.MineDamage));
-        Assert.Equal((3L, 3L, 1L), (g.GlueShots, g.GlueHits, g.GluedEnemies));
-        Assert.Equal(2L, a.SupplyUses);
-        Assert.Equal(1L, m.SupplyUses);
-        Assert.Equal((1L, 1L), (b.SelfSupplyUses, b.SelfAmmoUses));
-        Assert.Equal((1L, 1L), (m.SelfSupplyUses, m.SelfMedicalUses));
-        Assert.Equal((1L, 1L), (a.SelfSupplyUses, a.SelfToolUses));
-        Assert.Equal((1L, 2L), (a.ScanUses, a.ScanFirstMarks));
-        Assert.Equal((1L, 1L), (m.ScanUses, m.ScanFirstMarks));
+        ImpactCounters bobImpact = Row(bob).Impact, botImpact = Row(bot).Impact, glueBotImpact = Row(glueBot).Impact, aliceImpact = Row(alice).Impact;
+        Assert.Equal((3L, 2L, 15.0), (bobImpact.SentryShots, bobImpact.SentryHits, bobImpact.SentryDamage));
+        Assert.Equal((2L, 1L, 1L, 110.0), (botImpact.MineDeployments, botImpact.MineTriggers, botImpact.MinePickups, botImpact.MineDamage));
+        Assert.Equal((3L, 3L, 1L), (glueBotImpact.GlueShots, glueBotImpact.GlueHits, glueBotImpact.GluedEnemies));
+        Assert.Equal(2L, aliceImpact.SupplyUses);
+        Assert.Equal(1L, botImpact.SupplyUses);
+        Assert.Equal((1L, 1L), (bobImpact.SelfSupplyUses, bobImpact.SelfAmmoUses));
+        Assert.Equal((1L, 1L), (botImpact.SelfSupplyUses, botImpact.SelfMedicalUses));
+        Assert.Equal((1L, 1L), (aliceImpact.SelfSupplyUses, aliceImpact.SelfToolUses));
+        Assert.Equal((1L, 2L), (aliceImpact.ScanUses, aliceImpact.ScanFirstMarks));
+        Assert.Equal((1L, 1L), (botImpact.ScanUses, botImpact.ScanFirstMarks));
         Assert.True(first.IsTagged && second.IsTagged && third.IsTagged);
-        Assert.Equal((1L, 1L, 1L), (a.ScoutKills, a.SleepingScoutKills, a.SleepingMinorKills));
+        Assert.Equal((1L, 1L, 1L), (aliceImpact.ScoutKills, aliceImpact.SleepingScoutKills, aliceImpact.SleepingMinorKills));
     }
 
     [Fact]
@@ -224,14 +224,14 @@ public sealed class JobTests : IDisposable
         Act(() => GameHost.Fire(alice, InventorySlot.GearStandard, GameHost.Agent(bob)));
         Frames(100);
 
-        PlayerCombatStats t = Row(alice).Total;
+        PlayerCombatStats total = Row(alice).Total;
         Assert.Equal(new[] { "Player", "Damage", "Share", "FF", "Accuracy", "Weakspot", "Pellets", "Hit", "Weak" }, Line("Player"));
         Assert.Equal(new[]
         {
-            "Alice", Damage(t.EnemyDamage), "100.0%", Damage(t.FriendlyFireDamage), Percent(t.Hits, t.ShotsFired), Percent(t.WeakspotHits, t.Hits),
-            t.ShotsFired.ToString(), t.Hits.ToString(), t.WeakspotHits.ToString(),
+            "Alice", Damage(total.EnemyDamage), "100.0%", Damage(total.FriendlyFireDamage), Percent(total.Hits, total.ShotsFired), Percent(total.WeakspotHits, total.Hits),
+            total.ShotsFired.ToString(), total.Hits.ToString(), total.WeakspotHits.ToString(),
         }, Line("Alice"));
-        Assert.Equal((12L, 8L, 1L, 1554.0), (t.ShotsFired, t.Hits, t.WeakspotHits, t.EnemyDamage));
+        Assert.Equal((12L, 8L, 1L, 1554.0), (total.ShotsFired, total.Hits, total.WeakspotHits, total.EnemyDamage));
 
         EngineHost.PressKey(KeyCode.F8);
         Frames(2);
@@ -314,13 +314,13 @@ public sealed class JobTests : IDisposable
             Assert.Equal("1.19.19", root.GetProperty("version").GetString());
             JsonElement[] players = root.GetProperty("players").EnumerateArray().ToArray();
             Assert.Equal(new[] { "Alice", "Bob", "Bot", "Bot2" }, players.Select(p => p.GetProperty("name").GetString()).OrderBy(n => n));
-            JsonElement a = players.Single(p => p.GetProperty("name").GetString() == "Alice");
+            JsonElement aliceJson = players.Single(p => p.GetProperty("name").GetString() == "Alice");
             CombatPlayer row = Row(alice);
-            Assert.Equal(row.Impact.HealthLost, a.GetProperty("counters").GetProperty("healthLost").GetDouble(), 1);
-            Assert.StartsWith(Damage(row.Total.EnemyDamage) + " / ", a.GetProperty("Total damage / share").GetString());
-            Assert.Equal(row.Impact.MinorKills.ToString(), a.GetProperty("Minor kills").GetString());
-            Assert.Equal(1, a.GetProperty("place").GetInt32());
-            Assert.InRange(a.GetProperty("score").GetDouble(), 0.1, 100.0);
+            Assert.Equal(row.Impact.HealthLost, aliceJson.GetProperty("counters").GetProperty("healthLost").GetDouble(), 1);
+            Assert.StartsWith(Damage(row.Total.EnemyDamage) + " / ", aliceJson.GetProperty("Total damage / share").GetString());
+            Assert.Equal(row.Impact.MinorKills.ToString(), aliceJson.GetProperty("Minor kills").GetString());
+            Assert.Equal(1, aliceJson.GetProperty("place").GetInt32());
+            Assert.InRange(aliceJson.GetProperty("score").GetDouble(), 0.1, 100.0);
         }
 
         before = Results(folder);
@@ -365,11 +365,11 @@ public sealed class JobTests : IDisposable
         GameHost.ShowResult(true);
         Assert.True(RunUntil(() => Results(folder).Length > before.Length, 30));
         using JsonDocument file = JsonDocument.Parse(File.ReadAllText(Results(folder).Except(before).Single()));
-        JsonElement b = file.RootElement.GetProperty("players").EnumerateArray().Single(p => p.GetProperty("name").GetString() == "Bob");
-        Assert.StartsWith("321.0 / ", b.GetProperty("Total damage / share").GetString());
-        Assert.Equal("2", b.GetProperty("Elite kills").GetString());
-        Assert.Equal("3", b.GetProperty("Stagger").GetString());
-        Assert.EndsWith("/ 55.0", b.GetProperty("Melee kills / sleeping / damage").GetString());
+        JsonElement bobJson = file.RootElement.GetProperty("players").EnumerateArray().Single(p => p.GetProperty("name").GetString() == "Bob");
+        Assert.StartsWith("321.0 / ", bobJson.GetProperty("Total damage / share").GetString());
+        Assert.Equal("2", bobJson.GetProperty("Elite kills").GetString());
+        Assert.Equal("3", bobJson.GetProperty("Stagger").GetString());
+        Assert.EndsWith("/ 55.0", bobJson.GetProperty("Melee kills / sleeping / damage").GetString());
     }
 
     [Fact]
@@ -385,14 +385,14 @@ public sealed class JobTests : IDisposable
         Frames(1);
         WeaponCombatStats rifle = Row(alice).FindWeapon((int)InventorySlot.GearStandard, 101);
         WeaponCombatStats shotgun = Row(alice).FindWeapon((int)InventorySlot.GearSpecial, 102);
-        var before = (rifle.Counters.ShotsFired, rifle.Counters.Hits, rifle.Counters.EnemyDamage, shotgun.Counters.EnemyDamage);
+        var before = (rifle.Counters.ShotsFired, rifle.Counters.Hits, RifleDamage: rifle.Counters.EnemyDamage, ShotgunDamage: shotgun.Counters.EnemyDamage);
 
         int mark = _plugin.LogCount;
         PlayWeaponModShots(alice, enemy);
         Assert.Contains(_plugin.LogSince(mark), line => line.Contains("EWC projectile bridge armed"));
         Assert.Contains(_plugin.LogSince(mark), line => line.Contains("EWC damage bridge armed"));
-        Assert.Equal((before.ShotsFired + 1, before.Hits + 1, before.Item3 + 10.0), (rifle.Counters.ShotsFired, rifle.Counters.Hits, rifle.Counters.EnemyDamage));
-        Assert.Equal(before.Item4 + 25.0, shotgun.Counters.EnemyDamage, 3);
+        Assert.Equal((before.ShotsFired + 1, before.Hits + 1, before.RifleDamage + 10.0), (rifle.Counters.ShotsFired, rifle.Counters.Hits, rifle.Counters.EnemyDamage));
+        Assert.Equal(before.ShotgunDamage + 25.0, shotgun.Counters.EnemyDamage, 3);
     }
 
     /// <summary>Kept apart so the weapon mod's assembly loads only when this runs.</summary>

@@ -136,7 +136,7 @@ public sealed class PluginFixture : IDisposable
     public IEnumerable<string> LogSince(int mark) => Log.Skip(mark);
 
     /// <summary>The squad every job plays with: the local host, a remote human and two bots.</summary>
-    public static (SNet_Player Alice, SNet_Player Bob, SNet_Player Bot, SNet_Player Bot2) Squad()
+    public static (SNet_Player Alice, SNet_Player Bob, SNet_Player Bot, SNet_Player GlueBot) Squad()
     {
         GameHost.ResetToLobby();
         return (GameHost.AddPlayer("Alice", true, false, GameHost.ClassTool.Scanner),
