@@ -241,7 +241,7 @@ internal static partial class CombatTracker
     {
         SNetwork.SNet_Player owner = weapon?.Owner?.Owner;
         if (owner == null || !ShouldTrack(owner)) return null;
-        bool ewcOwned = false;
+        bool ewcOwned = EwcBridge.IsEwcWeapon(weapon);
         ReportFireClass(weapon, ewcOwned);
         // A nested Fire on the weapon already being captured returns a non-root capture. EndFire
         // ignores it, so the outermost call alone records the shot and the loop is not counted
