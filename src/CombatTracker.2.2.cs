@@ -564,6 +564,8 @@ internal static partial class CombatTracker
             if (owningEnemy != null && owningEnemy.Owner == null) return;
             // Only enemies and players are credited.
             if (owningEnemy == null && target.TryCast<Dam_PlayerDamageBase>() == null) return;
+            // A client's blast on an enemy, like its other blows, is sent by a host that runs this mod.
+            if (owningEnemy != null && !SNetwork.SNet.IsMaster && CombatSync.HostRunsMod) return;
             bool mineBlast = ToolStatsTracker.IsMineBlastActive;
             ulong mineOwner = ToolStatsTracker.ActiveMineBlastOwner;
             // A mine with no owner is left unassigned rather than credited to the latest attacker.
@@ -597,6 +599,8 @@ internal static partial class CombatTracker
             Dam_PlayerDamageBase hitPlayer = target.TryCast<Dam_PlayerDamageBase>();
             ulong targetLookup = hitPlayer?.Owner?.Owner?.Lookup ?? 0;
             if (hitPlayer != null) ToolStatsTracker.ObserveFriendlyDamage(lookup, targetLookup);
+            // Damage to oneself is not friendly fire.
+            if (hitPlayer != null && targetLookup == lookup) return;
             // A mine blast that is not equipment carries no weapon row, so only the player total
             // rises.
             WeaponCombatStats weapon = mineBlast && !ToolStatsTracker.IsEquipmentMineBlast ? null
@@ -881,7 +885,7 @@ internal static partial class CombatTracker
         try
         {
             SNetwork.SNet_Player owner = downed?.m_owner?.Owner;
-            if (!ShouldTrack(owner)) return;
+            if (owner == null || !owner.IsInSlot) return;
             // Credit is given only for a matching replicated reviver state. With no match, no
             // player is guessed.
             if (!ReviveLedger.TryTakeSuccessfulRevive(

@@ -742,6 +742,8 @@ namespace SelroTra.GTFOCombatPanel
                 var victim = target.TryCast<Dam_PlayerDamageBase>();
                 var victimLookup = victim?.Owner?.Owner?.Lookup ?? 0ul;
                 if (victim != null) ToolStatsTracker.ObserveFriendlyDamage(lookup, victimLookup);
+                // Damage to oneself is not friendly fire.
+                if (victim != null && victimLookup == lookup) return;
                 // A mine that is not equipment gets no weapon row. Its damage is recorded with a
                 // null entry.
                 var entry = mineBlast && !ToolStatsTracker.IsEquipmentMineBlast

@@ -126,7 +126,7 @@ public sealed class JobTests : IDisposable
         Act(() => GameHost.Fire(alice, InventorySlot.GearStandard, GameHost.Agent(bob)));
         Act(() => GameHost.Melee(alice, small));
         Act(() => GameHost.Push(alice, elite));
-        Act(() => GameHost.Explosion(alice, boss, 40));
+        Act(() => { GameHost.Explosion(alice, boss, 40); GameHost.Agent(alice).Damage.ReceiveExplosionDamage(new pExplosionDamageData { damage = 20 }); });
         Act(() => { GameHost.EnemyCharges(elite); GameHost.Fire(alice, InventorySlot.GearStandard, elite); });
         Act(() => GameHost.Burn(alice, elite, 1000));
         Act(() => GameHost.Burn(alice, boss, 2000));
@@ -148,7 +148,7 @@ public sealed class JobTests : IDisposable
         ImpactCounters impact = aliceRow.Impact;
         Assert.Equal((1L, 1L, 1L, 1L), (impact.MinorKills, impact.EliteKills, impact.BossKills, impact.MeleeKills));
         Assert.Equal((1L, 1L, 1), (impact.Stagger, impact.Revives, impact.FriendlyFireDeaths));
-        Assert.Equal(30.0, impact.HealthLost, 3);
+        Assert.Equal(30.0 + 20.0, impact.HealthLost, 3);
         Assert.Equal(1, Row(bob).Impact.Downs);
         Assert.Equal(100.0, Row(bob).Impact.HealthLost, 3);
         SpawnTotal spawns = Internal<SquadSpawnLedger>("CombatTracker", "Spawns").Total(true);
